@@ -236,7 +236,7 @@ namespace DoppelV2
         bool brawl = !aimGun && !club && Brawling && !HoldsSomething
             && Moves.Count(Moves.Kind.PunchIdle) > 0;
         Moves.Kind need = aimGun ? Moves.Kind.GunIdle : club ? Moves.Kind.MeleeIdle
-            : brawl ? Moves.Kind.PunchIdle : walking ? Moves.Kind.Walk : Moves.Kind.Stand;
+            : brawl ? Moves.Kind.PunchIdle : walking ? Moves.Kind.Walk : Moves.Kind.Idle;
         if (baseClip == null || need != baseKind)
         {
             Cut();
@@ -244,7 +244,7 @@ namespace DoppelV2
             // walk.
             baseClip = (need == Moves.Kind.MeleeIdle ? PickHeld(need, null)
                 : Moves.Pick(need)) ?? Moves.Pick(need == Moves.Kind.Walk
-                    ? Moves.Kind.Stand : Moves.Kind.Walk);
+                    ? Moves.Kind.Idle : Moves.Kind.Walk);
             baseKind = need;
             baseStart = Time.time;
             baseCursor = 0;

@@ -331,7 +331,7 @@ namespace DoppelV2
 
         public enum Posture { None, Up, Crouch }
 
-        enum Sight { Open, Thing, Bot, New, You }
+        enum Sight { Open, Thing, Bot, New, You, Idle }
 
         enum State { Off, Making, Settling, On }
     }

@@ -230,10 +230,10 @@ namespace DoppelV2
                 case "put":
                     // Drops again each frame it still holds after stopping, until the hands are
                     // empty.
-                    if (HoldsSomething && mode == Mode.Stop && Time.time > dropUntil) VoiceHeld(HandOrder.Drop);
+                    if (HoldsSomething && mode == Mode.Stay && Time.time > dropUntil) VoiceHeld(HandOrder.Drop);
                     return !HoldsSomething && t > 0.5f;
                 case "go":
-                    return mode == Mode.Stop && t > 0.3f;
+                    return mode == Mode.Stay && t > 0.3f;
                 case "wait":
                     // Seconds are held to 0 to 60.
                     return t >= Mathf.Clamp(s.seconds, 0f, 60f);

@@ -110,7 +110,7 @@ namespace DoppelV2
         private Vector3 seqTop, seqIn;
         private float overAhead;
         private int seqCycle, seqDone;
-        private List<(int, int, float, float)> seqGrabs;
+        private List<(int frame, int hand, float t, float reach)> seqGrabs;
         private Vector3 climbOrderAt;
         private float climbOrderSince;
 

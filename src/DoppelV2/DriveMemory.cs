@@ -264,7 +264,7 @@ public class Feed
         OpenControllerRig.OnPauseStateChange = null;
         // velocity is always position-over-time between two puts, at least 2ms apart
         double now = kept[0].UpdateTime;
-        var devs = new[] { xr.HMD, xr.LeftController, xr.RightController };
+        var devs = new Il2CppSLZ.Marrow.Input.XRDevice[] { xr.HMD, xr.LeftController, xr.RightController };
         var pos = new[] { g.head, g.left, g.right };
         var rot = new[] { g.headRot, g.leftRot, g.rightRot };
         // The first put after Reset has no earlier sample, so dt is 0 and every velocity below is

@@ -73,7 +73,8 @@ public static class Follow
         public void Split(float t, Pose g, Vector3 headDev, Vector3[] dev, Vector3[] ctrl, Vector3[] phys, Vector3[] held, Quaternion[] heldRot, Vector3[] gripOn )
         {
             var gripOnY = new[] { g.leftGripOn, g.rightGripOn };
-            var youPhys = new[] { g.leftPhys, g.rightPhys }, youCtrl = new[] { g.leftCtrl, g.rightCtrl };
+            var youPhys = new[] { g.leftPhys, g.rightPhys };
+            var youCtrl = new[] { g.leftCtrl, g.rightCtrl };
             // dt stays 0 on the first split, so no speed is taken from an unset previous position.
             var dt = lastSplitT >= 0f ? t - lastSplitT : 0f;
             for (int side = 0; side < 2; side++)

@@ -130,7 +130,7 @@ namespace DoppelV2
             c = null;
             try
             {
-                var grab = Learn.For(prop).FirstOrDefault(a => a.what == Learn.What.Grab && a.Clip != null && a.Clip.Count > 2);
+                var grab = Learn.For(prop).FirstOrDefault(a => a.what == Learn.What.Thing && a.Clip != null && a.Clip.Count > 2);
                 if (grab != null)
                 {
                     // Takes the frame 5 after the grab, clamped to the clip's end. With grabFrame

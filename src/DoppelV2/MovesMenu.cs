@@ -230,7 +230,8 @@ public static class MovesMenu
         // target name has already been freed by the step before.
         for (int i = slot + 1; i < count; i++)
         {
-            var from = SlotFile(kind, i), to = SlotFile(kind, i - 1);
+            var from = SlotFile(kind, i);
+            var to = SlotFile(kind, i - 1);
             if (File.Exists(from)) File.Move(from, to);
             if (File.Exists(Path.ChangeExtension(from, ".holsters")))
                 File.Move(Path.ChangeExtension(from, ".holsters"), Path.ChangeExtension(to, ".holsters"));

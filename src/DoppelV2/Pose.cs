@@ -8,7 +8,7 @@ using Il2CppSLZ.Marrow.Pool;
 using Il2CppSLZ.Marrow.Utilities;
 using UnityEngine;
 
-using Log = DoppelV2.Logger;
+using Log = DoppelV2.Log;
 namespace DoppelV2
 {
     // One pose of the player: the head, both controllers, the controller inputs, and what the rig

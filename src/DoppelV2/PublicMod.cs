@@ -17,7 +17,9 @@ using MelonLoader;
 using UnityEngine;
 using UnityEngine.UI;
 
-using Log = DoppelV2.Logger;
+using Log = DoppelV2.Log;
+[assembly: MelonInfo(typeof(DoppelV2.PublicMod), "Doppel v2", "2.0.0", "SampleMaker")]
+[assembly: MelonGame]
 namespace DoppelV2
 {
     public class PublicMod : MelonMod
@@ -46,6 +48,11 @@ namespace DoppelV2
         public override void OnSceneWasUnloaded(int buildIndex, string sceneName)
         {
             Entry.SceneUnloaded();
+        }
+
+        public override void OnDeinitializeMelon()
+        {
+            Entry.Stop();
         }
     }
 }

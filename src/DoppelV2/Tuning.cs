@@ -22,7 +22,7 @@ using MelonLoader;
 using UnityEngine;
 using UnityEngine.UI;
 
-using Log = DoppelV2.Logger;
+using Log = DoppelV2.Log;
 namespace DoppelV2
 {
     // Live tuning by file. Every tunable read through Tuning comes with the value it shipped with as

@@ -74,7 +74,7 @@ public class PropShell
         // The ValneLio prefix keeps this object out of LevelTemplate's search and its grips out of
         // HideBallGrip.
         var shell = new GameObject("ValneLioItem");
-        shell.layer = 1024;
+        shell.layer = 10;
         shell.transform.SetPositionAndRotation(body.position, body.rotation);
         // A tiny sphere gives the new body a collider, so it has mass properties before any pieces
         // are built.

@@ -60,7 +60,7 @@ public static class SpawnGuard
             // Things from the loaded pallet hide their preview model.
             if (Spawnables.IsReal(crate.Barcode.ID))
             {
-                var preview = __instance.transform.Find("MelretroPreview");
+                var preview = __instance.transform.Find("RudyPreview");
                 if (preview != null)
                 {
                     foreach (var renderer in preview.GetComponentsInChildren<Renderer>(true))
