@@ -38,6 +38,9 @@ namespace StandIn
             var blood = new SurfaceDataCard { Barcode = new Barcode(Blood), Title = "Blood", Pallet = pallet };
             blood.SurfaceData = new MarrowAssetT<Il2CppSLZ.Data.SurfaceData>(new Il2CppSLZ.Data.SurfaceData { name = "Blood", PenetrationResistance = 0.9f });
             w.AddDataCard(blood);
+            // The hand poses the game's grips are held in, loaded with the game.
+            foreach (string pose in new[] { "BoxSandwichGrip", "BoxEdgeGrip", "BoxCornerGrip", "BoxFaceGrip", "CylinderGripSmall" })
+                new HandPose { name = pose, hideFlags = HideFlags.DontUnloadUnusedAsset };
 
             MarrowSettings.RuntimeInstance = new MarrowSettings
             {
