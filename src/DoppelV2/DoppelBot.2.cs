@@ -239,7 +239,9 @@ namespace DoppelV2
             : brawl ? Moves.Kind.PunchIdle : walking ? Moves.Kind.Walk : Moves.Kind.Idle;
         if (baseClip == null || need != baseKind)
         {
-            Cut();
+            // A kind that still has no clip is no new cut: cutting every frame would hold the
+            // output still.
+            if (baseClip != null || need != baseKind) Cut();
             // If no clip of the needed kind exists, walk falls back to stand and anything else to
             // walk.
             baseClip = (need == Moves.Kind.MeleeIdle ? PickHeld(need, null)

@@ -115,7 +115,9 @@ namespace StandIn
                 .OrderBy(g => (g.transform.position - HandOf(left).transform.position).sqrMagnitude).FirstOrDefault()
                 ?? throw new ArgumentException("nothing to grab called " + name);
             XRController d = Device(left);
-            Put(d, grip.transform.position, Game.Player.ControllerRig.headset.rotation);
+            // The hand closes on the grip's surface, on the side it comes from.
+            Collider c = grip.GetComponent<Collider>();
+            Put(d, c != null ? c.ClosestPoint(HandOf(left).transform.position) : grip.transform.position, Game.Player.ControllerRig.headset.rotation);
             d._Grip_k__BackingField = 1f;
             Game.Player.ControllerRig.OnEarlyUpdate();
             HandOf(left).AttachObject(grip);

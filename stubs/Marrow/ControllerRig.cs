@@ -207,7 +207,14 @@ namespace Il2CppSLZ.Marrow
         void Hands(Hand h, BaseController c)
         {
             if (h == null || c == null) return;
-            if (Pin(h) == null) h.transform.SetPositionAndRotation(c.transform.position, c.transform.rotation);
+            ConfigurableJoint pin = Pin(h);
+            if (pin == null) h.transform.SetPositionAndRotation(c.transform.position, c.transform.rotation);
+            else
+            {
+                // A pinned hand turns with the controller but its palm stays at the pin.
+                h.transform.rotation = c.transform.rotation;
+                h.transform.position += pin.connectedAnchor - h.transform.TransformPoint(pin.anchor);
+            }
             // A closed fist takes the nearest grip within reach of the palm; an opened one lets go.
             bool fist = c._solvedGrip >= OpenController.grabThreshold;
             if (!fist && h.held != null) h.DetachObject();
