@@ -301,6 +301,12 @@ public static class Mod
         page.CreateFunction("Stay", Color.cyan, () => Doppel.SetMode(DoppelBot.Mode.Stay));
         page.CreateFunction("Walk around on its own", Color.cyan, () => Doppel.SetMode(DoppelBot.Mode.Roam));
         page.CreateFunction("Remove all Doppels", Color.red, () => Doppel.Remove());
+        var ghost = page.CreatePage("Ghost takes", Color.cyan, 0, true);
+        ghost.CreateFunction("Record my ghost", Color.red, () => StartRecording(null));
+        ghost.CreateFunction("Stop recording", Color.white, StopRecording);
+        ghost.CreateFunction("Play my ghost", Color.green, Play);
+        ghost.CreateFunction("Live ghost on/off", Color.cyan, ToggleLive);
+        ghost.CreateFunction("Doppel walks my ghost", Color.yellow, PlayOnBot);
         LearnMenu(page.CreatePage("Learn from me", Color.green, 0, true));
         MovesMenu.Build(page);   // show me: make a doppel do an invited moveset
     }
