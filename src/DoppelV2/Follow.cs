@@ -45,7 +45,7 @@ public static class Follow
         readonly List<float>[] total = [[], []], mapping = [[], []], target = [[], []], physics = [[], []];
         readonly List<float> headMap = [];                // the HEAD the same way (head to head)
         readonly StringBuilder moments = new();
-        bool lastLetL = true, lastLetR = true;            // around each let of yours, so the cause is in the report
+        bool lastLetL = false, lastLetR = false;            // around each let of yours, so the cause is in the report
         readonly List<(float t, string line)> recent = [];
         Vector3 headMapSum; int headMapN;
 
