@@ -298,7 +298,7 @@ namespace UnityEngine
         {
             var g = new GameObject(type.ToString());
             g.AddComponent<MeshFilter>().sharedMesh = new Mesh { name = type.ToString() };
-            g.AddComponent<MeshRenderer>();
+            g.AddComponent<MeshRenderer>().sharedMaterial = DefaultMaterial;
             if (type == PrimitiveType.Sphere) g.AddComponent<SphereCollider>();
             else if (type == PrimitiveType.Capsule) g.AddComponent<CapsuleCollider>();
             else g.AddComponent<BoxCollider>();
