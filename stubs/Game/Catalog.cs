@@ -81,6 +81,8 @@ namespace StandIn
             var g = new GameObject(name);
             g.AddComponent<Rigidbody>().mass = mass;
             g.AddComponent<BoxCollider>().size = size;
+            g.AddComponent<MeshFilter>().sharedMesh = new Mesh { name = name };
+            g.AddComponent<MeshRenderer>();
             g.AddComponent<InteractableHost>();
             var grip = g.AddComponent<BoxGrip>();
             grip.radius = Mathf.Max(size.x, Mathf.Max(size.y, size.z)) * 0.5f + 0.05f;

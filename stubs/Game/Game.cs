@@ -28,10 +28,28 @@ namespace StandIn
             Box(new Vector3(0f, -0.5f, 0f), new Vector3(80f, 1f, 80f)).name = "Floor";
             Player = RigBuilder.Build("[RigManager (Blank)]");
             Player.transform.position = Vector3.zero;
+            Stand();
             Player.ControllerRig.OnEarlyUpdate();
             LevelsLoaded++;
             foreach (MelonBase m in Mods.ToArray()) m.OnSceneWasLoaded(LevelsLoaded, level);
             foreach (MelonBase m in Mods.ToArray()) m.OnSceneWasInitialized(LevelsLoaded, level);
+        }
+
+        /// <summary>The player's devices as a player standing still holds them: head up, hands in front, nothing pressed.</summary>
+        static void Stand()
+        {
+            var xr = Il2CppSLZ.Marrow.Utilities.MarrowGame.xr;
+            foreach (Il2CppSLZ.Marrow.Input.XRDevice d in new Il2CppSLZ.Marrow.Input.XRDevice[] { xr.HMD, xr.LeftController, xr.RightController })
+                foreach (var p in d.GetType().GetProperties())
+                    if (p.Name.EndsWith("_k__BackingField") && p.CanWrite) p.SetValue(d, Activator.CreateInstance(p.PropertyType));
+            xr.HMD._Position_k__BackingField = new Vector3(0f, 1.7f, 0f);
+            xr.LeftController._Position_k__BackingField = new Vector3(-0.25f, 1.2f, 0.3f);
+            xr.RightController._Position_k__BackingField = new Vector3(0.25f, 1.2f, 0.3f);
+            foreach (Il2CppSLZ.Marrow.Input.XRDevice d in new Il2CppSLZ.Marrow.Input.XRDevice[] { xr.HMD, xr.LeftController, xr.RightController })
+            {
+                d._Rotation_k__BackingField = Quaternion.identity;
+                d._IsConnected_k__BackingField = d._IsTracking_k__BackingField = true;
+            }
         }
 
         /// <summary>A level change: the mods are told, and what the old level held is gone.</summary>

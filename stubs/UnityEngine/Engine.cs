@@ -23,7 +23,8 @@ namespace UnityEngine
 
     public static partial class Application
     {
-        public static string persistentDataPath => System.IO.Path.Combine(Environment.CurrentDirectory, "persistent");
+        public static string persistentDataPath => System.IO.Path.Combine(
+            Environment.GetEnvironmentVariable("USERDATA_DIR") is string d && d.Length > 0 ? d : Environment.CurrentDirectory, "persistent");
         public static string streamingAssetsPath => System.IO.Path.Combine(Environment.CurrentDirectory, "StreamingAssets");
         public static bool isPlaying => true;
     }
@@ -44,6 +45,8 @@ namespace UnityEngine
     public partial class Shader : Object
     {
         static readonly Dictionary<string, float> globals = new Dictionary<string, float>();
+        /// <summary>The properties the shader has (a material of it has these, and what is set on it).</summary>
+        public List<string> properties { get; set; } = new List<string>();
         public static Shader Find(string name) => Resources.FindObjectsOfTypeAll<Shader>().FirstOrDefault(s => s.name == name);
         public static float GetGlobalFloat(string n) => globals.TryGetValue(n, out float v) ? v : 0f;
         public static void SetGlobalFloat(string n, float v) { globals[n] = v; }
@@ -91,7 +94,8 @@ namespace UnityEngine
         }
         public Color color { get => GetColor("_Color"); set => SetColor("_Color", value); }
         public Texture mainTexture { get => GetTexture("_MainTex"); set => SetTexture("_MainTex", value); }
-        public bool HasProperty(string n) => true;
+        public bool HasProperty(string n) => shader != null && shader.properties.Contains(n)
+            || floats.ContainsKey(n) || colors.ContainsKey(n) || textures.ContainsKey(n);
         public void SetFloat(string n, float v) { floats[n] = v; }
         public float GetFloat(string n) => floats.TryGetValue(n, out float v) ? v : 0f;
         public void SetInt(string n, int v) { floats[n] = v; }

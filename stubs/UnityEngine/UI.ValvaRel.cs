@@ -15,26 +15,10 @@ namespace UnityEngine.UI
 {
     public static partial class LayoutUtility
     {
-        /// <summary>
-        /// How tall the rect wants to be: its text's lines at the text's size, or for a vertical
-        /// layout group its children's preferred heights with padding and spacing; 0 with neither.
-        /// </summary>
+        /// <summary>How tall the rect wants to be: its text's lines at the text's size; 0 without text.</summary>
         public static float GetPreferredHeight(RectTransform rect)
         {
-            if (rect == null) return 0f;
-            var column = rect.GetComponent<VerticalLayoutGroup>();
-            if (column != null && column.enabled)
-            {
-                float h = column.padding.top + column.padding.bottom;
-                int n = 0;
-                for (int i = 0; i < rect.childCount; i++)
-                {
-                    if (!(rect.GetChild(i) is RectTransform k) || !k.gameObject.activeSelf) continue;
-                    h += GetPreferredHeight(k) + (n++ > 0 ? column.spacing : 0f);
-                }
-                return h;
-            }
-            var text = rect.GetComponent<TMP_Text>();
+            var text = rect != null ? rect.GetComponent<TMP_Text>() : null;
             return text != null && text.enabled ? text.fontSize * (text.text ?? "").Split('\n').Length : 0f;
         }
     }
