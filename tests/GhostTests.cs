@@ -31,7 +31,7 @@ namespace Tests
         public void RecordWritesTheHeaderAndOneLineAFrameFollowingThePlayer()
         {
             using var world = new World();
-            world.Run(G + "Record my ghost", "frames 5", "goto 1 0 2", "frames 5", "look 5 0 2", "frames 5", G + "Stop recording");
+            world.Run(G + "Record my ghost", "frames 5", "goto 1 0 2", "frames 5", "look 5 1.7 2", "frames 5", G + "Stop recording");
 
             string file = Directory.GetFiles(world.Folder, "ghost_*.csv").Single();
             string[] lines = File.ReadAllLines(file);
@@ -82,7 +82,7 @@ namespace Tests
             Near(new Vector3(0f, 0f, 1.5f), mark.GetPosition(2));
             Near(new Vector3(0f, 0f, -1f), (mark.GetPosition(3) - mark.GetPosition(2)).normalized);
 
-            world.Run("look 5 0 0", "frames 1");
+            world.Run("look 5 1.7 0", "frames 1");
             Near(new Vector3(0f, 0f, 1.5f), mark.GetPosition(2));
             Near(new Vector3(-1f, 0f, 0f), (mark.GetPosition(3) - mark.GetPosition(2)).normalized);
 

@@ -1,6 +1,5 @@
 using System.Reflection;
 using DoppelV2;
-using Il2CppSLZ.Marrow.Input;
 using MelonLoader;
 using StandIn;
 using Xunit;
@@ -28,10 +27,6 @@ namespace Tests
             Environment.SetEnvironmentVariable("USERDATA_DIR", UserData);
             Console.SetOut(log);
             if (!load) return;
-            // The XR devices are static in the stand-in game: a fresh start has them as new, not as the last test left them.
-            var xr = Il2CppSLZ.Marrow.Utilities.MarrowGame.xr;
-            foreach (var (device, fresh) in new (object, object)[] { (xr.HMD, new XRHMD()), (xr.LeftController, new XRController()), (xr.RightController, new XRController()) })
-                foreach (var p in device.GetType().GetProperties().Where(p => p.CanWrite)) p.SetValue(device, p.GetValue(fresh));
             Loader.Load(typeof(PublicMod).Assembly);
             Game.Load();
             Game.Frames(2);
