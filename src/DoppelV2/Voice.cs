@@ -938,7 +938,7 @@ $eng.RecognizeAsyncCancel()
             "hop", "smash", "crash", "fill", "pull", "press", "halt", "freeze", "away", "here", "there", "that", "this", "them",
             "it", "all", "gun", "car", "over", "around", "round", "into", "down", "straight", "crouch", "duck", "squat", "up",
             "jump", "ahead", "wave", "explore", "wander", "roam", "walk", "look", "punch", "stab", "slash", "climb", "scale",
-            "beat", "smack", "strike", "knife", "box"
+            "beat", "smack", "strike", "knife", "box", "normal"
         };
 
         /// <summary>Lower-case letters, digits and single spaces only.</summary>
