@@ -129,6 +129,8 @@ namespace StandIn
             var joint = wheel.AddComponent<ConfigurableJoint>();
             joint.connectedBody = body;
             joint.axis = Vector3.forward;
+            joint.xMotion = joint.yMotion = joint.zMotion = ConfigurableJointMotion.Locked;
+            joint.angularYMotion = joint.angularZMotion = ConfigurableJointMotion.Locked;
             var grip = wheel.AddComponent<CylinderGrip>();
             grip.radius = 0.2f;
             g.AddComponent<Car>().wheel = wheel.transform;

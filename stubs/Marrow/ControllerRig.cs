@@ -65,10 +65,10 @@ namespace Il2CppSLZ.Marrow
             ProcessSecondaryThumbstick(ref turn);
 
             Hand lh = manager.physicsRig.leftHand, rh = manager.physicsRig.rightHand;
-            // Seated: the car goes by the sticks and the wheel, and the rig rides in it.
+            // Seated: the car goes by the right stick and the wheel, and the rig rides in it.
             if (manager.activeSeat != null)
             {
-                manager.activeSeat.GetComponentInParent<StandIn.Car>()?.Drive(xr.LeftController.Joystick2DAxis.y, xr.RightController.Joystick2DAxis.x);
+                manager.activeSeat.GetComponentInParent<StandIn.Car>()?.Drive(xr.RightController.Joystick2DAxis.y);
                 manager.activeSeat.Ride();
                 Lay();
                 Hands(lh, leftController);

@@ -119,6 +119,7 @@ namespace Il2CppSLZ.Marrow
             if (held == null) return;
             if (!held) { held = null; m_CurrentAttachedGO = null; return; }
             Transform body = held.Body;
+            if (Turn(body)) return;
             if (body.GetComponentInParent<RigManager>() != null && held.GetComponentInParent<Rigidbody>() != null
                 && held.GetComponentInParent<Rigidbody>().isKinematic) return;
             body.SetPositionAndRotation(transform.position + transform.rotation * heldPos, transform.rotation * heldRot);
