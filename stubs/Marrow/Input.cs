@@ -147,8 +147,7 @@ namespace Il2CppSLZ.Marrow.Input
 
     public partial class XRApi
     {
-        // The player stands: the headset starts at the rig's head height.
-        public XRHMD HMD { get; } = new XRHMD { _Position_k__BackingField = new Vector3(0f, 1.7f, 0f) };
+        public XRHMD HMD { get; } = new XRHMD();
         public XRController LeftController { get; } = new XRController();
         public XRController RightController { get; } = new XRController();
     }
