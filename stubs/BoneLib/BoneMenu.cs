@@ -18,6 +18,8 @@ namespace BoneLib.BoneMenu
         static Page root;
         /// <summary>The top of the menu: every mod's page is made under it.</summary>
         public static Page Root => root ??= new Page("BoneMenu", Color.white);
+        /// <summary>The game has closed: its menu goes with it.</summary>
+        internal static void Close() => root = null;
 
         readonly List<Element> elements = new List<Element>();
 

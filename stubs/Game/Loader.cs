@@ -27,6 +27,7 @@ namespace StandIn
         {
             foreach (MelonBase m in Game.Mods.ToArray()) m.OnDeinitializeMelon();
             Game.Mods.Clear();
+            BoneLib.BoneMenu.Page.Close();
         }
     }
 }
