@@ -178,8 +178,8 @@ public static class Moves
         catch (Exception) { }
     }
 
-    /// <summary>Drops the cached paces so they're read from disk again.</summary>
-    public static void ForgetSpeeds() => speeds.Clear();
+    /// <summary>Drops the cached paces and held tags so they're read from disk again.</summary>
+    public static void ForgetSpeeds() { speeds.Clear(); propsOf.Clear(); }
 
     /// <summary>The pace of a loaded recording (1 when it has no word of its own).</summary>
     public static float SpeedOf(List<Pose> clip)
@@ -213,7 +213,7 @@ public static class Moves
 
     private static string[] PropsOfFile(string file)
     {
-        // Props are cached per file path, so edits made outside SetProps are not seen.
+        // Props are cached per file path; only SetProps and ForgetSpeeds drop them.
         if (propsOf.TryGetValue(file, out var cached)) return cached;
         var p = new[] { "", "" };
         try

@@ -193,7 +193,8 @@ public static class MovesMenu
         if (File.Exists(walkSpeed)) File.Move(walkSpeed, Path.Combine(spare, herName + ".speed"));
         var heldFile = Path.ChangeExtension(file, ".held");
         if (File.Exists(heldFile)) File.Move(heldFile, Path.Combine(spare, herName + ".held"));
-        // Cached speeds are dropped because a speed file may have just been moved away.
+        // Cached speeds and tags are dropped because a speed or held file may have just been moved
+        // away.
         Moves.ForgetSpeeds();
     }
 
@@ -240,7 +241,7 @@ public static class MovesMenu
             if (File.Exists(Path.ChangeExtension(from, ".held")))
                 File.Move(Path.ChangeExtension(from, ".held"), Path.ChangeExtension(to, ".held"));
         }
-        // Cached speeds are dropped because slot files just moved under them.
+        // Cached speeds and tags are dropped because slot files just moved under them.
         Moves.ForgetSpeeds();
         SetSlotCount(kind, count - 1);
         // The picked slot is kept inside the new count. If the last of five slots was picked, it
