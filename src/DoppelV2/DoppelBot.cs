@@ -592,6 +592,8 @@ namespace DoppelV2
                 // Think only runs when no move is playing; a move's input takes over the whole
                 // frame.
                 if (fromMove == null && state == State.On) Think(dt);
+                // Lying alone too long, it was removed while it thought: there is no body to feed.
+                if (state == State.Off) return false;
                 var wanted = fromMove ?? OwnInput();
                 feed.Put(controls, Smooth(wanted));
                 return true;

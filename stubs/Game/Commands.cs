@@ -45,9 +45,11 @@ namespace StandIn
                 case "box": Game.Box(V(w, 1), V(w, 4)); return "";
                 case "grab": Grab(w[1] == "left", rest.Substring(w[1].Length).Trim()); return "";
                 case "release": Device(w[1] == "left")._Grip_k__BackingField = 0f; HandOf(w[1] == "left").DetachObject(); return "";
+                case "holster": Holster(w[1] == "left"); return "";
                 case "button": Button(w[1] == "left", w[2], w[3] == "down"); return "";
                 case "fire": Fire(); return "";
                 case "hit": Hit(int.Parse(w[1]), F(w[2]), w.Length > 3 ? w[3] : "Piercing", w.Length > 4 ? w[4] : "Chest"); return "";
+                case "bump": Bump(int.Parse(w[1]), w[2], F(w[3]), w.Length > 4 ? w[4] : "Chest"); return "";
                 case "unload": Game.Unload(); Game.Load("Stand-in level 2"); return "";
                 case "quit": Loader.Quit(); return "";
                 default: throw new ArgumentException("unknown command " + w[0]);
@@ -121,6 +123,19 @@ namespace StandIn
             HandOf(left).AttachObject(grip);
         }
 
+        /// <summary>The hand lets go of what it holds over the nearest free body slot, which takes it in.</summary>
+        static void Holster(bool left)
+        {
+            Hand h = HandOf(left);
+            InteractableHost host = h.AttachedReceiver != null ? h.AttachedReceiver.Host : null;
+            if (host == null) throw new ArgumentException("nothing in the player's " + (left ? "left" : "right") + " hand");
+            InventorySlotReceiver slot = Game.Player.inventory.bodySlots.Where(s => s._slottedWeapon == null)
+                .OrderBy(s => (s.transform.position - h.transform.position).sqrMagnitude).FirstOrDefault()
+                ?? throw new ArgumentException("no free body slot");
+            Device(left)._Grip_k__BackingField = 0f;
+            if (!slot.InsertInSlot(host)) throw new ArgumentException(host.transform.root.name + " does not go in a slot");
+        }
+
         static void Button(bool left, string name, bool down)
         {
             XRController d = Device(left);
@@ -144,6 +159,27 @@ namespace StandIn
                 if (g != null) { g.Fire(); return; }
             }
             throw new ArgumentException("no gun in the player's hands");
+        }
+
+        /// <summary>A loose thing flies into a body part of bot number n at a speed (m/s): the part's receiver feels the collision, as the game reports it.</summary>
+        static void Bump(int n, string name, float speed, string part)
+        {
+            RigManager bot = Rigs().Where(r => r != Game.Player).ElementAtOrDefault(n - 1) ?? throw new ArgumentException("no bot " + n);
+            var p = Enum.Parse<PlayerDamageReceiver.BodyPart>(part, true);
+            PlayerDamageReceiver receiver = bot.GetComponentsInChildren<PlayerDamageReceiver>().FirstOrDefault(r => r.bodyPart == p)
+                ?? throw new ArgumentException("no body part " + part);
+            Rigidbody thing = UnityEngine.Object.FindObjectsOfType<Rigidbody>().Where(b => b.transform.root.name == name && b.GetComponentInParent<RigManager>() == null)
+                .OrderBy(b => (b.position - receiver.transform.position).sqrMagnitude).FirstOrDefault() ?? throw new ArgumentException("nothing loose called " + name);
+            Vector3 way = receiver.transform.position - thing.position;
+            way = way.sqrMagnitude > 1e-6f ? way.normalized : Vector3.forward;
+            // It arrives against the part, moving at the speed; the part's body is taken as still.
+            thing.position = receiver.transform.position - way * 0.3f;
+            thing.velocity = way * speed;
+            receiver.OnCollisionEnter(new Collision { collider = thing.GetComponentInChildren<Collider>(), relativeVelocity = -thing.velocity, impulse = thing.velocity * thing.mass });
+            // It drops to the floor in front of the bot.
+            Vector3 back = new Vector3(way.x, 0f, way.z).normalized;
+            thing.position = bot.physicsRig.feet.transform.position - back * 0.5f + Vector3.up * 0.15f;
+            thing.velocity = Vector3.zero;
         }
 
         /// <summary>An attack on bot number n (1 = the first rig after the player's) lands on a body part.</summary>

@@ -90,6 +90,8 @@ namespace StandIn
             inv.specialItems = new[] { Slot(pr.m_pelvis, "Ammo", new Vector3(0f, 0f, 0.15f), 0f) };
             inv.specialItems[0].gameObject.AddComponent<InventoryAmmoReceiver>();
             rig.inventory = inv;
+            // Each damage receiver reports to the rig's health.
+            foreach (PlayerDamageReceiver r in root.GetComponentsInChildren<PlayerDamageReceiver>(true)) r.health = health;
 
             var avatar = Child(root.transform, "Avatar", Vector3.zero).AddComponent<Avatar>();
             avatar.surfaceData = new Il2CppSLZ.Data.SurfaceData { name = "Flesh" };

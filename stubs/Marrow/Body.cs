@@ -63,7 +63,7 @@ namespace Il2CppSLZ.Marrow
         public void OnCollisionEnter(Collision collision)
         {
             // A hard blow hurts a little, as the game's own receivers do.
-            if (collision != null && collision.impulse.magnitude > 20f) GetComponentInParent<Player_Health>()?.TAKEDAMAGE(collision.impulse.magnitude * 0.01f);
+            if (collision != null && collision.impulse.magnitude > 20f) (health != null ? health : GetComponentInParent<Player_Health>())?.TAKEDAMAGE(collision.impulse.magnitude * 0.01f);
         }
     }
 

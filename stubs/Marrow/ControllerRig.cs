@@ -173,7 +173,8 @@ namespace Il2CppSLZ.Marrow
             float height = Mathf.Max(0.4f, headset.position.y - feet.y);
             if (p.ragdolled)
             {
-                // Limp: the body lies on the floor along its heading.
+                // Limp: the body lies on the floor along its heading, and comes to rest there.
+                foreach (Rigidbody b in p.GetComponentsInChildren<Rigidbody>()) if (!b.isKinematic) b.velocity = Vector3.zero;
                 Quaternion flat = yaw * Quaternion.Euler(-90f, 0f, 0f);
                 p.m_pelvis.SetPositionAndRotation(feet + Vector3.up * 0.15f, flat);
                 p.m_chest.SetPositionAndRotation(feet + Vector3.up * 0.15f + face * 0.4f, flat);
