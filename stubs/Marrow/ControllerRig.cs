@@ -231,6 +231,8 @@ namespace Il2CppSLZ.Marrow
                 }
             }
             h.Carry();
+            // A trigger pulled on a held gun fires it.
+            if (h.held != null && c.device != null && c.device.TriggerButtonDown) h.held.GetComponentInParent<Gun>()?.Fire();
         }
     }
 }
