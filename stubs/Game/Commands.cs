@@ -1,6 +1,6 @@
 // The stand-in game's typed commands (the host example reads them from standard input; tests send
 // the same): the BoneMenu, frames, moving and aiming the player, spawning, boxes, hands, buttons,
-// shots, hits, level change. Each answers only what the command asks to see (menu, where).
+// sticks, shots, hits, level change. Each answers only what the command asks to see (menu, where).
 using System;
 using System.Globalization;
 using System.Linq;
@@ -47,6 +47,7 @@ namespace StandIn
                 case "release": Device(w[1] == "left")._Grip_k__BackingField = 0f; HandOf(w[1] == "left").DetachObject(); return "";
                 case "holster": Holster(w[1] == "left"); return "";
                 case "button": Button(w[1] == "left", w[2], w[3] == "down"); return "";
+                case "stick": Device(w[1] == "left")._Joystick2DAxis_k__BackingField = new Vector2(F(w[2]), F(w[3])); return "";
                 case "fire": Fire(); return "";
                 case "hit": Hit(int.Parse(w[1]), F(w[2]), w.Length > 3 ? w[3] : "Piercing", w.Length > 4 ? w[4] : "Chest"); return "";
                 case "bump": Bump(int.Parse(w[1]), w[2], F(w[3]), w.Length > 4 ? w[4] : "Chest"); return "";
