@@ -89,7 +89,7 @@ namespace Tests
         {
             using var world = new World();
             RecordFire(world);
-            world.Run("press Doppel v2/Spawn Doppel", "frames 60", "spawn StandIn.Props.Crate 4 1.2 5", "look 4 1.2 5", "frames 60");
+            world.Run("press Doppel v2/Spawn Doppel", "frames 60", "spawn StandIn.Props.Crate 4 0.15 5", "look 4 0.15 5", "frames 60");
             DoppelBot bot = Doppel.All.Single();
             Say("shoot that");
             world.Run("frames 30");
@@ -132,6 +132,7 @@ namespace Tests
             Assert.Contains("hit (Piercing): 30.00, 104.00 of 144.0 left", world.Log);
             Assert.Contains("hit (Blunt): 10.00, 94.00 of 144.0 left", world.Log);
             Assert.Equal(100f, Game.Player.health.curr_Health);
+            Assert.DoesNotContain("could not hook", world.Log);
 
             DoppelBot bot = Doppel.All.Single();
             world.Run("hit 1 10 Piercing Head", "frames 30");
