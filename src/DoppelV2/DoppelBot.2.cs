@@ -239,7 +239,8 @@ namespace DoppelV2
             : brawl ? Moves.Kind.PunchIdle : walking ? Moves.Kind.Walk : Moves.Kind.Idle;
         if (baseClip == null || need != baseKind)
         {
-            Cut();
+            // With no clip before and none of another kind wanted, there is no clip change to blend.
+            if (baseClip != null || need != baseKind) Cut();
             // If no clip of the needed kind exists, walk falls back to stand and anything else to
             // walk.
             baseClip = (need == Moves.Kind.MeleeIdle ? PickHeld(need, null)

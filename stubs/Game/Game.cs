@@ -28,6 +28,9 @@ namespace StandIn
             Box(new Vector3(0f, -0.5f, 0f), new Vector3(80f, 1f, 80f)).name = "Floor";
             Player = RigBuilder.Build("[RigManager (Blank)]");
             Player.transform.position = Vector3.zero;
+            // The player stands in the room: a headset never yet moved is at standing height, the hands before the body.
+            var xr = Il2CppSLZ.Marrow.Utilities.MarrowGame.xr;
+            if (xr.HMD.Position == Vector3.zero) StandUp(xr, Player.ControllerRig);
             Player.ControllerRig.OnEarlyUpdate();
             LevelsLoaded++;
             foreach (MelonBase m in Mods.ToArray()) m.OnSceneWasLoaded(LevelsLoaded, level);
@@ -74,6 +77,13 @@ namespace StandIn
                 d._GripButtonDown_k__BackingField = d._GripButtonUp_k__BackingField = d._TriggerButtonDown_k__BackingField = d._TriggerButtonUp_k__BackingField = false;
                 d._JoystickButtonDown_k__BackingField = d._JoystickButtonUp_k__BackingField = d._MenuButtonDown_k__BackingField = d._MenuButtonUp_k__BackingField = false;
             }
+        }
+
+        static void StandUp(Il2CppSLZ.Marrow.Input.XRApi xr, OpenControllerRig r)
+        {
+            xr.HMD._Position_k__BackingField = r.headset.localPosition;
+            xr.LeftController._Position_k__BackingField = r.leftController.transform.localPosition;
+            xr.RightController._Position_k__BackingField = r.rightController.transform.localPosition;
         }
 
         public static void Frames(int n) { for (int i = 0; i < n; i++) Frame(); }
