@@ -28,13 +28,28 @@ namespace StandIn
             Box(new Vector3(0f, -0.5f, 0f), new Vector3(80f, 1f, 80f)).name = "Floor";
             Player = RigBuilder.Build("[RigManager (Blank)]");
             Player.transform.position = Vector3.zero;
-            // The player stands in the room: a headset never yet moved is at standing height, the hands before the body.
-            var xr = Il2CppSLZ.Marrow.Utilities.MarrowGame.xr;
-            if (xr.HMD.Position == Vector3.zero) StandUp(xr, Player.ControllerRig);
+            Stand();
             Player.ControllerRig.OnEarlyUpdate();
             LevelsLoaded++;
             foreach (MelonBase m in Mods.ToArray()) m.OnSceneWasLoaded(LevelsLoaded, level);
             foreach (MelonBase m in Mods.ToArray()) m.OnSceneWasInitialized(LevelsLoaded, level);
+        }
+
+        /// <summary>The player's devices as a player standing still holds them: head up, hands in front, nothing pressed.</summary>
+        static void Stand()
+        {
+            var xr = Il2CppSLZ.Marrow.Utilities.MarrowGame.xr;
+            foreach (Il2CppSLZ.Marrow.Input.XRDevice d in new Il2CppSLZ.Marrow.Input.XRDevice[] { xr.HMD, xr.LeftController, xr.RightController })
+                foreach (var p in d.GetType().GetProperties())
+                    if (p.Name.EndsWith("_k__BackingField") && p.CanWrite) p.SetValue(d, Activator.CreateInstance(p.PropertyType));
+            xr.HMD._Position_k__BackingField = new Vector3(0f, 1.7f, 0f);
+            xr.LeftController._Position_k__BackingField = new Vector3(-0.25f, 1.2f, 0.3f);
+            xr.RightController._Position_k__BackingField = new Vector3(0.25f, 1.2f, 0.3f);
+            foreach (Il2CppSLZ.Marrow.Input.XRDevice d in new Il2CppSLZ.Marrow.Input.XRDevice[] { xr.HMD, xr.LeftController, xr.RightController })
+            {
+                d._Rotation_k__BackingField = Quaternion.identity;
+                d._IsConnected_k__BackingField = d._IsTracking_k__BackingField = true;
+            }
         }
 
         /// <summary>A level change: the mods are told, and what the old level held is gone.</summary>
@@ -77,13 +92,6 @@ namespace StandIn
                 d._GripButtonDown_k__BackingField = d._GripButtonUp_k__BackingField = d._TriggerButtonDown_k__BackingField = d._TriggerButtonUp_k__BackingField = false;
                 d._JoystickButtonDown_k__BackingField = d._JoystickButtonUp_k__BackingField = d._MenuButtonDown_k__BackingField = d._MenuButtonUp_k__BackingField = false;
             }
-        }
-
-        static void StandUp(Il2CppSLZ.Marrow.Input.XRApi xr, OpenControllerRig r)
-        {
-            xr.HMD._Position_k__BackingField = r.headset.localPosition;
-            xr.LeftController._Position_k__BackingField = r.leftController.transform.localPosition;
-            xr.RightController._Position_k__BackingField = r.rightController.transform.localPosition;
         }
 
         public static void Frames(int n) { for (int i = 0; i < n; i++) Frame(); }
