@@ -130,9 +130,9 @@ public partial class DoppelBot
                 opStart = Time.time;
             }
         }
-        // opStart restarts on each retry, so "regrip.step" limits a single try and not the whole
+        // opStart restarts on each retry, so "regrip.try.for" limits a single try and not the whole
         // step.
-        if (Time.time - opStart > Tuning.F("regrip.step", 3f) && !done) { Log.Event($"could not take hold again ({op.Item1} {(op.Item2 == 0 ? "left" : "right")}: too long)"); EndRegrip(6f); return false; }
+        if (Time.time - opStart > Tuning.F("regrip.try.for", 3f) && !done) { Log.Event($"could not take hold again ({op.Item1} {(op.Item2 == 0 ? "left" : "right")}: too long)"); EndRegrip(6f); return false; }
         // Only the first Move of each step can teach, because learned is reset in BeginOp.
         if (done && op.Item1 == GripOp.Move) { LearnFix(op.Item2); }   // where it actually took hold
         if (done)
@@ -233,8 +233,7 @@ public partial class DoppelBot
         // itself, so one noisy frame cannot make it jump.
         if (!cmdSet) { cmdSet = true; cmdPos = r.TransformPoint(side == 0 ? i.left : i.right); cmdRot = r.rotation * (side == 0 ? i.leftRot : i.rightRot); }
         float g = Mathf.Clamp01(Time.deltaTime * Tuning.F("regrip.gain", 3f));
-        // Each frame the command moves at most "regrip.step" (default 0.02 m), which is the same
-        // key as the seconds per step in RegripStep.
+        // Each frame the command moves at most "regrip.step" (default 0.02 m).
         cmdPos += Vector3.ClampMagnitude((target - at2) * g, Tuning.F("regrip.step", 0.02f));
         // The command can lead the target by at most 8 cm, which pushes the physical hand into
         // contact without flinging it.

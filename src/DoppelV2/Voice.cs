@@ -1149,7 +1149,7 @@ $eng.RecognizeAsyncCancel()
             }
 
             // Posture:
-            if (Has(plain, "stand up", "get up", "stand straight", "up straight", "on your feet", "stop crouching"))
+            if (Has(plain, "stand up", "get up", "stand straight", "up straight", "on your feet", "stop crouching") && !Has(plain, "get up on"))
             { who.VoicePosture(DoppelBot.Posture.Up); Tell(whoName + ": standing up"); return; }
             if (Has(plain, "crouch", "crouch down", "duck", "get down", "squat", "go down", "crouching"))
             { who.VoicePosture(DoppelBot.Posture.Crouch); Tell(whoName + ": crouching"); return; }

@@ -83,6 +83,7 @@ namespace StandIn
                          .OrderBy(r => r.manager == Player ? 0 : 1).ToArray())
                 if (r) r.OnEarlyUpdate();
             foreach (Seat s in UnityEngine.Object.FindObjectsOfType<Seat>()) s.Ride();
+            Fly();
             foreach (MelonBase m in Mods.ToArray()) m.OnLateUpdate();
             UnityEngine.Object.FlushDestroyed();
             // A press or let-go is seen for one frame.

@@ -211,7 +211,8 @@ namespace Il2CppSLZ.Marrow
             // A closed fist takes the nearest grip within reach of the palm; an opened one lets go.
             bool fist = c._solvedGrip >= OpenController.grabThreshold;
             if (!fist && h.held != null) h.DetachObject();
-            if (fist && h.held == null && Pin(h) == null && c.device != null && c.device.GripButtonDown | c._solvedGrip >= 0.99f)
+            if (!fist) h.takenFrom = false;
+            if (fist && h.held == null && !h.takenFrom && Pin(h) == null && c.device != null && c.device.GripButtonDown | c._solvedGrip >= 0.99f)
             {
                 Vector3 palm = h.palmPositionTransform != null ? h.palmPositionTransform.position : h.transform.position;
                 Grip best = null;
@@ -225,6 +226,7 @@ namespace Il2CppSLZ.Marrow
                 if (best != null)
                 {
                     // Another hand's hold is taken over.
+                    foreach (Hand other in best.attachedHands) other.takenFrom = true;
                     best.ForceDetach();
                     h.AttachObject(best);
                 }
