@@ -225,9 +225,9 @@ namespace Il2CppSLZ.Marrow
                 }
                 if (best != null)
                 {
-                    // Another hand's hold is taken over.
-                    foreach (Hand other in best.attachedHands) other.takenFrom = true;
-                    best.ForceDetach();
+                    // Another body's hold is taken over; this body's other hand holds it with this one.
+                    foreach (Hand other in best.attachedHands.ToArray())
+                        if (other.manager != manager) { other.takenFrom = true; other.DetachObject(); }
                     h.AttachObject(best);
                 }
             }
