@@ -1,6 +1,6 @@
 // The stand-in game's typed commands (the host example reads them from standard input; tests send
 // the same): the BoneMenu, frames, moving and aiming the player, spawning, boxes, hands, buttons,
-// shots, hits, level change. Each answers only what the command asks to see (menu, where).
+// sticks, shots, hits, level change. Each answers only what the command asks to see (menu, where).
 using System;
 using System.Globalization;
 using System.Linq;
@@ -41,11 +41,13 @@ namespace StandIn
                 case "where": return Where();
                 case "goto": Game.Player.Teleport(V(w, 1), true); Game.Player.ControllerRig.OnEarlyUpdate(); return "";
                 case "look": Look(V(w, 1)); return "";
+                case "hand": Device(w[1] == "left")._Position_k__BackingField = V(w, 2); return "";
                 case "spawn": StandInSpawner.Spawn(w[1], V(w, 2), Quaternion.identity, Vector3.one, null); return "";
                 case "box": Game.Box(V(w, 1), V(w, 4)); return "";
                 case "grab": Grab(w[1] == "left", rest.Substring(w[1].Length).Trim()); return "";
                 case "release": Device(w[1] == "left")._Grip_k__BackingField = 0f; HandOf(w[1] == "left").DetachObject(); return "";
                 case "button": Button(w[1] == "left", w[2], w[3] == "down"); return "";
+                case "stick": Device(w[1] == "left")._Joystick2DAxis_k__BackingField = new Vector2(F(w[2]), F(w[3])); return "";
                 case "fire": Fire(); return "";
                 case "hit": Hit(int.Parse(w[1]), F(w[2]), w.Length > 3 ? w[3] : "Piercing", w.Length > 4 ? w[4] : "Chest"); return "";
                 case "unload": Game.Unload(); Game.Load("Stand-in level 2"); return "";

@@ -1,6 +1,6 @@
-// Stand-in for the game's physics on loose things: each frame a loose body that no hand holds (a
-// root with a non-kinematic Rigidbody, on no rig) flies by its velocity under gravity and comes to
-// rest on what is under it. Nothing else is simulated.
+// Stand-in for the game's physics on loose things in flight: each frame a loose body that moves
+// and that no hand holds (a root with a non-kinematic Rigidbody, on no rig) flies by its velocity
+// under gravity and comes to rest on what is under it. A body at rest stays where it is.
 using Il2CppSLZ.Marrow;
 using UnityEngine;
 
@@ -13,15 +13,13 @@ namespace StandIn
             float dt = Time.deltaTime;
             foreach (Rigidbody b in UnityEngine.Object.FindObjectsOfType<Rigidbody>())
             {
-                if (b.isKinematic || b.transform.parent != null || b.GetComponent<RigManager>() != null) continue;
+                if (b.isKinematic || b.velocity.sqrMagnitude < 1e-6f || b.transform.parent != null || b.GetComponent<RigManager>() != null) continue;
                 if (System.Array.Exists(b.GetComponentsInChildren<Grip>(), g => g.HasAttachedHands())) continue;
                 Collider[] own = b.GetComponentsInChildren<Collider>();
                 if (own.Length == 0) continue;
                 float bottom = float.PositiveInfinity;
                 foreach (Collider c in own) bottom = Mathf.Min(bottom, c.bounds.min.y);
                 float floor = Under(b, own, bottom);
-                bool resting = bottom - floor < 0.002f && b.velocity.sqrMagnitude < 1e-6f;
-                if (resting) continue;
                 if (b.useGravity) b.velocity += Physics.gravity * dt;
                 Vector3 step = b.velocity * dt;
                 if (bottom + step.y <= floor)
