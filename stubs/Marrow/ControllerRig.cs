@@ -65,10 +65,10 @@ namespace Il2CppSLZ.Marrow
             ProcessSecondaryThumbstick(ref turn);
 
             Hand lh = manager.physicsRig.leftHand, rh = manager.physicsRig.rightHand;
-            // Seated: the car goes by the sticks and the wheel, and the rig rides in it.
+            // Seated: the car goes by the right stick and the wheel, and the rig rides in it.
             if (manager.activeSeat != null)
             {
-                manager.activeSeat.GetComponentInParent<StandIn.Car>()?.Drive(xr.LeftController.Joystick2DAxis.y, xr.RightController.Joystick2DAxis.x);
+                manager.activeSeat.GetComponentInParent<StandIn.Car>()?.Drive(xr.RightController.Joystick2DAxis.y);
                 manager.activeSeat.Ride();
                 Lay();
                 Hands(lh, leftController);
@@ -173,7 +173,8 @@ namespace Il2CppSLZ.Marrow
             float height = Mathf.Max(0.4f, headset.position.y - feet.y);
             if (p.ragdolled)
             {
-                // Limp: the body lies on the floor along its heading.
+                // Limp: the body lies on the floor along its heading, and comes to rest there.
+                foreach (Rigidbody b in p.GetComponentsInChildren<Rigidbody>()) if (!b.isKinematic) b.velocity = Vector3.zero;
                 Quaternion flat = yaw * Quaternion.Euler(-90f, 0f, 0f);
                 p.m_pelvis.SetPositionAndRotation(feet + Vector3.up * 0.15f, flat);
                 p.m_chest.SetPositionAndRotation(feet + Vector3.up * 0.15f + face * 0.4f, flat);
@@ -232,6 +233,8 @@ namespace Il2CppSLZ.Marrow
                 }
             }
             h.Carry();
+            // A trigger pulled on a held gun fires it.
+            if (h.held != null && c.device != null && c.device.TriggerButtonDown) h.held.GetComponentInParent<Gun>()?.Fire();
         }
     }
 }
