@@ -239,8 +239,7 @@ namespace DoppelV2
             : brawl ? Moves.Kind.PunchIdle : walking ? Moves.Kind.Walk : Moves.Kind.Idle;
         if (baseClip == null || need != baseKind)
         {
-            // A kind that still has no clip is no new cut: cutting every frame would hold the
-            // output still.
+            // With no clip before and none of another kind wanted, there is no clip change to blend.
             if (baseClip != null || need != baseKind) Cut();
             // If no clip of the needed kind exists, walk falls back to stand and anything else to
             // walk.

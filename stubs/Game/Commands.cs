@@ -41,6 +41,7 @@ namespace StandIn
                 case "where": return Where();
                 case "goto": Game.Player.Teleport(V(w, 1), true); Game.Player.ControllerRig.OnEarlyUpdate(); return "";
                 case "look": Look(V(w, 1)); return "";
+                case "hand": Device(w[1] == "left")._Position_k__BackingField = V(w, 2); return "";
                 case "spawn": StandInSpawner.Spawn(w[1], V(w, 2), Quaternion.identity, Vector3.one, null); return "";
                 case "box": Game.Box(V(w, 1), V(w, 4)); return "";
                 case "grab": Grab(w[1] == "left", rest.Substring(w[1].Length).Trim()); return "";
