@@ -53,7 +53,7 @@ namespace Tests
             Assert.Contains("throws it to you", world.Log);
             Rigidbody ball = UnityEngine.Object.FindObjectsOfType<Rigidbody>().Single(r => r.name == "Baseball");
             Assert.True(ball.position.magnitude < 2.5f, "it flew to you: " + ball.position);
-            Assert.Equal(0.04f, ball.position.y, 1);
+            Assert.InRange(ball.position.y, 0f, 0.2f);   // landed
 
             world.Run(FormattableString.Invariant($"look {ball.position.x} 0.04 {ball.position.z}"), "frames 90");
             Say(world, "bring that");

@@ -164,8 +164,13 @@ namespace Tests
         public void FillersGoANameWithinOneEditIsTakenAndAllOfYouReachesEveryone()
         {
             using var world = new World();
-            UnityEngine.Random.InitState(7);
+            // Names are drawn at random; the one-edit rule needs a name of 4 letters or more.
             List<DoppelBot> bots = Spawn(world, 0, 10);
+            for (int i = 0; i < 8 && bots.All(b => Voice.NameOf(b).Length < 4); i++)
+            {
+                world.Run("press Doppel v2/Remove all Doppels", "frames 200");
+                bots = Spawn(world, 0, 10);
+            }
             Assert.Contains("to all 2 of them", Say(world, "all of you stay"));
             // Told: the one with the longer name (a name of 4 letters or more may be one edit off), the player by the other.
             DoppelBot told = bots.OrderByDescending(b => Voice.NameOf(b).Length).First(), other = bots.First(b => b != told);
