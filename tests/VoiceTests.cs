@@ -34,7 +34,8 @@ namespace Tests
 
         static void Until(World world, Func<bool> done)
         {
-            for (int i = 0; i < 100 && !done(); i++) world.Run("frames 10");
+            // Past 1000 frames it also waits in real time, for work on another thread (fast voice's setup).
+            for (int i = 0; i < 300 && !done(); i++) { world.Run("frames 10"); if (i >= 100) Thread.Sleep(50); }
             Assert.True(done());
         }
 
