@@ -1,4 +1,4 @@
-// Namespaces the code names in its usings but takes nothing from: each exists here so the usings resolve.
+// Stand-in for the namespaces the code names in its usings but takes nothing from (BoneLib.Nullables, Il2CppCysharp, ...): each exists so the usings resolve.
 namespace BoneLib { internal class NsMark_BoneLib {} }
 namespace BoneLib.BoneMenu { internal class NsMark_BoneLib_BoneMenu {} }
 namespace BoneLib.BoneMenu.Elements { internal class NsMark_BoneLib_BoneMenu_Elements {} }

@@ -46,6 +46,8 @@ namespace Tests
         public void ThrowBringUseAndDropIt()
         {
             using var world = new World();
+            // A baseball's use learned in an earlier test would play instead of the plain use.
+            world.Run("press Doppel v2/Learn from me/Forget everything it learned");
             Doppel(world);
             world.Run("spawn c1534c5a-837c-43ca-b4b5-33d842617365 3 0.04 -1", "look 3 0.04 -1", "frames 90");
             Say(world, "throw that");
