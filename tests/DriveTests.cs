@@ -1,4 +1,3 @@
-using System.Diagnostics;
 using System.Reflection;
 using DoppelV2;
 using Il2CppSLZ.Marrow;
@@ -136,15 +135,9 @@ namespace Tests
         /// <summary>An order spoken: the voice listener's stand-in writes it, then frames run.</summary>
         static void Say(World world, string words, int frames)
         {
-            var run = new ProcessStartInfo("bash") { UseShellExecute = false };
-            run.ArgumentList.Add(Script);
-            foreach (string w in words.Split(' ')) run.ArgumentList.Add(w);
-            using (Process p = Process.Start(run)!) p.WaitForExit();
+            world.Say(words);
             world.Run("frames " + (frames + 30));
         }
-
-        static readonly string Script = Path.Combine(Root(new DirectoryInfo(AppContext.BaseDirectory)), "stubs", "voice", "say.sh");
-        static string Root(DirectoryInfo d) => File.Exists(Path.Combine(d.FullName, "Doppel.slnx")) ? d.FullName : Root(d.Parent!);
 
         static bool Still(World world, Transform car)
         {

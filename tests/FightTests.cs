@@ -1,4 +1,3 @@
-using System.Diagnostics;
 using System.Reflection;
 using DoppelV2;
 using Il2CppSLZ.Marrow;
@@ -12,16 +11,6 @@ namespace Tests
     /// <summary>Fights, as the host example drives them: holsters, an enemy, shooting, shots heard, hits and death, trips; then what TakeHit drops.</summary>
     public class FightTests
     {
-        /// <summary>The listener's stand-in speaks an order (stubs/voice/say.sh).</summary>
-        static void Say(string words)
-        {
-            string dir = AppContext.BaseDirectory;
-            while (!File.Exists(Path.Combine(dir, "Doppel.slnx"))) dir = Path.GetDirectoryName(dir);
-            var p = Process.Start(new ProcessStartInfo("bash", "stubs/voice/say.sh " + words) { WorkingDirectory = dir });
-            p.WaitForExit();
-            Assert.Equal(0, p.ExitCode);
-        }
-
         /// <summary>A Fire move recorded in its slot from the menu: the shortcut held, the trigger pulled three times, held again.</summary>
         static void RecordFire(World world)
         {
@@ -91,12 +80,12 @@ namespace Tests
             RecordFire(world);
             world.Run("press Doppel v2/Spawn Doppel", "frames 60", "spawn StandIn.Props.Crate 4 0.15 5", "look 4 0.15 5", "frames 60");
             DoppelBot bot = Doppel.All.Single();
-            Say("shoot that");
+            world.Say("shoot that");
             world.Run("frames 30");
             Assert.Contains("no gun to shoot with", world.Log);
 
             Gun gun = Arm(world, bot).GetComponentInParent<Gun>();
-            Say("shoot that");
+            world.Say("shoot that");
             bool pulled = false;
             for (int i = 0; i < 600 && !pulled; i++)
             {

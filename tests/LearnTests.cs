@@ -1,4 +1,3 @@
-using System.Diagnostics;
 using DoppelV2;
 using Il2CppSLZ.Marrow;
 using StandIn;
@@ -111,11 +110,7 @@ namespace Tests
             HoldBook.Forget(Crate);
             HoldBook.Forget(Ball);
             world.Run("press Doppel v2/Spawn Doppel", "frames 60", "spawn " + Crate + " 0.3 1.2 0.5", "frames 5", "grab right Crate", "frames 10");
-            string root = AppContext.BaseDirectory;
-            while (!File.Exists(Path.Combine(root, "Doppel.slnx"))) root = Path.GetDirectoryName(root)!;
-            var say = new ProcessStartInfo("bash") { ArgumentList = { Path.Combine(root, "stubs/voice/say.sh"), "hold", "it", "like", "this" } };
-            say.Environment["USERDATA_DIR"] = world.UserData;
-            Process.Start(say)!.WaitForExit();
+            world.Say("hold it like this");
             world.Run("frames 30", "release right", "frames 60");
             Assert.Contains("holds the Crate like you now", world.Log);
             Assert.StartsWith(Crate + ",2,", File.ReadAllLines(Path.Combine(world.Folder, "holds.csv")).Single());

@@ -1,4 +1,3 @@
-using System.Diagnostics;
 using System.Reflection;
 using BoneLib.BoneMenu;
 using DoppelV2;
@@ -53,12 +52,7 @@ namespace Tests
         /// <summary>The voice listener's stand-in says the words.</summary>
         static void Say(World w, string words)
         {
-            string root = AppContext.BaseDirectory;
-            while (!File.Exists(Path.Combine(root, "Doppel.slnx"))) root = Path.GetDirectoryName(root)!;
-            var psi = new ProcessStartInfo("bash", $"\"{Path.Combine(root, "stubs", "voice", "say.sh")}\" {words}") { UseShellExecute = false };
-            psi.Environment["USERDATA_DIR"] = w.UserData;
-            using var p = Process.Start(psi)!;
-            p.WaitForExit();
+            w.Say(words);
             w.Run("frames 30");
         }
 

@@ -1,3 +1,4 @@
+using System.Diagnostics;
 using System.Reflection;
 using DoppelV2;
 using MelonLoader;
@@ -33,6 +34,21 @@ namespace Tests
         }
 
         public string Run(params string[] lines) => string.Concat(lines.Select(Commands.Run));
+
+        static readonly string SayScript = Path.Combine(Root(new DirectoryInfo(AppContext.BaseDirectory)), "stubs", "voice", "say.sh");
+        static string Root(DirectoryInfo d) => File.Exists(Path.Combine(d.FullName, "Doppel.slnx")) ? d.FullName : Root(d.Parent!);
+
+        /// <summary>The voice listener's stand-in (stubs/voice/say.sh) speaks an order into this world's UserData.</summary>
+        public void Say(string words)
+        {
+            var run = new ProcessStartInfo("bash") { UseShellExecute = false };
+            run.ArgumentList.Add(SayScript);
+            foreach (string w in words.Split(' ', StringSplitOptions.RemoveEmptyEntries)) run.ArgumentList.Add(w);
+            run.Environment["USERDATA_DIR"] = UserData;
+            using Process p = Process.Start(run)!;
+            p.WaitForExit();
+            Assert.Equal(0, p.ExitCode);
+        }
 
         public void Dispose()
         {

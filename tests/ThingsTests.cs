@@ -1,4 +1,3 @@
-using System.Diagnostics;
 using System.Text.RegularExpressions;
 using Il2CppSLZ.Marrow;
 using StandIn;
@@ -10,16 +9,6 @@ namespace Tests
     /// <summary>A Doppel and things, ordered by voice (the listener's stand-in, say.sh) in the stand-in game.</summary>
     public class ThingsTests
     {
-        /// <summary>One spoken order: the listener's stand-in writes it, and the mod reads it on a later frame.</summary>
-        static void Say(World world, string words)
-        {
-            string dir = AppContext.BaseDirectory;
-            while (!File.Exists(Path.Combine(dir, "stubs", "voice", "say.sh"))) dir = Path.GetDirectoryName(dir)!;
-            var p = Process.Start(new ProcessStartInfo("bash", new[] { Path.Combine(dir, "stubs", "voice", "say.sh") }.Concat(words.Split(' '))))!;
-            p.WaitForExit();
-            Assert.Equal(0, p.ExitCode);
-        }
-
         /// <summary>A Doppel 2 m behind you (so it stands in no one's way), named by the time this returns.</summary>
         static void Doppel(World world) => world.Run("look 0 1.7 -5", "press Doppel v2/Spawn Doppel", "frames 200", "look 0 1.7 5");
 
@@ -31,12 +20,12 @@ namespace Tests
             using var world = new World();
             Doppel(world);
             world.Run("look 3 0 3", "frames 90");
-            Say(world, "pick that up");
+            world.Say("pick that up");
             world.Run("frames 30");
             Assert.Contains("nothing loose there", world.Log);
 
             world.Run("spawn c1534c5a-837c-43ca-b4b5-33d842617365 3 0.04 -1", "look 3 0.04 -1", "frames 90");
-            Say(world, "pick that up");
+            world.Say("pick that up");
             world.Run("frames 600");
             Assert.Contains("took the Baseball", world.Log);
             Assert.EndsWith("right: Baseball", Bot(world));
@@ -50,7 +39,7 @@ namespace Tests
             world.Run("press Doppel v2/Learn from me/Forget everything it learned");
             Doppel(world);
             world.Run("spawn c1534c5a-837c-43ca-b4b5-33d842617365 3 0.04 -1", "look 3 0.04 -1", "frames 90");
-            Say(world, "throw that");
+            world.Say("throw that");
             world.Run("frames 700");
             Assert.Contains("throws it to you", world.Log);
             Rigidbody ball = UnityEngine.Object.FindObjectsOfType<Rigidbody>().Single(r => r.name == "Baseball");
@@ -58,19 +47,19 @@ namespace Tests
             Assert.InRange(ball.position.y, 0f, 0.2f);   // landed
 
             world.Run(FormattableString.Invariant($"look {ball.position.x} 0.04 {ball.position.z}"), "frames 90");
-            Say(world, "bring that");
+            world.Say("bring that");
             world.Run("frames 600");
             Assert.Contains("brings it to you", world.Log);
             Assert.EndsWith("right: Baseball", Bot(world));
             Assert.True((ball.position - Game.Player.ControllerRig.headset.position).magnitude < 1f, "held out to you: " + ball.position);
 
-            Say(world, "use it");
+            world.Say("use it");
             world.Run("frames 20");
             Assert.Contains("uses what it holds", world.Log);
             RigManager bot = Commands.Rigs()[1];
             Assert.True(bot.ControllerRig.rightController._primaryInteractionButton, "its trigger is pressed");
 
-            Say(world, "drop it");
+            world.Say("drop it");
             world.Run("frames 120");
             Assert.Contains("putting it down", world.Log);
             Assert.EndsWith("right: nothing", Bot(world));
@@ -84,7 +73,7 @@ namespace Tests
             Doppel(world);
             string[] names = Regex.Matches(world.Log, "a bot is called (\\w+)").Select(m => m.Groups[1].Value).ToArray();
             world.Run("spawn c1534c5a-837c-43ca-b4b5-33d842617365 0.3 1.1 0.6", "grab right Baseball", "frames 90");
-            Say(world, "take this");
+            world.Say("take this");
             world.Run("frames 300");
             string taker = Regex.Match(world.Log, "(\\w+): coming for it").Groups[1].Value;
             Assert.Contains("took the Baseball", world.Log);
@@ -92,7 +81,7 @@ namespace Tests
             RigManager first = Holder();
 
             string other = names.Single(n => n != taker);
-            Say(world, taker + " give it to " + other);
+            world.Say(taker + " give it to " + other);
             world.Run("frames 900");
             Assert.Contains("gives what it holds to " + other, world.Log);
             Assert.Contains("takes what " + taker + " holds out", world.Log);
@@ -109,13 +98,13 @@ namespace Tests
             using var world = new World();
             Doppel(world);
             world.Run("spawn StandIn.Props.Crate 3 0.15 -1", "look 3 0.15 -1", "frames 90");
-            Say(world, "pick that up");
+            world.Say("pick that up");
             world.Run("frames 500", "look 0 1.3 5");
             Assert.Contains("took the Crate", world.Log);
 
             // You hold another crate with both hands, off its middle, and say so.
             world.Run("spawn StandIn.Props.Crate -0.02 1.28 0.5", "button left grip down", "button right grip down", "frames 1");
-            Say(world, "hold it like this");
+            world.Say("hold it like this");
             world.Run("frames 900");
             Assert.Contains("kept how you hold the Crate (two hands)", world.Log);
             Assert.Contains("takes hold of the Crate again as you held it", world.Log);
@@ -153,11 +142,11 @@ namespace Tests
         {
             using var world = new World();
             Doppel(world);
-            Say(world, "stay");
+            world.Say("stay");
             world.Run("frames 30");
             LearnAClimb(world);
             world.Run("goto 1.5 0 -1", "look 0 1.2 0.8", "frames 90");
-            Say(world, "get up on that");
+            world.Say("get up on that");
             world.Run("frames 1800");
             Assert.DoesNotContain("standing up", world.Log);
             Assert.Contains("climb: takes hold", world.Log);
@@ -172,7 +161,7 @@ namespace Tests
             using var world = new World();
             Doppel(world);
             world.Run("press Doppel v2/Learn from me/Forget everything it learned", "box 0 1.25 2.3 4 2.5 1", "look 0 1.2 1.8", "frames 90");
-            Say(world, "get up on that");
+            world.Say("get up on that");
             world.Run("frames 600");
             Assert.DoesNotContain("standing up", world.Log);
             Assert.Contains("has not seen you climb yet", world.Log);
@@ -184,7 +173,7 @@ namespace Tests
             using var world = new World();
             Doppel(world);
             world.Run("spawn c1534c5a-837c-43ca-b4b5-33d842617365 3 0.04 -1", "look 3 0.04 -1", "frames 90");
-            Say(world, "punch that");
+            world.Say("punch that");
             world.Run("frames 30");
             Assert.Matches("record a (Punch|Melee) move first", world.Log);
 
@@ -198,7 +187,7 @@ namespace Tests
             Assert.Contains("Punch 1 saved", world.Log);
 
             world.Run("look 3 0.04 -1", "frames 90");
-            Say(world, "punch that");
+            world.Say("punch that");
             world.Run("frames 600");
             Assert.Contains("hitting the Baseball", world.Log);
             Assert.Contains("strikes (Punch) at Baseball", world.Log);
