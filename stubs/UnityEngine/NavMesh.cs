@@ -31,7 +31,7 @@ namespace UnityEngine.AI
     {
         public const int AllAreas = -1;
         const float Cell = 0.5f, Step = 0.45f, Clear = 1.6f, Radius = 0.2f;
-        static int builtAt = -1;
+        static string builtFor;   // the fixed boxes the grid was laid over
         static float minX, minZ;
         static int nx, nz;
         static List<float>[] cells = new List<float>[0];
@@ -43,9 +43,11 @@ namespace UnityEngine.AI
 
         static void Build()
         {
-            if (builtAt == Physics.version) return;
-            builtAt = Physics.version;
             var boxes = Object.FindObjectsOfType<BoxCollider>().Where(b => b.Live && !b.isTrigger && b.attachedRigidbody == null).ToList();
+            // Laid out again only when the fixed boxes change; nothing else moves the navmesh.
+            string layout = string.Join(";", boxes.Select(b => b.GetInstanceID() + "@" + b.bounds + b.transform.rotation));
+            if (layout == builtFor) return;
+            builtFor = layout;
             var floors = boxes.Where(Walkable).ToList();
             if (floors.Count == 0) { nx = nz = 0; cells = new List<float>[0]; return; }
             Bounds all = floors[0].bounds;

@@ -202,14 +202,13 @@ namespace UnityEngine
             if (destroyed) return;
             base.Kill();
             go?.comps.Remove(this);
-            Physics.Changed();
         }
     }
 
     public partial class Behaviour : Component
     {
         bool on = true;
-        public bool enabled { get => on; set { on = value; Physics.Changed(); } }
+        public bool enabled { get => on; set => on = value; }
         public bool isActiveAndEnabled => on && gameObject != null && gameObject.activeInHierarchy;
         internal virtual void Awoken() { }
     }
@@ -249,7 +248,7 @@ namespace UnityEngine
                 return !destroyed;
             }
         }
-        public void SetActive(bool on) { activeSelfValue = on; Physics.Changed(); }
+        public void SetActive(bool on) { activeSelfValue = on; }
         public bool CompareTag(string t) => tag == t;
 
         public T AddComponent<T>() where T : Component => (T)AddComponent(typeof(T));
@@ -259,7 +258,6 @@ namespace UnityEngine
             c.go = this;
             comps.Add(c);
             (c as Behaviour)?.Awoken();
-            Physics.Changed();
             return c;
         }
         public T GetComponent<T>() { foreach (Component c in comps) if (c is T t) return t; return default; }
@@ -314,7 +312,6 @@ namespace UnityEngine
             foreach (Component c in comps.ToArray()) c.Kill();
             t.parentT?.kids.Remove(t);
             live.Remove(this);
-            Physics.Changed();
         }
     }
 
@@ -351,7 +348,6 @@ namespace UnityEngine
                 Vector3 ps = p == null ? Vector3.one : p.lossyScale;
                 localScl = new Vector3(Div(scl.x, ps.x), Div(scl.y, ps.y), Div(scl.z, ps.z));
             }
-            Physics.Changed();
         }
         public void DetachChildren() { foreach (Transform k in kids.ToArray()) k.SetParent(null, true); }
         public Transform Find(string path)
@@ -366,9 +362,9 @@ namespace UnityEngine
         }
         public Transform FindChild(string n) => Find(n);
 
-        public Vector3 localPosition { get => localPos; set { localPos = value; Physics.Moved(); } }
-        public Quaternion localRotation { get => localRot; set { localRot = value.normalized; Physics.Moved(); } }
-        public Vector3 localScale { get => localScl; set { localScl = value; Physics.Moved(); } }
+        public Vector3 localPosition { get => localPos; set => localPos = value; }
+        public Quaternion localRotation { get => localRot; set => localRot = value.normalized; }
+        public Vector3 localScale { get => localScl; set => localScl = value; }
         public Vector3 localEulerAngles { get => localRot.eulerAngles; set => localRotation = Quaternion.Euler(value); }
         public Vector3 position
         {
