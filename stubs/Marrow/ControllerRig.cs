@@ -66,17 +66,13 @@ namespace Il2CppSLZ.Marrow
 
             Hand lh = manager.physicsRig.leftHand, rh = manager.physicsRig.rightHand;
             // Seated: the car goes by the right stick and the wheel, and the rig rides in it.
+            Vector3? pinned = manager.activeSeat != null ? null : Pinned(lh, leftController) ?? Pinned(rh, rightController);
             if (manager.activeSeat != null)
             {
                 manager.activeSeat.GetComponentInParent<StandIn.Car>()?.Drive(xr.RightController.Joystick2DAxis.y);
                 manager.activeSeat.Ride();
-                Lay();
-                Hands(lh, leftController);
-                Hands(rh, rightController);
-                return;
             }
-            Vector3? pinned = Pinned(lh, leftController) ?? Pinned(rh, rightController);
-            if (pinned.HasValue)
+            else if (pinned.HasValue)
             {
                 // A hand pinned to a wall: the body is pulled so the controller comes to the hand.
                 root.position += pinned.Value;
