@@ -89,10 +89,12 @@ namespace Tests
             Learning(world, true);
             world.Run("spawn " + Crate + " 0.3 1.2 0.5", "spawn " + Ball + " -0.3 1.2 0.5");
             TakeAndSwing(world, "Crate");
+            Assert.NotNull(HoldBook.For(Crate));
             world.Run("goto 0 0 0", "look 0 1.7 5");
             TakeAndSwing(world, "Baseball");
             world.Run("press " + Page + "Refresh that list", "press " + List + "Crate (0/0 worked)/Forget");
             Assert.Empty(Learned(world, "Thing_" + Crate));
+            Assert.Null(HoldBook.For(Crate));   // the forgotten grab no longer guides the hold
             string menu = world.Run("menu");
             Assert.DoesNotContain("Crate (0/0 worked)", menu);
             Assert.Contains("Baseball (0/0 worked)", menu);

@@ -100,6 +100,12 @@ namespace Tests
             Assert.Equal("LeftStickClick RightStickClick Hold 0.70", File.ReadAllText(file));
             Take(world);
             Assert.Contains("Idle 2 saved", world.Log);
+
+            // Slot 1 removed and, in the same second, the take that moved into it cleared: two set-asides.
+            Pick(world, "Idle", 1);
+            world.Run($"press {Moves}/Idle/Remove the picked slot", $"press {Moves}/Idle/Clear the picked slot");
+            Assert.False(File.Exists(SlotFile(world, "Idle", 1)));
+            Assert.Equal(2, Directory.GetFiles(Path.Combine(world.Folder, "moves", "removed"), "Idle_slot_01_*.csv").Length);
         }
 
         [Fact]

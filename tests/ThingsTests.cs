@@ -88,6 +88,10 @@ namespace Tests
             RigManager now = Holder();
             Assert.NotEqual(Game.Player, now);
             Assert.NotEqual(first, now);
+
+            world.Say(other + " give it to me");
+            world.Run("frames 600");
+            Assert.Contains(other + ": bringing you what it holds", world.Log);
         }
 
         static RigManager Holder() => Commands.Rigs().Single(r => r.physicsRig.rightHand.m_CurrentAttachedGO != null || r.physicsRig.leftHand.m_CurrentAttachedGO != null);

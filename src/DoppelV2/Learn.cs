@@ -340,6 +340,7 @@ namespace DoppelV2
         {
             if (a == null) return;
             All.Remove(a);
+            HoldBook.Forget(a.key);
             try { File.Delete(a.file); File.Delete(Path.ChangeExtension(a.file, ".info")); } catch (Exception) { }
         }
 

@@ -182,10 +182,12 @@ public static class MovesMenu
         var spare = Path.Combine(Moves.Folder, "removed");
         Directory.CreateDirectory(spare);
         // The parent folder, the slot name and the time to the second go into the name, so slots
-        // of different kinds do not collide. Two set-asides of the same slot in the same second
-        // would collide, and File.Move would throw.
-        var herName = Path.GetFileName(Path.GetDirectoryName(file)) + "_" + Path.GetFileNameWithoutExtension(file)
+        // of different kinds do not collide. A second set-aside of the same slot in the same second
+        // gets a number after the time, as File.Move refuses a name that exists.
+        var stamp = Path.GetFileName(Path.GetDirectoryName(file)) + "_" + Path.GetFileNameWithoutExtension(file)
             + "_" + DateTime.Now.ToString("yyyyMMdd_HHmmss");
+        var herName = stamp;
+        for (int n = 2; File.Exists(Path.Combine(spare, herName + ".csv")); n++) herName = stamp + "_" + n;
         File.Move(file, Path.Combine(spare, herName + ".csv"));
         var walk = Path.ChangeExtension(file, ".holsters");
         if (File.Exists(walk)) File.Move(walk, Path.Combine(spare, herName + ".holsters"));

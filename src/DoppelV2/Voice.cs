@@ -1294,7 +1294,7 @@ $eng.RecognizeAsyncCancel()
             DoppelBot.HandOrder? how = null;
             // The kinds are tried in this order, so "pass me that" is a throw and not a bring.
             if (Has(plain, "throw", "toss", "pass", "chuck", "catch"))              how = DoppelBot.HandOrder.Toss;
-            else if (Has(plain, "bring", "give me", "fetch", "get me", "hand me"))     how = DoppelBot.HandOrder.Bring;
+            else if (Has(plain, "bring", "give me", "give it to me", "fetch", "get me", "hand me", "hand it to me"))     how = DoppelBot.HandOrder.Bring;
             else if (Has(plain, "pick", "grab", "pick up", "get that", "get this", "hold") || (Has(plain, "take") && !Has(plain, "take me")))  how = DoppelBot.HandOrder.Keep;
             else if (Has(plain, "use", "press", "activate", "turn on", "pull the trigger"))  how = DoppelBot.HandOrder.Use;
             // A hand or drive order to all is carried out by the first bot only:
