@@ -33,8 +33,11 @@ namespace Tests
             Assert.Equal(2, Commands.Rigs().Length);
             Assert.InRange((Feet(Bot()) - new Vector3(0, 0, 2)).magnitude, 0f, 0.5f);
 
-            world.Run("press Doppel v2/Follow me", "goto 0 0 -8", "frames 400");
+            // Behind a thin wall: it goes round the end of it to you.
+            world.Run("press Doppel v2/Follow me", "box 0 0.75 -4 4 1.5 0.5", "goto 0 0 -14", "frames 1100");
             Assert.InRange((Feet(Bot()) - Feet(Game.Player)).magnitude, 0f, 2.6f);
+            Assert.True(Feet(Bot()).z < -4.25f, "on your side of the wall: " + Feet(Bot()));
+            Assert.Matches("run: going [1-9]", world.Log);   // its body has the speed it runs at
 
             world.Run("press Doppel v2/Stay", "frames 30");
             Vector3 stayed = Feet(Bot());

@@ -98,7 +98,7 @@ namespace DoppelV2
             if (corners == null || replan && Time.time - plannedAt > 0.3f) Plan(feet);
 
             // pass corners that are reached; the last one stays, so a bot pushed off it comes back
-            float reach = Tuning.F("nav.reach", 0.6f);
+            float reach = Tuning.F("nav.reach", 0.3f);
             while (next < corners.Length - 1 && Flat(corners[next] - feet).magnitude < reach) next++;
             Vector3 to = Flat(corners[next] - feet);
             if (next == corners.Length - 1 && to.magnitude < Tuning.F("nav.arrive", 0.35f)) return Vector3.zero;

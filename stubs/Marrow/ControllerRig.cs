@@ -54,6 +54,9 @@ namespace Il2CppSLZ.Marrow
             var xr = MarrowGame.xr;
             if (manager == null || xr == null) return;
             float dt = Time.deltaTime;
+            PhysicsRig body = manager.physicsRig;
+            Transform[] laid = { body.feet.transform, body.m_pelvis, body.m_chest, body.m_head };
+            Vector3[] was = Array.ConvertAll(laid, t => t.position);
             headset.localPosition = xr.HMD.Position;
             headset.localRotation = xr.HMD.Rotation;
             Pose(leftController, xr.LeftController);
@@ -106,7 +109,7 @@ namespace Il2CppSLZ.Marrow
                     root.position += Vector3.up * (y - feet.y);
                 }
             }
-            Lay();
+            Lay(laid, was, dt);
             Hands(lh, leftController);
             Hands(rh, rightController);
         }
@@ -159,8 +162,9 @@ namespace Il2CppSLZ.Marrow
         }
 
         // Where the physics rig's body parts go: the head at the headset, the feet on the floor
-        // under it, pelvis and chest between, all facing the head's heading.
-        void Lay()
+        // under it, pelvis and chest between, all facing the head's heading. Each moves at the
+        // speed of its move since the frame began (was: where the laid bodies were then).
+        void Lay(Transform[] laid, Vector3[] was, float dt)
         {
             PhysicsRig p = manager.physicsRig;
             Vector3 feet = Feet();
@@ -181,6 +185,11 @@ namespace Il2CppSLZ.Marrow
             p.m_pelvis.SetPositionAndRotation(feet + Vector3.up * (height * 0.55f), yaw);
             p.m_chest.SetPositionAndRotation(feet + Vector3.up * (height * 0.78f), yaw);
             p.m_head.SetPositionAndRotation(headset.position, headset.rotation);
+            for (int i = 0; i < laid.Length; i++)
+            {
+                Rigidbody b = laid[i].GetComponent<Rigidbody>();
+                if (b != null && !b.isKinematic && dt > 0f) b.velocity = (laid[i].position - was[i]) / dt;
+            }
         }
         Transform root => manager.transform;
 
