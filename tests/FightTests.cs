@@ -23,15 +23,14 @@ namespace Tests
             world.Run("release right");
         }
 
-        /// <summary>Its hand closes on a new pistol's grip, the gun lying along the hand as a grip's pose puts it (as the game does when a hand takes hold).</summary>
-        static Grip Arm(World world, DoppelBot bot)
+        /// <summary>Told "pick that up" at a pistol on the floor, it takes it by its grip, the gun lying along its hand.</summary>
+        static Gun Arm(World world)
         {
-            world.Run("spawn StandIn.Guns.Pistol 0 1 1.5");
-            Hand hand = bot.Rig.physicsRig.rightHand;
-            Grip grip = UnityEngine.Object.FindObjectsOfType<Grip>().Last(g => g.transform.root.name == "Pistol");
-            grip.transform.root.SetPositionAndRotation(hand.transform.position, hand.transform.rotation);
-            hand.AttachObject(grip);
-            return grip;
+            world.Run("spawn StandIn.Guns.Pistol -1 0.07 1.5", "look -1 0.07 1.5", "frames 90");
+            world.Say("pick that up");
+            world.Run("frames 600");
+            Assert.Contains("took the Pistol", world.Log);
+            return Doppel.All.Single().Rig.physicsRig.rightHand.m_CurrentAttachedGO.GetComponentInParent<Gun>();
         }
 
         static float Flat(Vector3 a, Vector3 b) { Vector3 d = a - b; d.y = 0f; return d.magnitude; }
@@ -61,8 +60,8 @@ namespace Tests
             using var world = new World();
             RecordFire(world);
             world.Run("press Doppel v2/Spawn Doppel", "frames 60");
-            Arm(world, Doppel.All.Single());
-            world.Run("press Doppel v2/Spawn enemy Doppel", "frames 5");
+            Arm(world);
+            world.Run("look 0 1.7 10", "press Doppel v2/Spawn enemy Doppel", "frames 5");
             DoppelBot enemy = Doppel.All.Single(b => b.enemy);
             Vector3 you = Game.Player.physicsRig.feet.transform.position;
             float far = Flat(enemy.FeetAt, you);
@@ -71,6 +70,7 @@ namespace Tests
             Assert.True(Flat(enemy.FeetAt, you) < far - 3f, "it came only " + (far - Flat(enemy.FeetAt, you)) + " m nearer");
             world.Run("frames 300");
             Assert.Contains("shooting at an enemy Doppel", world.Log);
+            Assert.Contains("hit (Piercing)", world.Log);
         }
 
         [Fact]
@@ -84,7 +84,9 @@ namespace Tests
             world.Run("frames 30");
             Assert.Contains("no gun to shoot with", world.Log);
 
-            Gun gun = Arm(world, bot).GetComponentInParent<Gun>();
+            Gun gun = Arm(world);
+            Assert.Equal(12, gun._magState.AmmoCount);   // its own magazine: the rounds you fired were from yours
+            world.Run("look 4 0.15 5", "frames 60");
             world.Say("shoot that");
             bool pulled = false;
             for (int i = 0; i < 600 && !pulled; i++)
@@ -96,6 +98,39 @@ namespace Tests
             Assert.True(pulled);
             world.Run("frames 2");
             Assert.True(gun.hasFiredOnce);
+            Assert.True(gun._magState.AmmoCount < 12);
+        }
+
+        /// <summary>Your right hand goes from one point to another in the room in 20 short steps.</summary>
+        static void Reach(World world, Vector3 from, Vector3 to)
+        {
+            for (int i = 1; i <= 20; i++)
+            {
+                Vector3 p = Vector3.Lerp(from, to, i / 20f);
+                world.Run(FormattableString.Invariant($"hand right {p.x} {p.y} {p.z}"), "frames 2");
+            }
+        }
+
+        [Fact]
+        public void DrawTakesTheHolsteredPistolOutIntoItsHand()
+        {
+            using var world = new World();
+            // Your pistol holstered, then a Draw recorded: your hand goes to the holster, closes on the gun and brings it up.
+            world.Run("spawn StandIn.Guns.Pistol 0.3 1.2 0.4", "grab right Pistol", "holster right", "hand right 0.25 1.2 0.3", "frames 5",
+                "press Doppel v2/Moves (record in slots)/Draw/Slot 1: empty",
+                "button left stick down", "button right stick down", "frames 80", "button left stick up", "button right stick up", "frames 300");
+            Reach(world, new Vector3(0.25f, 1.2f, 0.3f), new Vector3(0.2f, 0.93f, 0f));
+            world.Run("button right grip down", "frames 20");
+            Reach(world, new Vector3(0.2f, 0.93f, 0f), new Vector3(0.25f, 1.3f, 0.45f));
+            world.Run("button left stick down", "button right stick down", "frames 80", "button left stick up", "button right stick up", "frames 10");
+            Assert.Contains("Draw 1 saved", world.Log);
+
+            world.Run("holster right", "button right grip up", "press Doppel v2/Spawn Doppel", "frames 200");
+            world.Say("draw");
+            world.Run("frames 400");
+            Assert.Contains("plays a Draw move", world.Log);
+            Assert.EndsWith("right: Pistol", world.Run("where").Split('\n')[1]);
+            Assert.All(Doppel.All.Single().Rig.inventory.bodySlots, s => Assert.Null(s._slottedWeapon));
         }
 
         [Fact]
@@ -163,8 +198,7 @@ namespace Tests
         {
             using var world = new World();
             world.Run("press Doppel v2/Spawn Doppel", "frames 1", "hit 1 5 Piercing Chest", "frames 60", "hit 1 0 Piercing Chest");
-            DoppelBot bot = Doppel.All.Single();
-            Arm(world, bot);
+            Arm(world);
             world.Run("frames 5", "hit 1 10 Blunt HandRight");
             Assert.Equal(0, Count(world.Log, "hit ("));
 

@@ -153,11 +153,10 @@ namespace Tests
             Assert.Equal("1.5", File.ReadAllText(Path.ChangeExtension(SlotFile(world, "Reload", 1), ".speed")));
 
             // The Doppel with a pistol in its hand reloads with the pistol's take.
-            world.Run("press Doppel v2/Spawn Doppel", "frames 60", "spawn StandIn.Guns.Pistol 0 1.0 2.5");
-            RigManager bot = Commands.Rigs()[1];
-            Grip grip = UnityEngine.Object.FindObjectsOfType<Grip>().Where(g => g.transform.root.name == "Pistol")
-                .OrderBy(g => (g.transform.position - bot.physicsRig.rightHand.transform.position).sqrMagnitude).First();
-            bot.physicsRig.rightHand.AttachObject(grip);   // (its hand closes on the pistol, as the game's would)
+            world.Run("press Doppel v2/Spawn Doppel", "frames 60", "spawn StandIn.Guns.Pistol -1 0.07 1.5", "look -1 0.07 1.5", "frames 90");
+            Say(world, "pick that up");
+            world.Run("frames 600");
+            Assert.EndsWith("right: Pistol", world.Run("where").Split('\n')[1]);
             Say(world, "reload");
             Assert.Contains("plays a Reload move", world.Log);
             Assert.Contains("at 1.5x", world.Log);
@@ -168,7 +167,6 @@ namespace Tests
             Assert.False(File.Exists(held1));
             Assert.True(File.Exists(SlotFile(world, "Reload", 1)));
             int played = Count(world, "plays a Reload move");
-            bot.physicsRig.rightHand.AttachObject(grip);
             Say(world, "reload");
             Assert.Equal(played, Count(world, "plays a Reload move"));
             Assert.Contains("Doppel needs a Reload recording with the Pistol", world.Log);

@@ -75,8 +75,8 @@ namespace StandIn
             return g;
         }
 
-        /// <summary>A plain prop: a body, its box, a grip a hand can hold it by.</summary>
-        static GameObject Thing(string name, Vector3 size, float mass)
+        /// <summary>A plain prop: a body, its box, a grip a hand can hold it by (a box grip, unless another kind is named).</summary>
+        static GameObject Thing<TGrip>(string name, Vector3 size, float mass) where TGrip : Grip
         {
             var g = new GameObject(name);
             g.AddComponent<Rigidbody>().mass = mass;
@@ -84,14 +84,19 @@ namespace StandIn
             g.AddComponent<MeshFilter>().sharedMesh = new Mesh { name = name };
             g.AddComponent<MeshRenderer>();
             g.AddComponent<InteractableHost>();
-            var grip = g.AddComponent<BoxGrip>();
+            var grip = g.AddComponent<TGrip>();
             grip.radius = Mathf.Max(size.x, Mathf.Max(size.y, size.z)) * 0.5f + 0.05f;
             return Kept(g);
         }
+        static GameObject Thing(string name, Vector3 size, float mass) => Thing<BoxGrip>(name, size, mass);
 
+        /// <summary>A pistol: its handle is a target grip, so a hand holds it along the hand, barrel ahead.</summary>
         static GameObject Pistol()
         {
-            GameObject g = Thing("Pistol", new Vector3(0.04f, 0.14f, 0.2f), 1f);
+            GameObject g = Thing<TargetGrip>("Pistol", new Vector3(0.04f, 0.14f, 0.2f), 1f);
+            var handle = new GameObject("Handle");
+            handle.transform.SetParent(g.transform, false);
+            g.GetComponent<TargetGrip>().targetTransform = handle.transform;
             g.AddComponent<WeaponSlot>();
             var gun = g.AddComponent<Gun>();
             var fire = new GameObject("FirePoint");

@@ -232,7 +232,8 @@ namespace Il2CppSLZ.Marrow
                 float bestD = 0.12f;
                 foreach (Grip g in FindObjectsOfType<Grip>())
                 {
-                    if (g.GetComponentInParent<RigManager>() == manager) continue;
+                    // Not its own body; what hangs in its own slots is drawn by the grip.
+                    if (g.GetComponentInParent<RigManager>() == manager && g.GetComponentInParent<InventorySlotReceiver>() == null) continue;
                     float d = g.DistanceTo(palm);
                     if (d < bestD) { bestD = d; best = g; }
                 }

@@ -91,16 +91,19 @@ namespace Il2CppSLZ.Marrow
         public void OnLevelLoad() { }
         public override string ToString() => name;
 
-        /// <summary>Takes hold of a grip: what it holds follows the hand (as a fixed joint would).</summary>
+        /// <summary>Takes hold of a grip: what it holds follows the hand (as a fixed joint would). A thing
+        /// in a slot comes out of it; a grip with a target is held in its pose, the target in the hand.</summary>
         public void AttachObject(Grip g)
         {
             if (g == null || held == g) return;
             if (held != null) DetachObject();
+            g.GetComponentInParent<InventorySlotReceiver>()?.DropWeapon();
             held = g;
             m_CurrentAttachedGO = g.gameObject;
             Transform body = g.Body;
-            heldPos = Quaternion.Inverse(transform.rotation) * (body.position - transform.position);
-            heldRot = Quaternion.Inverse(transform.rotation) * body.rotation;
+            Transform at = g is TargetGrip t && !g.ignoreGripTargetOnAttach && t.targetTransform != null ? t.targetTransform : transform;
+            heldRot = Quaternion.Inverse(at.rotation) * body.rotation;
+            heldPos = Quaternion.Inverse(at.rotation) * (body.position - at.position);
             g.attachedHands.Add(this);
             BoneLib.Hooking.GripAttached(g, this);
         }

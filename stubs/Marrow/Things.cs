@@ -1,5 +1,6 @@
 // Stand-in for the Marrow SDK's guns and seats (Il2CppSLZ.Marrow): a gun with its state machines,
-// its chamber and magazine, that fires a ray from its fire point and hurts the body part it hits;
+// its chamber and magazine (a spawned copy has its own), that fires a ray from its fire point, hurts the
+// body part it hits and logs the shot;
 // slide and pump controllers; a seat a rig gets into and out of, and the car it belongs to.
 using System;
 using System.Runtime.CompilerServices;
@@ -43,6 +44,12 @@ namespace Il2CppSLZ.Marrow
         public Transform firePointTransform;
         public float range = 100f;
 
+        /// <summary>A spawned copy has a magazine of its own, as the game's guns do.</summary>
+        internal override void Awoken()
+        {
+            if (_magState != null) _magState = new MagazineState { AmmoCount = _magState.AmmoCount };
+        }
+
         /// <summary>
         /// Fires the chambered round: a ray from the fire point, and the body part it hits (if
         /// any) takes the round's damage; the next round comes up from the magazine.
@@ -55,9 +62,12 @@ namespace Il2CppSLZ.Marrow
             hasFiredOnce = true;
             Transform from = firePointTransform != null ? firePointTransform : transform;
             var mine = GetComponentsInChildren<Collider>(true);
+            string hit = "nothing";
             foreach (RaycastHit h in Physics.RaycastAll(from.position, from.forward, range, -1, QueryTriggerInteraction.Ignore))
             {
                 if (Array.IndexOf(mine, h.collider) >= 0) continue;
+                Transform root = h.collider.transform.root;
+                hit = root.name + (root != h.collider.transform ? "/" + h.collider.name : "");
                 var part = h.collider.GetComponentInParent<PlayerDamageReceiver>();
                 part?.ReceiveAttack(new Attack
                 {
@@ -72,6 +82,7 @@ namespace Il2CppSLZ.Marrow
                 cartridgeState = CartridgeStates.UNSPENT;
             }
             else chamberedCartridge = null;
+            MelonLoader.MelonLogger.Msg($"[game] {name} fires: hits {hit}, {(_magState != null ? _magState.AmmoCount : 0)} left in its magazine");
         }
     }
 
