@@ -24,7 +24,7 @@ namespace Tests
         }
 
         /// <summary>Told "pick that up" at a pistol on the floor, it takes it by its grip, the gun lying along its hand.</summary>
-        static Gun Arm(World world)
+        internal static Gun Arm(World world)
         {
             world.Run("spawn StandIn.Guns.Pistol -1 0.07 1.5", "look -1 0.07 1.5", "frames 90");
             world.Say("pick that up");

@@ -153,10 +153,8 @@ namespace Tests
             Assert.Equal("1.5", File.ReadAllText(Path.ChangeExtension(SlotFile(world, "Reload", 1), ".speed")));
 
             // The Doppel with a pistol in its hand reloads with the pistol's take.
-            world.Run("press Doppel v2/Spawn Doppel", "frames 60", "spawn StandIn.Guns.Pistol -1 0.07 1.5", "look -1 0.07 1.5", "frames 90");
-            Say(world, "pick that up");
-            world.Run("frames 600");
-            Assert.EndsWith("right: Pistol", world.Run("where").Split('\n')[1]);
+            world.Run("press Doppel v2/Spawn Doppel", "frames 60");
+            FightTests.Arm(world);
             Say(world, "reload");
             Assert.Contains("plays a Reload move", world.Log);
             Assert.Contains("at 1.5x", world.Log);
