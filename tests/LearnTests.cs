@@ -26,6 +26,20 @@ namespace Tests
             world.Run("box 0 0.65 0.45 2 1.3 0.4", "look 0 1.7 5", "frames 5", "button right grip down", "frames 20",
                 "look 0 -3 0.5", "frames 20", "button right grip up", "frames 2", "goto 0 1.3 0.45", "frames 60");
 
+        /// <summary>The player points at the crate and says "pick that up"; once the Doppel holds it, "put it down".
+        /// Returns how it went to take it.</summary>
+        static string TakeTheCrate(World world)
+        {
+            Vector3 at = UnityEngine.Object.FindObjectsOfType<Rigidbody>().Single(r => r.name == "Crate").position;
+            world.Run(FormattableString.Invariant($"look {at.x} {at.y} {at.z}"), "frames 90");
+            world.Say("pick that up");
+            world.Run("frames 400");
+            string went = world.Log.Split('\n').Last(l => l.Contains("goes to take the Crate"));
+            world.Say("put it down");
+            world.Run("frames 200", "goto 0 0 0", "look 0 1.7 5");
+            return went;
+        }
+
         static string[] Learned(World world, string what) =>
             Directory.Exists(Path.Combine(world.Folder, "learned", what))
                 ? Directory.GetFiles(Path.Combine(world.Folder, "learned", what)).Select(Path.GetExtension).Order().ToArray()
@@ -86,10 +100,14 @@ namespace Tests
         public void ForgetDropsOneAndForgetEverythingLeavesNothingYet()
         {
             using var world = new World();
-            Learning(world, true);
-            world.Run("spawn " + Crate + " 0.3 1.2 0.5", "spawn " + Ball + " -0.3 1.2 0.5");
+            Learning(world, false);
+            HoldBook.Forget(Crate);   // a crate hold saved by a test before this one
+            world.Run("spawn " + Crate + " 0.3 1.2 0.5", "spawn " + Ball + " -0.3 1.2 0.5", "press Doppel v2/Spawn Doppel", "frames 120",
+                "press Doppel v2/Stay");
+            Assert.DoesNotContain("(as you hold it)", TakeTheCrate(world));
+            world.Run("set " + Page + "Learn from me (watches what you do) on");
             TakeAndSwing(world, "Crate");
-            Assert.NotNull(HoldBook.For(Crate));
+            Assert.EndsWith("(as you hold it)", TakeTheCrate(world));   // the grab learned after a take guides the next
             world.Run("goto 0 0 0", "look 0 1.7 5");
             TakeAndSwing(world, "Baseball");
             world.Run("press " + Page + "Refresh that list", "press " + List + "Crate (0/0 worked)/Forget");
@@ -102,6 +120,7 @@ namespace Tests
             world.Run("press " + Page + "Forget everything it learned");
             Assert.Empty(Learned(world, "Thing_" + Ball.Replace('-', '_')));
             Assert.Contains("Nothing yet", world.Run("menu"));
+            Assert.DoesNotContain("(as you hold it)", TakeTheCrate(world));
         }
 
         [Fact]
@@ -118,6 +137,9 @@ namespace Tests
             Assert.StartsWith(Crate + ",2,", File.ReadAllLines(Path.Combine(world.Folder, "holds.csv")).Single());
             Pose yours = HoldBook.For(Crate).Single();
             Assert.True(yours.rightHolds && !yours.leftHolds && yours.rightHeld != Vector3.zero);
+            world.Run("press " + Page + "Refresh that list", "press " + List + "Crate (0/0 worked)/Forget");   // the grab it watched
+            Assert.StartsWith(Crate + ",2,", File.ReadAllLines(Path.Combine(world.Folder, "holds.csv")).Single());
+            Assert.EndsWith("(as you hold it)", TakeTheCrate(world));
 
             world.Run("spawn " + Ball + " -0.3 1.2 0.5", "goto 0 0 0", "look 0 1.7 5");
             TakeAndSwing(world, "Baseball");

@@ -113,8 +113,8 @@ namespace DoppelV2
         }
 
         /// <summary>
-        /// Caches misses too (null), so Learn is searched at most once per prop until Forget or
-        /// SaveYours.
+        /// Caches misses too (null), so Learn is searched at most once per prop until Forget,
+        /// SaveYours or Relearn (Learn keeping or forgetting an action of it).
         /// </summary>
         private static readonly Dictionary<string, List<Pose>> fromLearned = new Dictionary<string, List<Pose>>();
 
@@ -157,5 +157,9 @@ namespace DoppelV2
             if (holds.Remove(prop)) Write();
             fromLearned.Remove(prop);
         }
+
+        /// <summary>Learn kept or forgot an action of this prop: the next For reads Learn afresh.
+        /// holds.csv is left as it is.</summary>
+        public static void Relearn(string prop) => fromLearned.Remove(prop);
     }
 }

@@ -317,6 +317,7 @@ namespace DoppelV2
                 File.WriteAllLines(a.file, rows);
                 Save(a);
                 All.Add(a);
+                HoldBook.Relearn(a.key);
 
                 // The timestamped file names sort in time order, so everything but the newest
                 // eight in this folder is forgotten.
@@ -340,7 +341,7 @@ namespace DoppelV2
         {
             if (a == null) return;
             All.Remove(a);
-            HoldBook.Forget(a.key);
+            HoldBook.Relearn(a.key);
             try { File.Delete(a.file); File.Delete(Path.ChangeExtension(a.file, ".info")); } catch (Exception) { }
         }
 
