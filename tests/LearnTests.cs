@@ -108,7 +108,6 @@ namespace Tests
             world.Run("set " + Page + "Learn from me (watches what you do) on");
             TakeAndSwing(world, "Crate");
             Assert.EndsWith("(as you hold it)", TakeTheCrate(world));   // the grab learned after a take guides the next
-            world.Run("goto 0 0 0", "look 0 1.7 5");
             TakeAndSwing(world, "Baseball");
             world.Run("press " + Page + "Refresh that list", "press " + List + "Crate (0/0 worked)/Forget");
             Assert.Empty(Learned(world, "Thing_" + Crate));
@@ -141,7 +140,7 @@ namespace Tests
             Assert.StartsWith(Crate + ",2,", File.ReadAllLines(Path.Combine(world.Folder, "holds.csv")).Single());
             Assert.EndsWith("(as you hold it)", TakeTheCrate(world));
 
-            world.Run("spawn " + Ball + " -0.3 1.2 0.5", "goto 0 0 0", "look 0 1.7 5");
+            world.Run("spawn " + Ball + " -0.3 1.2 0.5");
             TakeAndSwing(world, "Baseball");
             Pose learned = HoldBook.For(Ball).Single();
             Assert.True(learned.rightHolds && learned.rightHeld != Vector3.zero);
