@@ -83,6 +83,25 @@ namespace Tests
         }
 
         [Fact]
+        public void DrivesAroundTheThingPointedAtAndStaysNearIt()
+        {
+            using var world = new World();
+            FreshMemory();
+            world.Run("press Doppel v2/Spawn Doppel", "frames 120", "spawn StandIn.Props.Crate -10 0.15 20");
+            InCar(world, new Vector3(4f, 0f, 6f));
+            Transform car = UnityEngine.Object.FindObjectsOfType<Car>().Single().transform;
+            Vector3 crate = new Vector3(-10f, 0f, 20f);
+
+            world.Run("look -10 0.15 20", "frames 60");
+            Say(world, "drive around that", 0);
+            Assert.Contains("driving around the Crate", world.Log);
+            // Each next place is chosen 10-20 m from the Crate, not from where the car got to.
+            float farthest = 0f;
+            for (int i = 0; i < 300; i++) { world.Run("frames 20"); if (i >= 30) farthest = Mathf.Max(farthest, Flat(car.position - crate).magnitude); }
+            Assert.True(farthest < 27f, "went " + farthest + " m from the Crate");
+        }
+
+        [Fact]
         public void KeepsTheCarAndTheRoadAndANewSessionDrivesOnIt()
         {
             string kept = Path.Combine(Path.GetTempPath(), "doppel-drive-" + Guid.NewGuid().ToString("N"));
@@ -118,6 +137,17 @@ namespace Tests
                 for (int i = 0; i < 60 && !w.Log.Contains("drive: there, parked"); i++) w.Run("frames 30");
                 Say(w, "get out", 120);
             }
+        }
+
+        [Fact]
+        public void YourWayIsKeptInTheLevelYouDroveIn()
+        {
+            using var world = new World();
+            FreshMemory();
+            world.Run("spawn StandIn.Vehicles.Car 4 0 6", "frames 5", "sit", "set Doppel v2/Learn from me/Learn from me (watches what you do) on",
+                "stick right 0 1", "frames 300", "stick right 0 0", "unload", "frames 5");
+            Assert.Contains("r you", File.ReadAllLines(Path.Combine(world.Folder, "drive", "Stand-in level.txt")));
+            Assert.False(File.Exists(Path.Combine(world.Folder, "drive", "Stand-in level 2.txt")));
         }
 
         /// <summary>A car spawned at the spot, and the bot told to get in: seated with a hand on its wheel.</summary>

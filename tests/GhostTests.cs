@@ -108,6 +108,10 @@ namespace Tests
             string text = File.ReadAllText(Directory.GetFiles(world.Folder, "follow_*.txt").Single());
             Assert.Contains("end: done", text);
             Assert.DoesNotContain("let go at", text);   // the take never held anything
+
+            // A walk stopped while its body is still being made (a Doppel spawned at once) never starts.
+            world.Run(G + "Doppel walks my ghost", "press Doppel v2/Spawn Doppel", "frames 60");
+            Assert.Single(Commands.Rigs(), r => r != Game.Player);
         }
 
         [Fact]

@@ -68,7 +68,7 @@ namespace DoppelV2
                 Log.Event("drive: turned over, getting out"); GetOut(); return;
             }
 
-            Vector3 goal = driveTarget != null && !goingHome ? driveTarget.position : (goingHome ? driveHome : drivePoint);
+            Vector3 goal = driveTarget != null && driveOrder != DriveOrder.Around && !goingHome ? driveTarget.position : (goingHome ? driveHome : drivePoint);
             float far = Flat(goal - at).magnitude;
             bool over = driveOrder == DriveOrder.Over && !goingHome;
             if (far < (over ? 1f : Tuning.F("drive.there", 3.5f)))
@@ -402,7 +402,7 @@ namespace DoppelV2
         void NextRoamPlace()
         {
             Vector3 beginAt = car != null ? car.position : FeetAt;
-            Vector3 stayNear = driveOrder == DriveOrder.Around && driveTarget != null ? driveTarget.position : beginAt;
+            Vector3 stayNear = driveOrder == DriveOrder.Around ? (driveTarget != null ? driveTarget.position : driveAround) : beginAt;
             // Roam goes to a known road half the time; otherwise, or with no road known, to a place on the map.
             if (!(driveOrder == DriveOrder.Roam && Random.value < 0.5f
                 && DriveMemory.RoadPlace(beginAt, out drivePoint)))
@@ -413,7 +413,8 @@ namespace DoppelV2
                     out drivePoint);
                 if (!knowsTheWay) { drivePoint = beginAt + Flat(car != null ? car.forward : Vector3.forward).normalized * 40f; }
             }
-            driveTarget = null;
+            // Around keeps its target, so each next place is chosen near it again.
+            if (driveOrder != DriveOrder.Around) { driveTarget = null; }
             driveCorners = new Vector3[0]; pathAt = 0f;
         }
 

@@ -547,6 +547,8 @@ namespace DoppelV2
             // the nearest free Doppel on its side comes to get it
             if (rescuer == null || rescuer.state != State.On || rescuer.dead)
             {
+                // A rescuer that died or was switched off is let go of this body, so it is free again.
+                if (rescuer != null) rescuer.rescuing = null;
                 rescuer = null;
                 float near = Tuning.F("rescue.far", 40f);
                 foreach (var mind in Doppel.All)

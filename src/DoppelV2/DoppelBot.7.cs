@@ -532,6 +532,8 @@ public partial class DoppelBot
             // When every grip has been tried, the tried set is cleared and all of them are fair
             // again.
             if (!PickGrips()) { takeTried.Clear(); PickGrips(); }
+            // With no active grip left at all, the take is given up.
+            if (takeGrip == null) { takeBody = null; crouchWant = 0f; reachFrom[0] = reachFrom[1] = -1f; return false; }
             Log.Event($"its {kind} grip would not take - tries its {KindOf(takeGrip)} grip");
         }
         var gp = takeGrip.transform.position;

@@ -11,13 +11,16 @@ namespace DoppelV2;
 /// and gets out again by a free spot beside the seat. Taking cover in a fight is here too.
 public partial class DoppelBot
 {
+/// when the fight was last seen, for how long cover is held after it
+float fightSeenAt;
 /// true while taking cover steers it this frame
 bool CoverStep(Vector3 feet, Vector3 eyes, float dt)
 {
     bool fight = aimAt != null && aimAt.gameObject.activeInHierarchy && HoldsGun() && Threats(feet).Count > 0;
+    if (fight) fightSeenAt = Time.time;
     // Cover is held 4 s after the fight seems over, so a threat briefly out of sight does not end
     // it.
-    if (!fight && fighting != FightState.None && Time.time - phaseAt > 4f) { LeaveCover(); return false; }
+    if (!fight && fighting != FightState.None && Time.time - fightSeenAt > 4f) { LeaveCover(); return false; }
     if (fighting == FightState.None)
     {
         // It takes cover only in a fight and if it likes cover enough, and checks at most every 2
@@ -257,7 +260,7 @@ public bool VoiceDrive(DriveOrder kind, Vector3 point, Transform target, bool ba
     }
     driveOrder = kind;
     driveTarget = kind == DriveOrder.Board ? null : target;
-    drivePoint = point;
+    drivePoint = driveAround = point;
     driveBack = back;
     goingHome = false;
     driveCorners = new Vector3[0];

@@ -156,13 +156,14 @@ namespace DoppelV2
                         foreach (string line in File.ReadAllLines(GripFixFile))
                         {
                             // Each line is key,px,py,pz,rx,ry,rz,rw with key "prop/side"; lines of
-                            // any other length are skipped.
+                            // any other length, or with a number that does not parse, are skipped.
                             string[] f = line.Split(',');
                             // Invariant culture so files stay readable whatever the machine's
                             // decimal sign.
                             float F(int k) => float.Parse(f[k], CultureInfo.InvariantCulture);
                             if (f.Length == 8)
-                                gripFix[f[0]] = (new Vector3(F(1), F(2), F(3)), new Quaternion(F(4), F(5), F(6), F(7)));
+                                try { gripFix[f[0]] = (new Vector3(F(1), F(2), F(3)), new Quaternion(F(4), F(5), F(6), F(7))); }
+                                catch (Exception) { }
                         }
                     }
                 }

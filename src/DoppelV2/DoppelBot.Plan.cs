@@ -78,9 +78,11 @@ namespace DoppelV2
                     if (kv.Value != null && (kv.Key.IndexOf(name, StringComparison.OrdinalIgnoreCase) >= 0
                                              || name.IndexOf(kv.Key, StringComparison.OrdinalIgnoreCase) >= 0))
                         return kv.Value;
-            Rigidbody held = HeldBody();
-            if (held == null || !HeldNames().Exists(n => n.Equals(name, StringComparison.OrdinalIgnoreCase))) return null;
-            return held;
+            // The hand that holds the thing by that name, the right first.
+            for (int s = 1; s >= 0; s--)
+                if (Moves.HeldProp(HandOf(s), out string n).Length > 0 && n.Equals(name, StringComparison.OrdinalIgnoreCase))
+                    return HandOf(s).m_CurrentAttachedGO.GetComponentInParent<Rigidbody>();
+            return null;
         }
 
         /// Where a step means: the player, the pointed-at place, or a named thing.
@@ -144,9 +146,8 @@ namespace DoppelV2
                 stepBegun = false;
                 return;
             }
-            // Every step, "wait" included, fails after plan.step.for seconds, so a wait above 25 s
-            // cannot finish while the limit is 25.
-            if (fail != null || Time.time - stepAt > Tuning.F("plan.step.for", 25f))
+            // Every step but "wait", which ends on its own clock, fails after plan.step.for seconds.
+            if (fail != null || (step.what != "wait" && Time.time - stepAt > Tuning.F("plan.step.for", 25f)))
                 Failed(fail ?? "it took too long");
         }
 

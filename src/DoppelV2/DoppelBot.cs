@@ -66,7 +66,7 @@ namespace DoppelV2
         private Transform car, driveTarget;
         private Rigidbody carBody, wheel;
         private Seat seat;
-        private Vector3 drivePoint, driveHome, wheelPivotLocal, wheelAxisLocal;
+        private Vector3 drivePoint, driveAround, driveHome, wheelPivotLocal, wheelAxisLocal;
         private Quaternion wheelRest;
         private bool driveBack, goingHome, driveFlat;
         private float driveSince, wheelFix, wheelWant, throttle, pathAt, lastYaw;
@@ -262,6 +262,8 @@ namespace DoppelV2
             // Turned 180 degrees from your facing so it looks back at you.
             BotBody.Create(at, f * Quaternion.Euler(0f, 180f, 0f), made =>
             {
+                // A Doppel removed (or already given a body) while this one was made does not get it.
+                if (state != State.Making || rig != null) { UnityEngine.Object.Destroy(made.gameObject); return; }
                 rig = made;
                 controls = rig.ControllerRig.TryCast<OpenControllerRig>();
 
@@ -279,6 +281,7 @@ namespace DoppelV2
                 // Scaled to your avatar's size, so its reach matches the moves you recorded.
                 BotBody.UseAvatar(rig, avatar, mine, ok =>
                 {
+                    if (state != State.Making || rig != made) return;
                     if (!ok)
                         Mod.Say("your avatar could not be put on Doppel: it wears the default one");
                     BotBody.CopyBody(Player.RigManager, rig);

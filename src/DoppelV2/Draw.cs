@@ -44,6 +44,8 @@ namespace DoppelV2
         public void Destroy()
         {
             if (root != null) Object.Destroy(root);
+            // The four colours are this Draw's own copies, so they go with it.
+            Object.Destroy(white); Object.Destroy(green); Object.Destroy(red); Object.Destroy(blue);
         }
 
         public void Show(Pose p, Vector3 at, Quaternion facing)

@@ -113,7 +113,9 @@ public static class DriveMemory
     /// <summary>Keeps a road of at least 5 points; past 60 roads a Doppel's goes first, else the oldest.</summary>
     public static void Keep(List<Vector3> points, bool yours)
     {
-        Map();
+        // Your way goes to the scene it was driven in, which Update mapped with each point: by
+        // now the scene may be a new one.
+        if (!yours) Map();
         if (points.Count < 5) return;
         roads.Add(new Road { yours = yours, points = new List<Vector3>(points) });
         while (roads.Count > 60) roads.Remove(roads.FirstOrDefault(r => !r.yours) ?? roads[0]);
@@ -180,7 +182,7 @@ public static class DriveMemory
             Vector3 at = seat.transform.position;
             // The first point is always taken; after that a point is added once you have moved
             // more than 3m on the ground.
-            if (yourWay.Count == 0 || Flat(at - yourLast).magnitude > 3f) { yourWay.Add(at); yourLast = at; }
+            if (yourWay.Count == 0 || Flat(at - yourLast).magnitude > 3f) { Map(); yourWay.Add(at); yourLast = at; }
         }
         catch (System.Exception) { }
     }

@@ -36,7 +36,7 @@ public static class Follow
         readonly List<float[]> perSecond = [];      // per second: the largest error seen
         readonly StringBuilder holds = new(), turns = new();
         int frames, holdSame;
-        float turnAt = -1f, turnGhostYaw, turnBotYaw, lastStickX;
+        float turnAt = -1f, turnGhostYaw, turnBotYaw, turnStickX, lastStickX;
 
         // The controllers' hand offsets, the bot's and yours.
         public string? offsets;
@@ -222,11 +222,11 @@ public static class Follow
             // A turn starts only on the frame the stick's x crosses 0.5 from at or below; holding
             // the stick over does not start a new one, and a second flick inside 0.6 s is not
             // recorded.
-            if (turnAt < 0f && Mathf.Abs(g.rightStick.x) > 0.5f && Mathf.Abs(lastStickX) <= 0.5f) { turnAt = t; turnGhostYaw = yawN; turnBotYaw = yaw; }
+            if (turnAt < 0f && Mathf.Abs(g.rightStick.x) > 0.5f && Mathf.Abs(lastStickX) <= 0.5f) { turnAt = t; turnGhostYaw = yawN; turnBotYaw = yaw; turnStickX = g.rightStick.x; }
             else if (turnAt >= 0f && t - turnAt >= 0.6f)
             {
-                // The stick's side is read at the 0.6 s mark, not when the turn started.
-                turns.Append($"{turnAt:0.00} s stick {(g.rightStick.x > 0 ? "right" : "left")}: you turned {Mathf.DeltaAngle(turnGhostYaw, yawN):0} deg, bot {Mathf.DeltaAngle(turnBotYaw, yaw):0} deg\n");
+                // The stick's side is the one it was flicked to when the turn started.
+                turns.Append($"{turnAt:0.00} s stick {(turnStickX > 0 ? "right" : "left")}: you turned {Mathf.DeltaAngle(turnGhostYaw, yawN):0} deg, bot {Mathf.DeltaAngle(turnBotYaw, yaw):0} deg\n");
                 turnAt = -1f;
             }
             lastStickX = g.rightStick.x;
@@ -328,6 +328,8 @@ public static class Follow
         // both callbacks have run, and Update's 20 s limit covers a callback that never comes.
         BotBody.Create(spot, Quaternion.Euler(0f, yawN, 0f) * Quaternion.Euler(0f, 180f, 0f), made =>
         {
+            // A follow stopped (or already given a body) while this one was made does not get it.
+            if (state != State.Making || bot != null) { UnityEngine.Object.Destroy(made.gameObject); return; }
             bot = made;
             botControls = bot.ControllerRig.TryCast<OpenControllerRig>();
             var avatar = "";
@@ -335,6 +337,7 @@ public static class Follow
             var size = player.avatar != null ? player.avatar.transform.localScale : Vector3.one;
             BotBody.UseAvatar(bot, avatar, size, ok =>
             {
+                if (state != State.Making || bot != made) return;
                 if (!ok) Mod.Say("your avatar could not be put on the bot: it follows in the default one");
                 // The bot's body to the player's own, then the things in the player's holsters given to it.
                 BotBody.CopyBody(BoneLib.Player.RigManager, bot);

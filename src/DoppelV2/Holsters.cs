@@ -74,7 +74,13 @@ namespace DoppelV2
                 try
                 {
                     HelperMethods.SpawnCrate(ask.barcode, slot.transform.position, slot.transform.rotation, Vector3.one, false,
-                        new Action<GameObject>(made => { if (ask.got == null && made != null) ask.got = RootOf(made); }), null);
+                        new Action<GameObject>(made =>
+                        {
+                            if (ask.got != null || made == null) return;
+                            ask.got = RootOf(made);
+                            // A gun that comes after Clear dropped its ask is despawned at once, as Clear would have.
+                            if (!asks.Contains(ask)) { var p = ask.got.GetComponent<Poolee>(); if (p != null) p.Despawn(); else GameObject.Destroy(ask.got); }
+                        }), null);
                 }
                 catch (Exception e)
                 {
@@ -134,6 +140,8 @@ namespace DoppelV2
 
         public void Clear()
         {
+            // A gun that came but is not slotted yet goes with the rest.
+            spawned.AddRange(asks.Where(a => !a.done && a.got != null).Select(a => a.got));
             asks.Clear();
             foreach (var g in spawned)
             {

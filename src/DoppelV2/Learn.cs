@@ -78,8 +78,9 @@ namespace DoppelV2
                     if (Directory.Exists(Folder))
                         foreach (string f in Directory.GetFiles(Folder, "*.info", SearchOption.AllDirectories))
                         {
-                            Action a = Read(f);
-                            if (a != null) all.Add(a);
+                            // A file that cannot be read is skipped, and the rest are still read.
+                            try { Action a = Read(f); if (a != null) all.Add(a); }
+                            catch (Exception e) { Log.Event("learn: could not read " + Path.GetFileName(f) + ": " + e.Message); }
                         }
                 }
                 catch (Exception e) { Log.Event("learn: could not read what it learned: " + e.Message); }
@@ -287,7 +288,7 @@ namespace DoppelV2
                 Log.Event("learn: you held the wall but did not go up - not kept");
                 return;
             }
-            Keep(a);
+            if (!Keep(a)) return;
             Mod.RefreshLearned();
             Mod.Say(a.what == What.World
                 ? "Doppel learned how you climb (a " + a.rose.ToString("0.0") + " m wall)"
@@ -296,7 +297,7 @@ namespace DoppelV2
                 + a.rose.ToString("0.00") + " m, moved it " + a.moved.ToString("0.00") + " m)");
         }
 
-        private static void Keep(Action a)
+        private static bool Keep(Action a)
         {
             try
             {
@@ -320,13 +321,13 @@ namespace DoppelV2
                 HoldBook.Relearn(a.key);
 
                 // The timestamped file names sort in time order, so everything but the newest
-                // eight in this folder is forgotten.
-                string[] infos = Directory.GetFiles(dir, "act_*.info").OrderBy(f => f).ToArray();
-                // Forget gets null for a file no longer in All and returns at once.
+                // eight of this thing is forgotten (another thing's key may flatten to this folder).
+                string[] infos = All.Where(x => x.key == a.key).Select(x => Path.ChangeExtension(x.file, ".info")).OrderBy(f => f).ToArray();
                 for (int i = 0; i < infos.Length - 8; i++)
                     Forget(All.FirstOrDefault(x => x.file == Path.ChangeExtension(infos[i], ".csv")));
+                return true;
             }
-            catch (Exception e) { Log.Event("learn: could not keep it: " + e.Message); }
+            catch (Exception e) { Log.Event("learn: could not keep it: " + e.Message); return false; }
         }
 
         public static void Tried(Action a, bool ok)

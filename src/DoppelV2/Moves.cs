@@ -65,9 +65,10 @@ public static class Moves
     /// you've recorded so far, so nobody has to record every move on every avatar.</summary>
     public static void Adopt(string avatar = null)
     {
+        string slot = null;
         try
         {
-            var slot = AvatarFolder(avatar);
+            slot = AvatarFolder(avatar);
             // An existing folder means this avatar was already adopted. It is created at the end
             // even when nothing was copied, so later recordings are not copied into it again.
             if (Directory.Exists(slot)) return;
@@ -90,7 +91,12 @@ public static class Moves
             Directory.CreateDirectory(slot);
             if (copied > 0) MelonLogger.Msg($"Doppel: your {copied} moves recorded before copied into {AvatarName()}'s slots");
         }
-        catch (Exception e) { MelonLogger.Warning($"Doppel: moves not copied to this avatar: {e.Message}"); }
+        catch (Exception e)
+        {
+            MelonLogger.Warning($"Doppel: moves not copied to this avatar: {e.Message}");
+            // A copy cut short leaves no slot behind, so the next adopt copies them all again.
+            try { if (slot != null && Directory.Exists(slot)) Directory.Delete(slot, true); } catch (Exception) { }
+        }
     }
 
     /// <summary>Moves played with a thing in the hand: while a Prop is set, only recordings made

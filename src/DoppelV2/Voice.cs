@@ -502,11 +502,11 @@ $eng.RecognizeAsyncCancel()
             // Nothing is written when the text is unchanged. Both listeners rebuild their words
             // whenever the file's time changes.
             if (text == wordsWritten) return;
-            wordsWritten = text;
             try
             {
                 Directory.CreateDirectory(Folder);
                 File.WriteAllText(Path.Combine(Folder, "words.txt"), text);
+                wordsWritten = text;   // only once written, so a failed write is tried again
             }
             catch (Exception) { }
         }

@@ -1,5 +1,5 @@
 // The stand-in game's typed commands (the host example reads them from standard input; tests send
-// the same): the BoneMenu, frames, moving and aiming the player, spawning, boxes, hands, buttons,
+// the same): the BoneMenu, frames, moving and aiming the player, spawning, boxes, hands, seats, buttons,
 // sticks, shots, hits, level change. Each answers only what the command asks to see (menu, where).
 using System;
 using System.Globalization;
@@ -47,6 +47,7 @@ namespace StandIn
                 case "grab": Grab(w[1] == "left", rest.Substring(w[1].Length).Trim()); return "";
                 case "release": Device(w[1] == "left")._Grip_k__BackingField = 0f; HandOf(w[1] == "left").DetachObject(); return "";
                 case "holster": Holster(w[1] == "left"); return "";
+                case "sit": UnityEngine.Object.FindObjectsOfType<Seat>().OrderBy(s => (s.transform.position - Game.Player.physicsRig.feet.transform.position).sqrMagnitude).First().IngressRig(Game.Player); return "";
                 case "button": Button(w[1] == "left", w[2], w[3] == "down"); return "";
                 case "stick": Device(w[1] == "left")._Joystick2DAxis_k__BackingField = new Vector2(F(w[2]), F(w[3])); return "";
                 case "fire": Fire(); return "";
