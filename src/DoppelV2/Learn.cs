@@ -322,9 +322,9 @@ namespace DoppelV2
 
                 // The timestamped file names sort in time order, so everything but the newest
                 // eight of this thing is forgotten (another thing's key may flatten to this folder).
-                string[] infos = All.Where(x => x.key == a.key).Select(x => Path.ChangeExtension(x.file, ".info")).OrderBy(f => f).ToArray();
-                for (int i = 0; i < infos.Length - 8; i++)
-                    Forget(All.FirstOrDefault(x => x.file == Path.ChangeExtension(infos[i], ".csv")));
+                var mine = All.Where(x => x.key == a.key).OrderBy(x => x.file).ToList();
+                for (int i = 0; i < mine.Count - 8; i++)
+                    Forget(mine[i]);
                 return true;
             }
             catch (Exception e) { Log.Event("learn: could not keep it: " + e.Message); return false; }
