@@ -76,9 +76,8 @@ namespace DoppelV2
                 }
                 if (dead != null) foreach (var k in dead) held.Remove(k);
             }
-            catch (Exception e)
+            catch (Exception)
             {
-                _ = e;
             }
         }
 
@@ -181,7 +180,7 @@ namespace DoppelV2
                         !j.autoConfigureConnectedAnchor) return true;
                 }
             }
-            catch (Exception e) { _ = e; }
+            catch (Exception) { }
             return false;
         }
     }

@@ -20,7 +20,7 @@ namespace DoppelV2
         {
             string title = null;
             // Reading the crate can fail on objects without one; the object name is the fallback.
-            try { title = poolee.SpawnableCrate.Title; } catch (Exception e) { _ = e; }
+            try { title = poolee.SpawnableCrate.Title; } catch (Exception) { }
             if (!string.IsNullOrEmpty(title)) return title;
             // Strip a bracketed suffix and "(Clone)" from the object's name.
             return Clean(poolee.gameObject.name);
@@ -47,7 +47,7 @@ namespace DoppelV2
                 return s.Contains("spawngun") || s.Contains("nimbus")
                     || s.Contains("devmanipulator") || s.Contains("utilitygun");
             }
-            catch (Exception e) { _ = e; return false; }
+            catch (Exception) { return false; }
         }
 
         private static string ThingName(Rigidbody rb)
@@ -57,7 +57,7 @@ namespace DoppelV2
                 var poolee = rb.GetComponentInParent<Il2CppSLZ.Marrow.Pool.Poolee>();
                 if (poolee != null && poolee.SpawnableCrate != null) return NameOf(poolee);
             }
-            catch (Exception e) { _ = e; }
+            catch (Exception) { }
             // Returned for anything without a crate, so NotForBots still has the rigidbody's own
             // name to match.
             return "thing there";
@@ -108,7 +108,7 @@ namespace DoppelV2
             if (livingHeads == null) return new List<Transform>();
             // A return value of another type or null gives an empty list, the same as a throw.
             try { return livingHeads.Invoke(null, null) as List<Transform> ?? new List<Transform>(); }
-            catch (Exception e) { _ = e; return new List<Transform>(); }
+            catch (Exception) { return new List<Transform>(); }
         }
     }
 }
