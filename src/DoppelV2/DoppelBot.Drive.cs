@@ -238,7 +238,6 @@ static bool Seen(Vector3 eye, Vector3 point)
     return (h.point - point).magnitude < 0.6f;
 }
 public bool InCar { get => drive == Drive.Snap || drive == Drive.Hands || drive == Drive.Wait || drive == Drive.Go || drive == Drive.Out; }
-public bool Driving2 { get => InCar; }
 public bool Riding { get => false; }
 public bool DrivingNow { get => drive == Drive.Go; }
 

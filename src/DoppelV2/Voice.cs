@@ -1175,7 +1175,7 @@ $eng.RecognizeAsyncCancel()
             {
                 // A bot that is driving drives to you when called. A bot on foot walks to the
                 // place by you.
-                if (who.Driving2 || Has(plain, "drive"))
+                if (who.InCar || Has(plain, "drive"))
                 {
                     // A driving bot drives to you.
                     DriveOrder(who, whoName, DoppelBot.DriveOrder.To, "me", ago, false, text);
@@ -1192,7 +1192,7 @@ $eng.RecognizeAsyncCancel()
             if (Has(plain, "stop", "wait", "stay", "hold on", "freeze", "halt", "park", "stand") && !Has(plain, "drive", "run over", "ram"))
             {
                 // A bot driving or riding, or told to park, stops the car instead of standing.
-                if (who.Driving2 || who.Riding || Has(plain, "park"))
+                if (who.InCar || who.Riding || Has(plain, "park"))
                 {
                     who.VoiceStop(false);
                     Tell(whoName + ": stopping");
@@ -1215,7 +1215,7 @@ $eng.RecognizeAsyncCancel()
             { Tell(whoName + (who.VoiceWave() ? ": waving" : ": no Wave move recorded yet")); return; }
             if (Has(plain, "reload", "new mag", "new magazine", "change mag"))
             { Tell(whoName + (who.VoiceReload() ? ": reloading" : ": no gun in hand")); return; }
-            if (Has(plain, "climb", "climb up", "scale", "get up on", "go up on") && !who.Driving2)
+            if (Has(plain, "climb", "climb up", "scale", "get up on", "go up on") && !who.InCar)
             {
                 string pWhat = AtOf(rw, false, out bool climbing);
                 Vector3 pAt = Vector3.zero;
@@ -1232,7 +1232,7 @@ $eng.RecognizeAsyncCancel()
             }
             // "hit" means a strike on foot only when no car is named and the bot is not driving.
             // "kill" means a strike only when the bot cannot shoot and no drive was said.
-            if (Has(plain, "punch", "stab", "slash", "beat", "smack", "strike", "knife", "box") || (Has(plain, "hit") && !Has(plain, "drive", "run over", "car") && !who.Driving2) || (Has(plain, "kill") && !wantsDrive && !who.CanShoot))
+            if (Has(plain, "punch", "stab", "slash", "beat", "smack", "strike", "knife", "box") || (Has(plain, "hit") && !Has(plain, "drive", "run over", "car") && !who.InCar) || (Has(plain, "kill") && !wantsDrive && !who.CanShoot))
             {
                 string hWhat = AtOf(rw, false, out bool hitting);
                 // Strikes and shots at you are refused before any pointing is looked at.
