@@ -342,10 +342,10 @@ bool DriveThink(Vector3 feet, float dt)
             if (Time.time - driveSince > 40f) { EndDrive("could not get to the car"); return false; }
             nav.SetGoal(door);
             Vector3 chest = rig.physicsRig.m_chest != null ? rig.physicsRig.m_chest.position : feet + Vector3.up * 1.2f;
-            walkDir = nav.Steer(feet, chest, Flat(controls.headset.forward), out float cSpeed, out bool cStuck);
+            walkDir = nav.Steer(feet, chest, Flat(controls.headset.forward), out float rise, out bool drop);
             running = gap > 8f;
             walkSpeed = running ? 1f : Moves.WalkPush();
-            Footing(feet, cSpeed, cStuck, nav.CheckStuck(feet, walkSpeed, dt));
+            Footing(feet, rise, drop, nav.CheckStuck(feet, walkSpeed, dt));
             walking = walkDir.sqrMagnitude > 0.01f;
             SprintClick();
             LookTowards(seat.transform.position, dt);

@@ -598,9 +598,9 @@ public partial class DoppelBot
         {
             nav.SetGoal(aimAt.position);
             var chest = rig.physicsRig.m_chest != null ? rig.physicsRig.m_chest.position : feet + Vector3.up * 1.2f;
-            walkDir = nav.Steer(feet, chest, Flat(controls.headset.forward), out float step, out bool hop);
+            walkDir = nav.Steer(feet, chest, Flat(controls.headset.forward), out float rise, out bool drop);
             walkSpeed = Moves.WalkPush();
-            Footing(feet, step, hop, nav.CheckStuck(feet, walkSpeed, dt));
+            Footing(feet, rise, drop, nav.CheckStuck(feet, walkSpeed, dt));
         }
         else
         {
@@ -628,10 +628,10 @@ public partial class DoppelBot
         {
             nav.SetGoal(goal);
             var chest = rig.physicsRig.m_chest != null ? rig.physicsRig.m_chest.position : feet + Vector3.up * 1.2f;
-            walkDir = nav.Steer(feet, chest, Flat(controls.headset.forward), out float step, out bool hop);
+            walkDir = nav.Steer(feet, chest, Flat(controls.headset.forward), out float rise, out bool drop);
             running = d > Tuning.F("enemy.run", 8f);
             walkSpeed = running ? 1f : Moves.WalkPush();
-            Footing(feet, step, hop, nav.CheckStuck(feet, walkSpeed, dt));
+            Footing(feet, rise, drop, nav.CheckStuck(feet, walkSpeed, dt));
         }
         else nav.Clear();
         walking = walkDir.sqrMagnitude > 0.01f;

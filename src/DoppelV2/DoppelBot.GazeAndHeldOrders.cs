@@ -550,13 +550,13 @@ namespace DoppelV2
             nav.SetGoal(goal);
             Vector3 chest = rig.physicsRig.m_chest != null
                 ? rig.physicsRig.m_chest.position : feet + Vector3.up * 1.2f;
-            bool stuck;
-            walkDir = nav.Steer(feet, chest, Flat(controls.headset.forward), out float wentYaw,
-                               out stuck);
+            bool drop;
+            walkDir = nav.Steer(feet, chest, Flat(controls.headset.forward), out float rise,
+                               out drop);
             running = run;
             // A run pushes at full speed. A walk uses the walking move's push.
             walkSpeed = run ? 1f : Moves.WalkPush();  // runs at full speed, walks at the walking move's speed
-            Footing(feet, wentYaw, stuck, nav.CheckStuck(feet, walkSpeed, dt));
+            Footing(feet, rise, drop, nav.CheckStuck(feet, walkSpeed, dt));
         }
 
         /// <summary>Start the throw: remember the held thing and its body, arm the release.</summary>

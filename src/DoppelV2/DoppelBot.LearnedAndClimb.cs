@@ -130,11 +130,11 @@ namespace DoppelV2
                     if (d > 1.2f)
                     {
                         nav.SetGoal(doFrom);
-                        Vector3 eyesD = rig.physicsRig.m_chest != null ? rig.physicsRig.m_chest.position
+                        Vector3 chest = rig.physicsRig.m_chest != null ? rig.physicsRig.m_chest.position
                                                                        : feet + Vector3.up * 1.2f;
-                        walkDir = nav.Steer(feet, eyesD, Flat(controls.headset.forward), out float rise, out bool jump);
+                        walkDir = nav.Steer(feet, chest, Flat(controls.headset.forward), out float rise, out bool drop);
                         walkSpeed = Moves.WalkPush();
-                        Footing(feet, rise, jump, nav.CheckStuck(feet, walkSpeed, dt));
+                        Footing(feet, rise, drop, nav.CheckStuck(feet, walkSpeed, dt));
                     }
                     else
                     {

@@ -185,10 +185,10 @@ public partial class DoppelBot
         {
             nav.SetGoal(at);
             var chest = rig.physicsRig.m_chest != null ? rig.physicsRig.m_chest.position : feet + Vector3.up * 1.2f;
-            walkDir = nav.Steer(feet, chest, Flat(controls.headset.forward), out float rise, out bool relax);
+            walkDir = nav.Steer(feet, chest, Flat(controls.headset.forward), out float rise, out bool drop);
             running = d > Tuning.F("strike.run.far", 5f);   // far off: run
             walkSpeed = running ? 1f : Moves.WalkPush();
-            Footing(feet, rise, relax, nav.CheckStuck(feet, walkSpeed, dt));
+            Footing(feet, rise, drop, nav.CheckStuck(feet, walkSpeed, dt));
             walking = walkDir.sqrMagnitude > 0.01f;
             SprintClick();
         }
@@ -548,9 +548,9 @@ public partial class DoppelBot
         {
             nav.SetGoal(middle);
             var chest = rig.physicsRig.m_chest != null ? rig.physicsRig.m_chest.position : feet + Vector3.up * 1.2f;
-            walkDir = nav.Steer(feet, chest, Flat(controls.headset.forward), out float rise, out bool relax);
+            walkDir = nav.Steer(feet, chest, Flat(controls.headset.forward), out float rise, out bool drop);
             walkSpeed = Moves.WalkPush() * (hd < near + 0.6f ? 0.6f : 1f);   // near: slow down
-            Footing(feet, rise, relax, nav.CheckStuck(feet, walkSpeed, dt));
+            Footing(feet, rise, drop, nav.CheckStuck(feet, walkSpeed, dt));
         }
         else nav.Clear();
         walking = walkDir.sqrMagnitude > 0.01f;

@@ -701,7 +701,7 @@ namespace DoppelV2
                 nav.SetGoal(goal.Value);
                 // If there is no chest bone, it stands in at 1.2 m above the feet.
                 var chest = rig.physicsRig.m_chest != null ? rig.physicsRig.m_chest.position : feet + Vector3.up * 1.2f;
-                walkDir = nav.Steer(feet, chest, Flat(controls.headset.forward), out var slope, out var blocked);
+                walkDir = nav.Steer(feet, chest, Flat(controls.headset.forward), out var rise, out var drop);
                 var want = mode == Mode.Roam ? pace
                          : mode == Mode.Follow ? FollowPace(toYou, stop)
                          : StandPace(Flat(goal.Value - feet).magnitude);
@@ -712,7 +712,7 @@ namespace DoppelV2
                 else if (speedTimes > 0f && speedTimes < 1f) running = false;
                 // Running always means full speed.
                 walkSpeed = running ? 1f : Mathf.Clamp01(want * (speedTimes > 0f ? speedTimes : 1f));
-                Footing(feet, slope, blocked, nav.CheckStuck(feet, walkSpeed, dt));
+                Footing(feet, rise, drop, nav.CheckStuck(feet, walkSpeed, dt));
             }
             else
             {
