@@ -329,7 +329,7 @@ public partial class DoppelBot
         if (walking) o.leftStick = Stick(walkDir, walkSpeed);
 
         // one extra click where the sprint clip starts its work
-        if (Time.time < clickUntil) o.leftButtons |= 1;
+        if (Time.time < clickUntil) o.leftButtons |= RigButton.StickClick;
 
         // dry: ask for the reload instead of pulling on
         if (dryPulls >= 1 && Empty(gun) && Time.time - reloadAskedAt > 4f)

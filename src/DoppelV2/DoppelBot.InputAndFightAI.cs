@@ -173,7 +173,7 @@ namespace DoppelV2
         HandsUp(i);
         // Button presses are timed windows, held until their until-time passes.
         if (Time.time < jumpUntil) i.rightButtons |= RigButton.Primary;
-        if (Time.time < clickUntil) i.leftButtons |= RigButton.Trigger;
+        if (Time.time < clickUntil) i.leftButtons |= RigButton.StickClick;
         return i;
     }
 

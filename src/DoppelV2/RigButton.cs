@@ -9,6 +9,6 @@ namespace DoppelV2
         // A is the jump.
         public const int Primary = 2;
         // The stick click is the sprint click.
-        public const int Trigger = 1;
+        public const int StickClick = 1;
     }
 }
