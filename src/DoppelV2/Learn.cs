@@ -310,7 +310,7 @@ namespace DoppelV2
                 float t0 = frames[0].time;
                 var rows = new List<string>
                 {
-                    "time,atx,aty,atz,yaw,hx,hy,hz,hqx,hqy,hqz,hqw,lx,ly,lz,lqx,lqy,lqz,lqw,rx,ry,rz,rqx,rqy,rqz,rqw,lgrip,ltrig,lindex,lmiddle,lring,lpinky,lthumb,rgrip,rtrig,rindex,rmiddle,rring,rpinky,rthumb,lsx,lsy,rsx,rsy,lphx,lphy,lphz,rphx,rphy,rphz,lholds,rholds,hrx,hry,hrz,hrqx,hrqy,hrqz,hrqw,lrx,lry,lrz,lrqx,lrqy,lrqz,lrqw,rrx,rry,rrz,rrqx,rrqy,rrqz,rrqw,lcx,lcy,lcz,rcx,rcy,rcz,lhx,lhy,lhz,lhqx,lhqy,lhqz,lhqw,rhx,rhy,rhz,rhqx,rhqy,rhqz,rhqw,lgox,lgoy,lgoz,rgox,rgoy,rgoz,lgslide,lgcart,lghammer,lgcharged,lgfired,lgammo,lgpumpwant,lgpump,lgfrozen,lgtravel,lgpull,lgdelta,rgslide,rgcart,rghammer,rgcharged,rgfired,rgammo,rgpumpwant,rgpump,rgfrozen,rgtravel,rgpull,rgdelta,lbuttons,rbuttons",
+                    Pose.Header,
                 };
                 // Times are shifted in place so the file starts at 0; the shared frames list is
                 // rebuilt on the next Begin.

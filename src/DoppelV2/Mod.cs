@@ -326,7 +326,7 @@ public static class Mod
             writer = new System.IO.StreamWriter(file);
             // This header is skipped on load, since Load starts at the second line. Lines that
             // Pose.FromLine rejects are dropped.
-            writer.WriteLine("time,atx,aty,atz,yaw,hx,hy,hz,hqx,hqy,hqz,hqw,lx,ly,lz,lqx,lqy,lqz,lqw,rx,ry,rz,rqx,rqy,rqz,rqw,lgrip,ltrig,lindex,lmiddle,lring,lpinky,lthumb,rgrip,rtrig,rindex,rmiddle,rring,rpinky,rthumb,lsx,lsy,rsx,rsy,lphx,lphy,lphz,rphx,rphy,rphz,lholds,rholds,hrx,hry,hrz,hrqx,hrqy,hrqz,hrqw,lrx,lry,lrz,lrqx,lrqy,lrqz,lrqw,rrx,rry,rrz,rrqx,rrqy,rrqz,rrqw,lcx,lcy,lcz,rcx,rcy,rcz,lhx,lhy,lhz,lhqx,lhqy,lhqz,lhqw,rhx,rhy,rhz,rhqx,rhqy,rhqz,rhqw,lgox,lgoy,lgoz,rgox,rgoy,rgoz,lgslide,lgcart,lghammer,lgcharged,lgfired,lgammo,lgpumpwant,lgpump,lgfrozen,lgtravel,lgpull,lgdelta,rgslide,rgcart,rghammer,rgcharged,rgfired,rgammo,rgpumpwant,rgpump,rgfrozen,rgtravel,rgpull,rgdelta,lbuttons,rbuttons");
+            writer.WriteLine(Pose.Header);
             // What the player is carrying belongs to the take: BESIDE it, by name
             try { Holsters.Save(file, BoneLib.Player.RigManager); }
             catch (Exception e) { MelonLogger.Warning("Doppel v2: holsters not saved: " + e.Message); }
