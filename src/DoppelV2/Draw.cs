@@ -98,10 +98,9 @@ namespace DoppelV2
             float span = Mathf.Clamp(along.magnitude, 0.01f, UpperArm + Forearm - 0.001f);
             Vector3 axis = along.normalized;
             // By the law of cosines this is the distance from the shoulder, along the arm line, to
-            // the point under the elbow. The literals equal UpperArm and Forearm. With a span of
-            // 0.4, at = 0.2145 and across = about 0.21.
-            float at = (0.3f * 0.3f - 0.28f * 0.28f + span * span) / (2f * span);
-            float across = Mathf.Sqrt(Mathf.Max(0f, 0.3f * 0.3f - at * at));
+            // the point under the elbow. With a span of 0.4, at = 0.2145 and across = about 0.21.
+            float at = (UpperArm * UpperArm - Forearm * Forearm + span * span) / (2f * span);
+            float across = Mathf.Sqrt(Mathf.Max(0f, UpperArm * UpperArm - at * at));
             Vector3 along2 = Vector3.ProjectOnPlane(pole, axis);
             // A pole parallel to the arm has no sideways part, so the elbow bends toward down
             // instead.
