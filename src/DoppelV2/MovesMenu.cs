@@ -125,13 +125,13 @@ public static class MovesMenu
                     var bit = line.Split('=');
                     if (bit.Length == 2 && bit[0].Trim() == kind.ToString()
                         && int.TryParse(bit[1].Trim(), out int asked))
-                        return Mathf.Clamp(asked, 1, 20);
+                        return Mathf.Clamp(asked, 1, Moves.MostSlots);
                 }
         }
         catch (Exception) { }
         int biggest = 0;
         // Slot files are searched only up to twenty, the same cap used for the counts file.
-        for (int i = 0; i < 20; i++) if (File.Exists(SlotFile(kind, i))) biggest = i + 1;
+        for (int i = 0; i < Moves.MostSlots; i++) if (File.Exists(SlotFile(kind, i))) biggest = i + 1;
         return Mathf.Max(Each, biggest);
     }
 
@@ -141,7 +141,7 @@ public static class MovesMenu
         // Every kind's current count is read first and the whole file is rewritten, so changing
         // one kind keeps the others' counts, including counts only inferred from files.
         var all = Kinds.ToDictionary(k => k.ToString(), SlotCount);
-        all[kind.ToString()] = Mathf.Clamp(n, 1, 20);
+        all[kind.ToString()] = Mathf.Clamp(n, 1, Moves.MostSlots);
         Directory.CreateDirectory(Moves.AvatarFolder());
         File.WriteAllLines(CountsFile, all.Select(kv => kv.Key + " = " + kv.Value));
     }
@@ -214,7 +214,7 @@ public static class MovesMenu
     static void Add(Moves.Kind kind)
     {
         int count = SlotCount(kind);
-        if (count >= 20) { Mod.Say($"{Name(kind)} has all 20 slots"); return; }
+        if (count >= Moves.MostSlots) { Mod.Say($"{Name(kind)} has all 20 slots"); return; }
         SetSlotCount(kind, count + 1);
         Mod.Say($"{Name(kind)}: slot {count + 1} added");
         Refresh();
