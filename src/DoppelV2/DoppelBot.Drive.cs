@@ -247,7 +247,7 @@ public bool VoiceDrive(DriveOrder kind, Vector3 point, Transform target, bool ba
     if (state != State.On || kind == DriveOrder.None) return false;
     if (!InCar)
     {
-        Transform obj = kind == DriveOrder.Board && target != null ? (Transform)target : null;
+        Transform obj = kind == DriveOrder.Board && target != null ? target : null;
         Vector3 near = kind == DriveOrder.Board && point != Vector3.zero ? point : FeetAt;
         if (!FindCar(obj, near, out Transform c, out Seat s, out Rigidbody w)) return false;
         car = c; seat = s; wheel = w;

@@ -479,7 +479,6 @@ namespace DoppelV2
             Pose.Frame(yourRig, out Vector3 atYou, out _);  // chest height
             Vector3 to = Flat(atYou - feet);
             float dist = to.magnitude;
-            to = Flat(atYou - feet);
             Vector3 toward = to.sqrMagnitude > 0.0001f
                 ? to.normalized
                 : Flat(controls.headset.forward).normalized;                // at them already

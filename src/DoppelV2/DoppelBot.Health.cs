@@ -449,7 +449,7 @@ namespace DoppelV2
                 if (most <= 0f) body.angularVelocity *= 0.5f;
             }
         }
-        Rigidbody Pelvis() => rig != null && rig.physicsRig != null && ((Il2CppSLZ.Marrow.Rig)rig.physicsRig).m_pelvis != null ? ((Il2CppSLZ.Marrow.Rig)rig.physicsRig).m_pelvis.GetComponent<Rigidbody>() : null;
+        Rigidbody Pelvis() => rig != null && rig.physicsRig != null && rig.physicsRig.m_pelvis != null ? rig.physicsRig.m_pelvis.GetComponent<Rigidbody>() : null;
 
         /// <summary>Every frame: its flesh, its mending, lying dead, being down and getting up. True while that takes its turn, false when it is free to do something else.</summary>
         bool DownStep(float dt)

@@ -11,7 +11,7 @@ public static class Follow
     enum State { Off, Making, Settling, Following, Done }
 
     // Whether a controller rig is the bot's.
-    public static bool IsBot(OpenControllerRig c) => bot != null && c != null && ((Rig)c).manager == bot;
+    public static bool IsBot(OpenControllerRig c) => bot != null && c != null && c.manager == bot;
 
     // Whether a body is in flight, so another must not start on top of it.
     public static bool Busy => state != State.Off;

@@ -48,8 +48,8 @@ namespace DoppelV2
         public static void Start()
         {
             // The grip callbacks tell us which grip, in which hand, at that exact moment.
-            onGrip = (Action<Grip, Hand>)((g, h) => Grip(g, h, true));
-            offGrip = (Action<Grip, Hand>)((g, h) => Grip(g, h, false));
+            onGrip = (g, h) => Grip(g, h, true);
+            offGrip = (g, h) => Grip(g, h, false);
             Hooking.OnGripAttached += onGrip;
             Hooking.OnGripDetached += offGrip;
         }
@@ -127,7 +127,7 @@ namespace DoppelV2
             var p = t.GetComponentInParent<Poolee>();
             if (p != null && p.SpawnableCrate != null)
             {
-                string id = ((Scannable)p.SpawnableCrate).Barcode.ID;
+                string id = p.SpawnableCrate.Barcode.ID;
                 string obj = p.gameObject.name.ToUpperInvariant();
                 var gun = p.GetComponentInChildren<Gun>();
                 if (obj.Contains("SPAWN") || obj.Contains("NIMBUS") || obj.Contains("AMMO")

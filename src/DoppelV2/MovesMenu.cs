@@ -683,7 +683,7 @@ public static class MovesMenu
         {
             // Shows at least 1, so the count never reads 0 in the last fraction of a second.
             text = "<size=260%>" + Mathf.Max(1, Mathf.CeilToInt(countUntil - Time.time)) + "</size>\n"
-                + "<size=70%>" + Name((Moves.Kind)armedKind) + $" {armedSlot + 1}: " + Hints[(int)armedKind] + "</size>";
+                + "<size=70%>" + Name((Moves.Kind)armedKind) + $" {armedSlot + 1}: " + Hints[armedKind] + "</size>";
             raise = 0.02f;
         }
         else if (recording)
