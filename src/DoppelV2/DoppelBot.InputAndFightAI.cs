@@ -124,24 +124,24 @@ namespace DoppelV2
             // The clip's head keeps its offset from its own flat position, re-anchored at headAt.
             i.head = flatHead + align * (b.headRaw - flatRaw) + crouchShift;
             i.headRot = lookRot * Quaternion.Euler(lookPitch, 0, 0);
-            Quaternion get = align;
+            Quaternion handTurn = align;
             if (HoldsSomething || takeBody != null)
             {
                 // While holding, the hands stay within a limit of where the body faces.
-                if (Pose.Frame(rig, out Vector3 got, out float faced))
+                if (Pose.Frame(rig, out _, out float faced))
                 {
                     // off is how far lookYaw runs ahead of the physical body's facing, both in the
                     // rig root's frame.
                     float off = Mathf.DeltaAngle(Mathf.DeltaAngle(controls.vrRoot.eulerAngles.y, faced), lookYaw);
                     float limit = Tuning.F("hold.ahead", 25f);
                     if (Mathf.Abs(off) > limit)
-                        get = Quaternion.Euler(0, -(off - Mathf.Sign(off) * limit), 0) * align;
+                        handTurn = Quaternion.Euler(0, -(off - Mathf.Sign(off) * limit), 0) * align;
                 }
             }
-            i.left = flatHead + get * (b.leftRaw - flatRaw) + crouchShift;
-            i.right = flatHead + get * (b.rightRaw - flatRaw) + crouchShift;
-            i.leftRot = get * b.leftRawRot;
-            i.rightRot = get * b.rightRawRot;
+            i.left = flatHead + handTurn * (b.leftRaw - flatRaw) + crouchShift;
+            i.right = flatHead + handTurn * (b.rightRaw - flatRaw) + crouchShift;
+            i.leftRot = handTurn * b.leftRawRot;
+            i.rightRot = handTurn * b.rightRawRot;
             i.leftHand = (float[])b.leftHand.Clone();
             i.rightHand = (float[])b.rightHand.Clone();
         }
@@ -210,12 +210,12 @@ namespace DoppelV2
         if (controls == null) return Vector2.zero;
         // The stick is relative to the controller in controller-direction mode, else to the
         // headset.
-        Transform ref_ = controls.directionMode
+        Transform basis = controls.directionMode
                 == OpenControllerRig.DirectionMode.ControllerDirection
             && controls.leftController != null
             ? controls.leftController.transform : controls.headset;
-        if (ref_ == null) return Vector2.zero;
-        Vector3 f = Flat(ref_.forward);
+        if (basis == null) return Vector2.zero;
+        Vector3 f = Flat(basis.forward);
         // Looking straight up or down leaves no flat forward, so world forward stands in.
         if (f.sqrMagnitude <= 0.000001f) f = Vector3.forward;
         float yawF = YawOf(Quaternion.LookRotation(f, Vector3.up));
@@ -384,12 +384,12 @@ namespace DoppelV2
                 Il2CppSLZ.Marrow.BaseController c = pads[i];
                 if (h == null || c == null || h.m_CurrentAttachedGO != null) continue;
                 // A point is an empty hand with the index open and middle and ring fingers curled.
-                bool idle = c._processedIndex < 0.3f && c._processedMiddle > 0.6f
+                bool pointShape = c._processedIndex < 0.3f && c._processedMiddle > 0.6f
                     && c._processedRing > 0.6f;
                 // Measured from a spot 0.22 m under the head, so an arm reaching past point.arm
                 // counts as pointing.
                 Vector3 from = h.transform.position - (you.position - Vector3.up * 0.22f);
-                if (idle && from.magnitude >= Tuning.F("point.arm", 0.45f))
+                if (pointShape && from.magnitude >= Tuning.F("point.arm", 0.45f))
                 {
                     point = true;
                     at = h.transform.position;
@@ -473,8 +473,8 @@ namespace DoppelV2
 
     private void AsideForYou(Vector3 eyes)
     {
-        if (!InYourLine(eyes - Vector3.up * 0.4f, out Vector3 out_)) return;
-        walkDir = out_;
+        if (!InYourLine(eyes - Vector3.up * 0.4f, out Vector3 aside)) return;
+        walkDir = aside;
         walkSpeed = Mathf.Max(walkSpeed, Moves.WalkPush());
     }
 
@@ -674,7 +674,7 @@ namespace DoppelV2
         {
             // Reached the spot: keep going further away from the foes.
             fleeTo = Navigator.RandomPlace(
-                feet + Flat(fleeTo - phaseCenter(feet)).normalized * 10f, 0f, 6f,
+                feet + Flat(fleeTo - ThreatCenter(feet)).normalized * 10f, 0f, 6f,
                 out Vector3 further)
                 ? further : feet + Flat(controls.headset.forward).normalized * 10f;
         }
@@ -685,7 +685,7 @@ namespace DoppelV2
         return true;
     }
 
-    private Vector3 phaseCenter(Vector3 feet)
+    private Vector3 ThreatCenter(Vector3 feet)
     {
         List<Vector3> all = Threats(feet);
         if (all.Count == 0) return feet - Flat(controls.headset.forward);
