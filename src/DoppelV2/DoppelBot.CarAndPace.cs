@@ -119,7 +119,7 @@ namespace DoppelV2
 
             Vector3 toAim = Flat(aim - at);
             float alpha = toAim.sqrMagnitude > 0.01f ? Vector3.SignedAngle(fwd, toAim.normalized, Vector3.up) * Mathf.Deg2Rad : 0f;
-            float alphaFelt = Feel(at, fwd, speed, ref alpha, out float openSide, out float chosenClear);
+            float clearAhead = Feel(at, fwd, speed, ref alpha, out float openSide, out float chosenClear);
 
             // Pure-pursuit arc through the aim point: curvature is 2·sin(alpha)/lookahead. For
             // example, alpha 30° at 6 m gives 2·0.5/6 ≈ 0.167 per metre, a turn radius of about 6
@@ -130,21 +130,21 @@ namespace DoppelV2
             // The speed limit on the arc is v = sqrt(sideAccel / |curvature|), capped at a share
             // of the learned top speed. With side 4 and curvature 0.167 that is sqrt(24) ≈ 4.9
             // m/s. The 0.01 floor keeps a straight line from dividing by zero.
-            float curvingAt = Mathf.Min(topSpeed * Tuning.F("drive.top", 0.85f) * e,
+            float targetSpeed = Mathf.Min(topSpeed * Tuning.F("drive.top", 0.85f) * e,
                                         Mathf.Sqrt(sideAccel / Mathf.Max(Mathf.Abs(curvature), 0.01f)));
             // The car has to be able to stop before the goal: v = sqrt(2·brake·(far−2)) + 0.5. At
             // 10 m out with brake 3 that is sqrt(48)+0.5 ≈ 7.4 m/s. Over mode skips this so it can
             // roll right up to a 1 m finish.
-            if (!over) { curvingAt = Mathf.Min(curvingAt, Mathf.Sqrt(2f * Tuning.F("drive.brake", 3f) * Mathf.Max(far - 2f, 0f)) + 0.5f); }
+            if (!over) { targetSpeed = Mathf.Min(targetSpeed, Mathf.Sqrt(2f * Tuning.F("drive.brake", 3f) * Mathf.Max(far - 2f, 0f)) + 0.5f); }
             // An aim more than about 92° off the nose means turning round, so the speed stays at a
             // crawl whatever the arc allows.
-            if (Mathf.Abs(alpha) > 1.6f) { curvingAt = Mathf.Min(curvingAt, 2.5f); }
+            if (Mathf.Abs(alpha) > 1.6f) { targetSpeed = Mathf.Min(targetSpeed, 2.5f); }
             if (!over)
             {
                 // The same braking rule, applied to the free room ahead. Once the clear distance
                 // drops to the keep-off margin, only a 0.6 m/s creep is left.
-                curvingAt = Mathf.Min(curvingAt, Mathf.Sqrt(2f * Tuning.F("drive.brake", 3f) *
-                    Mathf.Max(Mathf.Max(alphaFelt, chosenClear * 0.7f)
+                targetSpeed = Mathf.Min(targetSpeed, Mathf.Sqrt(2f * Tuning.F("drive.brake", 3f) *
+                    Mathf.Max(Mathf.Max(clearAhead, chosenClear * 0.7f)
                               - Tuning.F("drive.keep.off", 1.3f), 0f)) + 0.6f);
             }
 
@@ -203,7 +203,7 @@ namespace DoppelV2
                 // Proportional throttle on the speed error, plus a feed-forward share of the
                 // target speed. For example, target 6, speed 4, gain 0.5 and top 8 gives 1 + 0.19,
                 // clamped to 1.
-                throttle = Mathf.Clamp((curvingAt - speed) * Tuning.F("drive.gain", 0.5f) + 0.25f * curvingAt / Mathf.Max(topSpeed, 1f),
+                throttle = Mathf.Clamp((targetSpeed - speed) * Tuning.F("drive.gain", 0.5f) + 0.25f * targetSpeed / Mathf.Max(topSpeed, 1f),
                                        -1f, 1f);
             }
 
@@ -216,10 +216,10 @@ namespace DoppelV2
             wheelWant = Mathf.MoveTowards(wheelWant, wantDeg, Tuning.F("drive.wheel.speed", 220f) * dt);
             if (wheel != null && (wheelHeld[0] || wheelHeld[1]))
             {
-                float actual = WheelAngle() - wheelWant;
+                float lag = WheelAngle() - wheelWant;
                 // Integral correction: the measured wheel lags or leads the wanted angle, and the
                 // hand target is offset to cancel it. The ±60° clamp keeps the build-up bounded.
-                wheelFix = Mathf.Clamp(wheelFix - actual * Tuning.F("drive.wheel.fix", 2.5f) * dt,
+                wheelFix = Mathf.Clamp(wheelFix - lag * Tuning.F("drive.wheel.fix", 2.5f) * dt,
                                        -60f, 60f);
             }
 
@@ -227,11 +227,11 @@ namespace DoppelV2
 
             // While moving fast with plenty of room ahead, a point is laid down every 3 m. A run
             // of at least 5 is kept as a known road once it ends.
-            if (!backing && speed > 3f && alphaFelt > Tuning.F("drive.clean.clear", 6f))
+            if (!backing && speed > 3f && clearAhead > Tuning.F("drive.clean.clear", 6f))
             {
                 if (cleanWay.Count == 0 || Flat(at - cleanLast).magnitude > 3f) { cleanWay.Add(at); cleanLast = at; }
             }
-            else if (alphaFelt < 2.5f || backing) { KeepClean(); }
+            else if (clearAhead < 2.5f || backing) { KeepClean(); }
         }
 
         void KeepClean() { if (cleanWay.Count >= 5) { DriveMemory.Keep(cleanWay, false); } cleanWay.Clear(); }
@@ -308,9 +308,9 @@ namespace DoppelV2
                 {
                     // Headings already cast are reused; -40 and 40 are not in the list, so only 0
                     // actually matches.
-                    float c2 = deg == 0f ? forward : deg == -40f ? left : deg == 40f ? right : Clear(deg);
-                    float score = c2 - Mathf.Abs(deg - chosen) * reach * 0.012f;
-                    if (score > bestScore) { bestScore = score; best = deg; chosenClear = c2; }
+                    float clear = deg == 0f ? forward : deg == -40f ? left : deg == 40f ? right : Clear(deg);
+                    float score = clear - Mathf.Abs(deg - chosen) * reach * 0.012f;
+                    if (score > bestScore) { bestScore = score; best = deg; chosenClear = clear; }
                 }
                 alpha = best * Mathf.Deg2Rad;
             }
