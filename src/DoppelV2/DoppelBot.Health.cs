@@ -27,13 +27,13 @@ namespace DoppelV2
                 // A piercing hit within 0.3 s of its own last shot counts as a bullet. It is then
                 // let through the own-thing and lying-thing checks below, because its own gun sits
                 // inside that room.
-                bool sharp = !blunt && kind.IndexOf("Pierc", StringComparison.OrdinalIgnoreCase) >= 0 && Time.time - LastShotAt < 0.3f;
+                bool bullet = !blunt && kind.IndexOf("Pierc", StringComparison.OrdinalIgnoreCase) >= 0 && Time.time - LastShotAt < 0.3f;
                 // its own hands and what they hold ring its own receivers: only a bullet counts from there
-                if (!sharp && OwnThingAt(attack.origin)) return;
+                if (!bullet && OwnThingAt(attack.origin)) return;
                 // a hit that came through something belonging to its own rig
                 try { if (attack.proxy != null && attack.proxy.GetComponentInParent<RigManager>() == rig) return; } catch { }
                 // a loose thing lying still where the hit came from is not a blow; a bullet still counts
-                if (!sharp && LyingThingAt(attack.origin)) return;
+                if (!bullet && LyingThingAt(attack.origin)) return;
                 if (blunt)
                 {
                     // the hit came off its own feet or knees: not a blow on it
@@ -151,9 +151,9 @@ namespace DoppelV2
             // The player's hands are always checked; each Doppel's hands are added only when its
             // physics rig exists.
             var hands = new List<Hand> { BoneLib.Player.LeftHand, BoneLib.Player.RightHand };
-            foreach (var mind in Doppel.All)
+            foreach (var bot in Doppel.All)
             {
-                if (mind.rig != null && mind.rig.physicsRig != null) hands.AddRange(new[] { mind.rig.physicsRig.leftHand, mind.rig.physicsRig.rightHand });
+                if (bot.rig != null && bot.rig.physicsRig != null) hands.AddRange(new[] { bot.rig.physicsRig.leftHand, bot.rig.physicsRig.rightHand });
             }
             foreach (var hand in hands)
             {
@@ -200,23 +200,23 @@ namespace DoppelV2
             painAt = Time.time;
             try
             {
-                var bot = rig.avatar;
+                var avatar = rig.avatar;
                 var head = Head;
-                if (bot == null || head == null) return;
+                if (avatar == null || head == null) return;
                 // For death it prefers the dead set, then dying. Otherwise it picks big or small,
                 // and when the chosen set is empty it falls back to bigPain and then smallPain.
-                var set = death ? (Clips(bot.dead) > 0 ? bot.dead : bot.dying)
-                              : (big ? bot.bigPain : bot.smallPain);
-                if (Clips(set) == 0) set = Clips(bot.bigPain) > 0 ? bot.bigPain : bot.smallPain;
+                var set = death ? (Clips(avatar.dead) > 0 ? avatar.dead : avatar.dying)
+                              : (big ? avatar.bigPain : avatar.smallPain);
+                if (Clips(set) == 0) set = Clips(avatar.bigPain) > 0 ? avatar.bigPain : avatar.smallPain;
                 if (Clips(set) == 0)
                 {
                     // no clips on the avatar: the rig's own vocal sounds
-                    var muscle = rig.GetComponentInChildren<Il2CppSLZ.Marrow.HeadSFX>(true);
-                    if (muscle != null)
+                    var vocals = rig.GetComponentInChildren<Il2CppSLZ.Marrow.HeadSFX>(true);
+                    if (vocals != null)
                     {
-                        if (death) muscle.DeathVocal();
-                        else if (big) muscle.BigDamageVocal();
-                        else muscle.SmallDamageVocal(1f);
+                        if (death) vocals.DeathVocal();
+                        else if (big) vocals.BigDamageVocal();
+                        else vocals.SmallDamageVocal(1f);
                     }
                     return;
                 }
@@ -230,14 +230,14 @@ namespace DoppelV2
         /// resistance capped, set on every damage receiver that has a collider.</summary>
         void Flesh()
         {
-            var bot = rig != null ? rig.avatar : null;
+            var avatar = rig != null ? rig.avatar : null;
             // The avatar's native pointer marks which avatar already has its flesh, so this runs
             // once per avatar. Setting fleshOf to Zero makes it run again.
-            if (bot == null || bot.Pointer == fleshOf || rig.physicsRig == null) return;
-            fleshOf = bot.Pointer;
+            if (avatar == null || avatar.Pointer == fleshOf || rig.physicsRig == null) return;
+            fleshOf = avatar.Pointer;
             try
             {
-                var flesh = bot.surfaceData;
+                var flesh = avatar.surfaceData;
                 if (flesh == null && BoneLib.Player.RigManager != null && BoneLib.Player.RigManager.avatar != null) flesh = BoneLib.Player.RigManager.avatar.surfaceData;
                 AskForBlood();
                 // Blood, once loaded, wins over the avatar's or the player's surface.
@@ -285,7 +285,7 @@ namespace DoppelV2
                     bloodData = loaded;
                     // Every Doppel's fleshOf is cleared so that its next Flesh call reapplies, now
                     // with blood.
-                    foreach (var mind in Doppel.All) mind.fleshOf = IntPtr.Zero;
+                    foreach (var bot in Doppel.All) bot.fleshOf = IntPtr.Zero;
                 }));
             }
             catch { }
@@ -551,13 +551,13 @@ namespace DoppelV2
                 if (rescuer != null) rescuer.rescuing = null;
                 rescuer = null;
                 float near = Tuning.F("rescue.far", 40f);
-                foreach (var mind in Doppel.All)
+                foreach (var bot in Doppel.All)
                 {
-                    if (mind == this || !SameSide(mind) || mind.dead || mind.Down || mind.state != State.On || mind.InCar || mind.Doing || mind.aiming || mind.rescuing != null) continue;
+                    if (bot == this || !SameSide(bot) || bot.dead || bot.Down || bot.state != State.On || bot.InCar || bot.Doing || bot.aiming || bot.rescuing != null) continue;
                     // Without a pelvis the distance is 99, beyond the default 40 m range, so no
                     // rescuer is picked.
-                    float d = pelvis != null ? (mind.FeetAt - pelvis.position).magnitude : 99f;
-                    if (d < near) { near = d; rescuer = mind; }
+                    float d = pelvis != null ? (bot.FeetAt - pelvis.position).magnitude : 99f;
+                    if (d < near) { near = d; rescuer = bot; }
                 }
                 // The chosen Doppel is claimed through rescuing, which also keeps other dead
                 // bodies from picking it.
