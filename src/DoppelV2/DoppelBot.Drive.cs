@@ -437,9 +437,9 @@ void StartHands()
     // right hand keeps it.
     if (wheelGrips[0] == wheelGrips[1]) wheelGrips[0] = null;
     // the axis the wheel turns on and the point it turns around, in the seat's frame
-    ConfigurableJoint jj = wheel.GetComponent<ConfigurableJoint>();
-    Vector3 pivot = jj != null ? wheel.transform.TransformPoint(jj.anchor) : wheel.worldCenterOfMass;
-    Vector3 axis = jj != null ? wheel.transform.TransformDirection(jj.axis).normalized : seat.transform.forward;
+    ConfigurableJoint joint = wheel.GetComponent<ConfigurableJoint>();
+    Vector3 pivot = joint != null ? wheel.transform.TransformPoint(joint.anchor) : wheel.worldCenterOfMass;
+    Vector3 axis = joint != null ? wheel.transform.TransformDirection(joint.axis).normalized : seat.transform.forward;
     wheelPivotLocal = seat.transform.InverseTransformPoint(pivot);
     wheelAxisLocal = Quaternion.Inverse(seat.transform.rotation) * axis;
     wheelRest = Quaternion.Inverse(seat.transform.rotation) * wheel.transform.rotation;
@@ -451,12 +451,12 @@ void StartHands()
 }
 void HandsStep()
 {
-    Hand[] have = new[] { rig.physicsRig.leftHand, rig.physicsRig.rightHand };
+    Hand[] hands = new[] { rig.physicsRig.leftHand, rig.physicsRig.rightHand };
     bool someCouldnt = false;
     for (int i = 0; i < 2; i++)
     {
         if (wheelGrips[i] == null || wheelHeld[i]) continue;
-        if (have[i] != null && have[i].m_CurrentAttachedGO != null)
+        if (hands[i] != null && hands[i].m_CurrentAttachedGO != null)
         {
             wheelHeld[i] = true;
             // The hand pose is stored in the seat's frame so it stays right as the car moves.

@@ -260,9 +260,9 @@ namespace DoppelV2
             Vector3 to = Flat(target - feet).sqrMagnitude > 0.0001f
                 ? Flat(target - feet).normalized
                 : Flat(controls.headset.forward).normalized;
-            float hold = Mathf.DeltaAngle(controls.vrRoot.eulerAngles.y,
+            float towardYaw = Mathf.DeltaAngle(controls.vrRoot.eulerAngles.y,
                 YawOf(Quaternion.LookRotation(to, Vector3.up)));
-            lookYaw = Mathf.MoveTowardsAngle(lookYaw, hold,
+            lookYaw = Mathf.MoveTowardsAngle(lookYaw, towardYaw,
                 Tuning.F("doppel.turn", 220f) * dt);
             // It takes only once the thing is within reach of its head, at 1 m by default.
             if (body != null && o.held == HandOrder.Bring &&
@@ -384,13 +384,13 @@ namespace DoppelV2
             }
             // When stop is the last frame, grip is simply the clip length less 0.3 s.
             float grip = clip[stop].time - start - 0.3f;  // let go just before the grip ends
-            float using_ = change >= 0
+            float useEnd = change >= 0
                 ? clip[change].time - start + Tuning.F("use.after", 0.8f)
                 : clip[grab].time - start + Tuning.F("use.plain", 2.5f);
             // The end of the using part, in seconds from the clip start. It is at least 0.5 s past
             // the grab, and otherwise the earlier of the grip's end and the last change. Example:
             // grab at 1.0, last change at 2.0, grip ending at 5.0 gives min(4.7, 2.8) = 2.8.
-            return Mathf.Max(clip[grab].time - start + 0.5f, Mathf.Min(grip, using_));
+            return Mathf.Max(clip[grab].time - start + 0.5f, Mathf.Min(grip, useEnd));
         }
 
         private bool HeldOrder(HandOrder what)
