@@ -222,7 +222,7 @@ public partial class DoppelBot
 
     RoomInput AimInput()
     {
-        var xr = controls.vrRoot;
+        var vr = controls.vrRoot;
         var gun = GunInHand(out var hand);
         var tip = gun != null ? gun.firePointTransform : null;
 
@@ -230,7 +230,7 @@ public partial class DoppelBot
         Vector3 eye = controls.headset.position;
         Vector3 from = tip != null ? tip.position : eye;
         Vector3 toward = want - from;
-        float yaw = Mathf.DeltaAngle(xr.eulerAngles.y,
+        float yaw = Mathf.DeltaAngle(vr.eulerAngles.y,
             YawOf(Quaternion.LookRotation(Flat(toward).sqrMagnitude > 0.0001f ? Flat(toward) : Vector3.forward, Vector3.up))) + biasYaw;
         float pitch = Mathf.Clamp(PitchOf(toward) + biasPitch, -60, 60);
 
@@ -266,26 +266,26 @@ public partial class DoppelBot
         // one complete trigger gesture per shot, in the learned stance
         var o = new RoomInput();
         var face = Quaternion.Euler(0f, aimYaw, 0f) * Quaternion.Euler(aimPitch, 0f, 0f);
-        // hand 1 is the right hand. The recorded stance is taken from the right hand, so for a
-        // right-hand gun it is mirrored and the sides swapped, which puts the recorded right hand
-        // back on the right.
-        bool rHand = hand == 0;       // a gun in the left hand mirrors the stance
+        // hand 0 is the left hand. The recorded stance is taken from the right hand, so for a
+        // left-hand gun it is mirrored and the sides swapped, which puts the recorded right hand
+        // on the left.
+        bool mirrored = hand == 0;       // a gun in the left hand mirrors the stance
         // crouching lowers the head
         var stoop = Vector3.down * crouch * Tuning.F("doppel.crouch", 0.55f);
         o.head = headAt + stoop; o.headRot = face * stanceHead;
-        var gr = rHand ? Mirror(stanceRight) : stanceRight;
-        var gl = rHand ? Mirror(stanceLeft)  : stanceLeft;
-        var grr = rHand ? Mirror(stanceRightRot) : stanceRightRot;
-        var grl = rHand ? Mirror(stanceLeftRot)  : stanceLeftRot;
-        var rh = o.head + face * (rHand ? gl : gr);
-        var lh = o.head + face * (rHand ? gr : gl);
+        var gr = mirrored ? Mirror(stanceRight) : stanceRight;
+        var gl = mirrored ? Mirror(stanceLeft)  : stanceLeft;
+        var grr = mirrored ? Mirror(stanceRightRot) : stanceRightRot;
+        var grl = mirrored ? Mirror(stanceLeftRot)  : stanceLeftRot;
+        var rh = o.head + face * (mirrored ? gl : gr);
+        var lh = o.head + face * (mirrored ? gr : gl);
         o.left = lh; o.right = rh;
-        o.leftRot  = face * (rHand ? grr : grl);
-        o.rightRot = face * (rHand ? grl : grr);
+        o.leftRot  = face * (mirrored ? grr : grl);
+        o.rightRot = face * (mirrored ? grl : grr);
         // These arrays are cloned because their indices get overwritten below, and the cached
         // stance arrays have to stay as they are.
-        o.leftHand  = (float[])(rHand ? stanceRightHand : stanceLeftHand).Clone();
-        o.rightHand = (float[])(rHand ? stanceLeftHand : stanceRightHand).Clone();
+        o.leftHand  = (float[])(mirrored ? stanceRightHand : stanceLeftHand).Clone();
+        o.rightHand = (float[])(mirrored ? stanceLeftHand : stanceRightHand).Clone();
         o.leftHand[0]  = Holding(0) ? 1 : 0;
         o.rightHand[0] = Holding(1) ? 1 : 0;
         // no trailing click from whichever hand last left the trigger
