@@ -37,19 +37,19 @@ namespace DoppelV2
             // hand falls back to pressing its own palm on the surface.
             bool yours = takeHold != null && (side == 0 ? takeHold[0].leftHolds : takeHold[0].rightHolds)
                       && Time.time - reachFrom[side] < Tuning.F("take.yours.for", 3.5f);
-            Vector3 lap = Vector3.zero; Quaternion them = Quaternion.identity;
+            Vector3 theirAt = Vector3.zero; Quaternion theirRot = Quaternion.identity;
             if (yours)
             {
                 // Their hand, on their pose, will be somewhere else in THIS body. Put that there.
-                HandOn(takeBody, takeHold[0], side, out lap, out them);
+                HandOn(takeBody, takeHold[0], side, out theirAt, out theirRot);
                 // The palm's offset from the wrist in this hand's own frame, so it can be turned
                 // into their wrist's frame and added to their hand position.
                 Vector3 there = Quaternion.Inverse(hand.transform.rotation) * (palm.position - hand.transform.position);
-                lap += them * there;
+                theirAt += theirRot * there;
             }
 
             // Press a little past the surface, toward the grip.
-            Vector3 steered = Surface(on, yours ? lap : palm.position);
+            Vector3 steered = Surface(on, yours ? theirAt : palm.position);
             // Press is capped at take.press, so the target ends at most 2 cm past the surface
             // toward the grip centre.
             Vector3 press = on.transform.position - steered;
@@ -69,13 +69,13 @@ namespace DoppelV2
             {
                 // Snap the heading when the reach begins, then turn it toward their wrist bit by bit.
                 if (ease < 0.05f) takeRot[side] = vrRoot.rotation * rot;
-                takeRot[side] = Quaternion.Slerp(Quaternion.identity, them * Quaternion.Inverse(hand.transform.rotation),
+                takeRot[side] = Quaternion.Slerp(Quaternion.identity, theirRot * Quaternion.Inverse(hand.transform.rotation),
                     Mathf.Clamp01(Time.deltaTime * 3f)) * takeRot[side];
                 rot = Quaternion.Inverse(vrRoot.rotation) * takeRot[side];
-                twist = Quaternion.Angle(hand.transform.rotation, them);
+                twist = Quaternion.Angle(hand.transform.rotation, theirRot);
             }
 
-            float thumb = 0f;
+            float grip = 0f;
             bool near = Hovers(hand) || (palm.position - steered).magnitude < Tuning.F("take.reach", 0.07f);
             // While the wrist is still more than take.turn degrees off their grip, keep the hand
             // open for up to 1.5 s past the ease, so it does not close at a wrong angle.
@@ -88,31 +88,31 @@ namespace DoppelV2
                 if (near && Time.time >= takeOpenUntil)
                 {
                     if (takeClosed < 0f) takeClosed = Time.time;
-                    thumb = 1f;
+                    grip = 1f;
                     if (Time.time > takeClosed + Tuning.F("take.retry", 0.6f) && !Holding(side))
                     {
                         // Open for 0.3 s before the next close, so the grab can release and land
                         // again.
                         takeFails++; takeClosed = -1f; takeOpenUntil = Time.time + 0.3f;
-                        thumb = 0f;
+                        grip = 0f;
                     }
                 }
             }
-            else thumb = near ? 1f : 0f;
+            else grip = near ? 1f : 0f;
 
             // Never close before the reach has nearly eased in, or it would grab on the way.
-            if (ease < 0.95f) thumb = 0f;
+            if (ease < 0.95f) grip = 0f;
 
             if (side == 0)
             {
                 // Their grip sets the rotation fully; the plain reach turns only 60 % of the way.
-                i.left = Vector3.Lerp(i.left, target, ease); i.leftRot = Quaternion.Slerp(i.leftRot, rot, (yours ? 1f : 0.6f) * ease); i.leftHand[0] = thumb;
+                i.left = Vector3.Lerp(i.left, target, ease); i.leftRot = Quaternion.Slerp(i.leftRot, rot, (yours ? 1f : 0.6f) * ease); i.leftHand[0] = grip;
             }
             else
             {
-                i.right = Vector3.Lerp(i.right, target, ease); i.rightRot = Quaternion.Slerp(i.rightRot, rot, (yours ? 1f : 0.6f) * ease); i.rightHand[0] = thumb;
+                i.right = Vector3.Lerp(i.right, target, ease); i.rightRot = Quaternion.Slerp(i.rightRot, rot, (yours ? 1f : 0.6f) * ease); i.rightHand[0] = grip;
             }
-            return thumb > 0f;
+            return grip > 0f;
         }
 
         /// If something is held and the pose wants it up or in front, the holding hand is put there,
@@ -201,9 +201,9 @@ namespace DoppelV2
         private void ItsHandOn(int side, out Vector3 pos, out Quaternion rot)
         {
             Hand hand = HandOf(side);
-            Pose.HeldIn(hand, out Vector3 wobbled, out Quaternion wrist);
-            rot = Quaternion.Inverse(wrist);
-            pos = rot * -wobbled;
+            Pose.HeldIn(hand, out Vector3 heldAt, out Quaternion heldRot);
+            rot = Quaternion.Inverse(heldRot);
+            pos = rot * -heldAt;
         }
 
         /// When - and with what shape - a clip has the body held in it. (-1, 0) if it never does.
@@ -221,11 +221,11 @@ namespace DoppelV2
             int full = want == 3 ? 2 : (want == 0 ? 0 : 1);
             for (int i = 0; i < clip.Count && found.at < 0; i++)
             {
-                int his = Bits(clip[i]);
-                if (full == 0 || (his == 3 ? 2 : (his == 0 ? 0 : 1)) != full) continue;
+                int bits = Bits(clip[i]);
+                if (full == 0 || (bits == 3 ? 2 : (bits == 0 ? 0 : 1)) != full) continue;
                 // Three poses after the hold first appears, so the grip has settled; for a 5-pose
                 // clip holding at pose 3 this gives 4.
-                found = (Mathf.Min(i + 3, clip.Count - 1), his);
+                found = (Mathf.Min(i + 3, clip.Count - 1), bits);
             }
             holdOf[clip] = found;
             return found;
@@ -271,13 +271,13 @@ namespace DoppelV2
         {
             if (string.IsNullOrEmpty(prop)) return null;
             // Props are compared on both hands of the clip; mask 0 takes any hand.
-            var of = Moves.All(kind).Where(_ => { var p = Moves.PropsOf(_); return (p[0] == prop || p[1] == prop) && (mask == 0 || HoldIn(_).shape == mask); }).ToList();
+            var matching = Moves.All(kind).Where(c => { var p = Moves.PropsOf(c); return (p[0] == prop || p[1] == prop) && (mask == 0 || HoldIn(c).shape == mask); }).ToList();
             // If nothing with those hands fits, take any hold of it.
-            if (of.Count == 0 && mask != 0) return PickWith(kind, prop, notThis, 0);
-            if (of.Count == 0) return null;
+            if (matching.Count == 0 && mask != 0) return PickWith(kind, prop, notThis, 0);
+            if (matching.Count == 0) return null;
             // The excluded clip is used only when it is the sole match.
-            var meant = of.Where(_ => !ReferenceEquals(_, notThis)).ToList();
-            var from = meant.Count > 0 ? meant : of;
+            var meant = matching.Where(c => !ReferenceEquals(c, notThis)).ToList();
+            var from = meant.Count > 0 ? meant : matching;
             return from[UnityEngine.Random.Range(0, from.Count)];
         }
         /// The crate a body was spawned from, by its barcode.
