@@ -9,7 +9,7 @@ namespace DoppelV2
     {
         // -- doing what it has learned ------------------------------------------------
 
-        // true while it is walking to something or playing it back (DoppelMind waits till then)
+        // true while it is walking to something or playing it back (the climb and the plan wait till then)
         public bool Doing => doPhase >= 0;
 
         // the action it is doing, if any
@@ -45,10 +45,10 @@ namespace DoppelV2
             float face0 = Mathf.Atan2(a.spotFromYou.x, a.spotFromYou.z) * Mathf.Rad2Deg;   // where the spot lay from you
             // A given inward direction counts only when it is longer than 0.1 m. Otherwise it
             // faces along the flat line from its feet to the spot.
-            Vector3 inHand = inward.sqrMagnitude > 0.01f ? inward : Flat(doSpot - feetNow);
+            Vector3 faceAlong = inward.sqrMagnitude > 0.01f ? inward : Flat(doSpot - feetNow);
             // The 45 degrees are taken off only when there is no wall to face, so it ends up
             // facing the way you faced, not straight at the spot.
-            doFace = YawOf(Quaternion.LookRotation(inHand.sqrMagnitude > 0.0001f ? inHand.normalized : Vector3.forward, Vector3.up))
+            doFace = YawOf(Quaternion.LookRotation(faceAlong.sqrMagnitude > 0.0001f ? faceAlong.normalized : Vector3.forward, Vector3.up))
                      - (inward.sqrMagnitude > 0.01f ? 0f : face0);
 
             // it starts where you started, not where you happened to be looking from - a learned action
@@ -522,8 +522,8 @@ namespace DoppelV2
             foreach (var h in Physics.RaycastAll(from, inward, 2f, ~0, QueryTriggerInteraction.Ignore).OrderBy(h => h.distance))
             {
                 if (h.collider == null || h.collider.GetComponentInParent<RigManager>() != null) continue;
-                var hbody = h.collider.attachedRigidbody;
-                if (hbody != null && !hbody.isKinematic) continue;
+                var body = h.collider.attachedRigidbody;
+                if (body != null && !body.isKinematic) continue;
                 hold = h.point;
                 return true;
             }
