@@ -23,9 +23,9 @@ public partial class DoppelBot
             var feet = FeetAt;
             // Sixteen headings 22.5° apart cover the full circle. Each is probed at 0, 1.5, 3, 4.5
             // and 6 m.
-            for (int a2 = 0; a2 < 16; a2++)
+            for (int heading = 0; heading < 16; heading++)
             {
-                var dir = Quaternion.Euler(0, a2 * 22.5f, 0) * Vector3.forward;
+                var dir = Quaternion.Euler(0, heading * 22.5f, 0) * Vector3.forward;
                 for (float d = 0f; d <= 6f; d += 1.5f)
                 {
                     var probe = feet + dir * d;
@@ -197,11 +197,11 @@ public partial class DoppelBot
             nav.Clear();
             running = false;
             float along = d - want;   // negative while closer than the bob point
-            var back = (Flat(at - feet).sqrMagnitude > 1e-4f ? Flat(at - feet) : Flat(controls.headset.forward)).normalized;
+            var toward = (Flat(at - feet).sqrMagnitude > 1e-4f ? Flat(at - feet) : Flat(controls.headset.forward)).normalized;
             // A 6 cm dead band keeps it from jittering about the bob point.
             if (Mathf.Abs(along) > Tuning.F("strike.dead", 0.06f))
             {
-                walkDir = along > 0 ? back : -back;
+                walkDir = along > 0 ? toward : -toward;
                 // Step speed grows with the error: 0.5 m off gives 1.1, held between 0.25 and the
                 // walk push.
                 walkSpeed = Mathf.Clamp(Mathf.Abs(along) * Tuning.F("strike.step", 2.2f), 0.25f, Moves.WalkPush());
@@ -539,17 +539,17 @@ public partial class DoppelBot
         var gp = takeGrip.transform.position;
         // Until held, it heads for the midpoint of both grips so each hand can reach.
         var middle = takeGrip2 != null && !held ? (gp + takeGrip2.transform.position) * 0.5f : gp;
-        float hd = Flat(middle - feet).magnitude;
+        float dist = Flat(middle - feet).magnitude;
         walkDir = Vector3.zero;
         walkSpeed = 0f;
         float near = Tuning.F("take.near", 0.45f);
         // It walks beyond 0.6 m and slows to 0.6 of its push within 1.05 m.
-        if (hd > near + 0.15f)
+        if (dist > near + 0.15f)
         {
             nav.SetGoal(middle);
             var chest = rig.physicsRig.m_chest != null ? rig.physicsRig.m_chest.position : feet + Vector3.up * 1.2f;
             walkDir = nav.Steer(feet, chest, Flat(controls.headset.forward), out float rise, out bool drop);
-            walkSpeed = Moves.WalkPush() * (hd < near + 0.6f ? 0.6f : 1f);   // near: slow down
+            walkSpeed = Moves.WalkPush() * (dist < near + 0.6f ? 0.6f : 1f);   // near: slow down
             Footing(feet, rise, drop, nav.CheckStuck(feet, walkSpeed, dt));
         }
         else nav.Clear();
@@ -558,7 +558,7 @@ public partial class DoppelBot
         // Once near it, bend down to a grip that lies low
         float low = Mathf.Max(0f, feet.y + Tuning.F("take.low", 0.75f) - Mathf.Min(gp.y,
             takeGrip2 != null ? takeGrip2.transform.position.y : gp.y));
-        bool within = hd < near + 0.35f;
+        bool within = dist < near + 0.35f;
         // Within 0.8 m, 0.75 low gives a crouch of 1.36, capped at 1.6.
         crouchWant = within ? Mathf.Clamp(low / Tuning.F("doppel.crouch", 0.55f), 0f, Tuning.F("take.crouch.most", 1.6f)) : 0f;
         // and lean over it as well, the lower it lies.
