@@ -51,11 +51,11 @@ public partial class DoppelBot
         sessionTries++;
         regripProp = want;
 
-        int want2 = Bits(f);
+        int wantBits = Bits(f);
         regrip.Clear();
         bool[] has = { HoldsBody(0, body), HoldsBody(1, body) };
         var need = new List<int>();
-        for (int h = 0; h < 2; h++) { if ((want2 & (h == 0 ? 1 : 2)) != 0) { need.Add(h); } }
+        for (int h = 0; h < 2; h++) { if ((wantBits & (h == 0 ? 1 : 2)) != 0) { need.Add(h); } }
         // False sorts before true, so a hand that is not yet on the body moves first while the
         // hand already on it keeps the prop from dropping.
         need.Sort((a, c) => has[a].CompareTo(has[c]));   // the end not holding goes first
@@ -76,7 +76,7 @@ public partial class DoppelBot
         }
         // A hand that ends up on the body but is not used in the clip's frame is let go last,
         // after every move.
-        for (int h = 0; h < 2; h++) { if (hasNow[h] && (want2 & (h == 0 ? 1 : 2)) == 0) { regrip.Add((GripOp.Release, h)); } }  // let go of what it ended up holding anyway
+        for (int h = 0; h < 2; h++) { if (hasNow[h] && (wantBits & (h == 0 ? 1 : 2)) == 0) { regrip.Add((GripOp.Release, h)); } }  // let go of what it ended up holding anyway
         regripClip = clip; regripFrame = at; regripBody = body;
         regripUntil = Time.time + Tuning.F("regrip.for", 8f);
         Log.Event($"takes hold of the {body.name} again as you held it ({off:0} cm, {rot:0} deg off): " + string.Join(", ", regrip.ConvertAll(s => $"{s.Item1} {(s.Item2 == 0 ? "left" : "right")}")));
@@ -228,13 +228,13 @@ public partial class DoppelBot
         Transform palm = hand.palmPositionTransform != null ? hand.palmPositionTransform : hand.transform;
         // A Move tracks the hand transform so it matches the clip pose, and a Support tracks the
         // palm so the palm lands on the grip surface.
-        Vector3 at2 = op.Item1 == GripOp.Move ? hand.transform.position : palm.position;
+        Vector3 handAt = op.Item1 == GripOp.Move ? hand.transform.position : palm.position;
         // The command is taken from the current input only once per step; after that it builds on
         // itself, so one noisy frame cannot make it jump.
         if (!cmdSet) { cmdSet = true; cmdPos = r.TransformPoint(side == 0 ? i.left : i.right); cmdRot = r.rotation * (side == 0 ? i.leftRot : i.rightRot); }
         float g = Mathf.Clamp01(Time.deltaTime * Tuning.F("regrip.gain", 3f));
         // Each frame the command moves at most "regrip.step" (default 0.02 m).
-        cmdPos += Vector3.ClampMagnitude((target - at2) * g, Tuning.F("regrip.step", 0.02f));
+        cmdPos += Vector3.ClampMagnitude((target - handAt) * g, Tuning.F("regrip.step", 0.02f));
         // The command can lead the target by at most 8 cm, which pushes the physical hand into
         // contact without flinging it.
         cmdPos = target + Vector3.ClampMagnitude(cmdPos - target, Tuning.F("regrip.push", 0.08f));
@@ -245,7 +245,7 @@ public partial class DoppelBot
         Vector3 loc = r.InverseTransformPoint(cmdPos); Quaternion locRot = Quaternion.Inverse(r.rotation) * cmdRot;
         if (side == 0) { i.left = loc; i.leftRot = locRot; } else { i.right = loc; i.rightRot = locRot; }
         // close when the hand is near the spot and square to it, or when it has stopped getting closer
-        float posErr = (at2 - at).magnitude * 100f;
+        float posErr = (handAt - at).magnitude * 100f;
         float rotErr = op.Item1 == GripOp.Move ? Quaternion.Angle(hand.transform.rotation, aimRot) : 0f;
         // 1 degree counts as 0.2 cm, so 10 degrees off weighs the same as 2 cm.
         float gap = posErr + rotErr * 0.2f;
@@ -421,13 +421,13 @@ public partial class DoppelBot
         }
         // loose things around it worth having a look at
         float thingMax = Tuning.F("roam.thing.far", 40f);
-        HashSet<nint> seen2 = new();                       // one per body, several colliders can share it
+        HashSet<nint> seenBodies = new();                       // one per body, several colliders can share it
         int tried = 0;
         foreach (Collider c in Physics.OverlapSphere(pov, thingMax, ~0, QueryTriggerInteraction.Ignore))
         {
             Rigidbody r = c != null ? c.attachedRigidbody : null;
             // Set.Add returns false for a body already seen, which skips it.
-            if (r == null || r.isKinematic || !seen2.Add(r.Pointer)) { continue; }
+            if (r == null || r.isKinematic || !seenBodies.Add(r.Pointer)) { continue; }
             if (r.mass > 60f || r.GetComponentInParent<RigManager>() != null) { continue; }   // too heavy, or a rig part
             string rn = r.name.ToLowerInvariant();
             if (r.mass < 0.25f || rn.Contains("cartridge") || rn.Contains("casing") || rn.Contains("shell") || rn.Contains("bullet") || rn.StartsWith("mag_")) { continue; }   // too small to be "something" to see
@@ -457,9 +457,9 @@ public partial class DoppelBot
         // The player
         if (you != null)
         {
-            float uy = Flat(you.position - feet).magnitude;
+            float toYou = Flat(you.position - feet).magnitude;
             // from a little way off, and not too far
-            if (uy > 6f && uy < 40f)
+            if (toYou > 6f && toYou < 40f)
             {
                 if (Ground(you.position - Vector3.up * 1.4f - Flat(you.position - feet).normalized * 2.5f, out Vector3 spot))
                 {
