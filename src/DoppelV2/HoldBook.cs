@@ -9,7 +9,7 @@ using UnityEngine;
 
 namespace DoppelV2
 {
-    /// <summary>How you hold each thing, for every fake: the pose you save for a prop is the one it holds it with.
+    /// <summary>How you hold each thing, for every Doppel: the pose you save for a prop is the one it holds it with.
     /// holds.csv, one row per prop: barcode,hand,left position,left rotation,right position,right rotation,name.
     /// hand is 1 for the left, 2 for the right, 3 for both.</summary>
     public static class HoldBook
@@ -23,7 +23,7 @@ namespace DoppelV2
         private static string FileName => Path.Combine(Mod.Folder, "holds.csv");
 
         /// <summary>You are holding a thing (Il2CppSLZ.Marrow.Hand): how you hold it is saved to
-        /// holds.csv, and every fake from then holds it that way. Returns the name, null if empty.</summary>
+        /// holds.csv, and every Doppel from then holds it that way. Returns the name, null if empty.</summary>
         public static string SaveYours(Hand left, Hand right)
         {
             Read();
@@ -118,8 +118,8 @@ namespace DoppelV2
         /// </summary>
         private static readonly Dictionary<string, List<Pose>> fromLearned = new Dictionary<string, List<Pose>>();
 
-        /// <summary>How to hold this thing when the fake comes out: whatever you last made it hold, or -
-        /// failing that - the pose from the night it picked it up. One hold for a prop.</summary>
+        /// <summary>How to hold this thing when a Doppel takes it: whatever you last made it hold, or -
+        /// failing that - the pose from when you were seen picking it up. One hold for a prop.</summary>
         public static List<Pose> For(string prop)
         {
             if (string.IsNullOrEmpty(prop)) return null;
