@@ -218,15 +218,15 @@ public static class Follow
             Change(t, "you", "left", g.leftHolds, ref lastGhostL); Change(t, "you", "right", g.rightHolds, ref lastGhostR);
             Change(t, "bot", "left", ls, ref lastBotL); Change(t, "bot", "right", rs, ref lastBotR);
             // A stick turn, read off the right stick's x: how far you and the bot turned 0.6 s after it began.
-            var yawN = facing.eulerAngles.y;
+            var ghostYaw = facing.eulerAngles.y;
             // A turn starts only on the frame the stick's x crosses 0.5 from at or below; holding
             // the stick over does not start a new one, and a second flick inside 0.6 s is not
             // recorded.
-            if (turnAt < 0f && Mathf.Abs(g.rightStick.x) > 0.5f && Mathf.Abs(lastStickX) <= 0.5f) { turnAt = t; turnGhostYaw = yawN; turnBotYaw = yaw; turnStickX = g.rightStick.x; }
+            if (turnAt < 0f && Mathf.Abs(g.rightStick.x) > 0.5f && Mathf.Abs(lastStickX) <= 0.5f) { turnAt = t; turnGhostYaw = ghostYaw; turnBotYaw = yaw; turnStickX = g.rightStick.x; }
             else if (turnAt >= 0f && t - turnAt >= 0.6f)
             {
                 // The stick's side is the one it was flicked to when the turn started.
-                turns.Append($"{turnAt:0.00} s stick {(turnStickX > 0 ? "right" : "left")}: you turned {Mathf.DeltaAngle(turnGhostYaw, yawN):0} deg, bot {Mathf.DeltaAngle(turnBotYaw, yaw):0} deg\n");
+                turns.Append($"{turnAt:0.00} s stick {(turnStickX > 0 ? "right" : "left")}: you turned {Mathf.DeltaAngle(turnGhostYaw, ghostYaw):0} deg, bot {Mathf.DeltaAngle(turnBotYaw, yaw):0} deg\n");
                 turnAt = -1f;
             }
             lastStickX = g.rightStick.x;
@@ -313,20 +313,20 @@ public static class Follow
         var label = Path.GetFileName(file);
         Remove();
         var player = BoneLib.Player.RigManager;
-        if (player == null || !Pose.Frame(player, out var at, out var yawN))
+        if (player == null || !Pose.Frame(player, out var at, out var yaw))
         {
             Mod.Say("no player rig"); return;
         }
         clip = poses; clipName = label;
         // The bot stands 2 m along the player's facing and is turned 180 degrees to face the
         // player.
-        var spot = at + Quaternion.Euler(0f, yawN, 0f) * Vector3.forward * 2f;
+        var spot = at + Quaternion.Euler(0f, yaw, 0f) * Vector3.forward * 2f;
         state = State.Making;
         since = Time.time;
         Mod.Say("making the bot 2 m in front of you");
         // The bot and its avatar are made asynchronously; the state moves to Settling only when
         // both callbacks have run, and Update's 20 s limit covers a callback that never comes.
-        BotBody.Create(spot, Quaternion.Euler(0f, yawN, 0f) * Quaternion.Euler(0f, 180f, 0f), made =>
+        BotBody.Create(spot, Quaternion.Euler(0f, yaw, 0f) * Quaternion.Euler(0f, 180f, 0f), made =>
         {
             // A follow stopped (or already given a body) while this one was made does not get it.
             if (state != State.Making || bot != null) { UnityEngine.Object.Destroy(made.gameObject); return; }

@@ -276,9 +276,9 @@ public static class Mod
                 var p = learnedPage.CreatePage(what, a.what == Learn.What.World ? Color.cyan : Color.white, 0, true);
                 p.CreateFunction("Show me", Color.green, () =>
                 {
-                    var ghost = Doppel.Nearest();
-                    if (ghost == null || !ghost.Ready) { Say("Spawn Doppel first"); return; }
-                    if (!ghost.ShowMe(act)) Say("Doppel could not do that here");
+                    var bot = Doppel.Nearest();
+                    if (bot == null || !bot.Ready) { Say("Spawn Doppel first"); return; }
+                    if (!bot.ShowMe(act)) Say("Doppel could not do that here");
                 });
                 p.CreateFunction("Forget", Color.red, () =>
                 { Learn.Forget(act); RefreshLearned(); Say("Forgotten"); });

@@ -186,15 +186,15 @@ public static class MovesMenu
         // gets a number after the time, as File.Move refuses a name that exists.
         var stamp = Path.GetFileName(Path.GetDirectoryName(file)) + "_" + Path.GetFileNameWithoutExtension(file)
             + "_" + DateTime.Now.ToString("yyyyMMdd_HHmmss");
-        var herName = stamp;
-        for (int n = 2; File.Exists(Path.Combine(spare, herName + ".csv")); n++) herName = stamp + "_" + n;
-        File.Move(file, Path.Combine(spare, herName + ".csv"));
-        var walk = Path.ChangeExtension(file, ".holsters");
-        if (File.Exists(walk)) File.Move(walk, Path.Combine(spare, herName + ".holsters"));
-        var walkSpeed = Path.ChangeExtension(file, ".speed");
-        if (File.Exists(walkSpeed)) File.Move(walkSpeed, Path.Combine(spare, herName + ".speed"));
+        var spareName = stamp;
+        for (int n = 2; File.Exists(Path.Combine(spare, spareName + ".csv")); n++) spareName = stamp + "_" + n;
+        File.Move(file, Path.Combine(spare, spareName + ".csv"));
+        var holstersFile = Path.ChangeExtension(file, ".holsters");
+        if (File.Exists(holstersFile)) File.Move(holstersFile, Path.Combine(spare, spareName + ".holsters"));
+        var speedFile = Path.ChangeExtension(file, ".speed");
+        if (File.Exists(speedFile)) File.Move(speedFile, Path.Combine(spare, spareName + ".speed"));
         var heldFile = Path.ChangeExtension(file, ".held");
-        if (File.Exists(heldFile)) File.Move(heldFile, Path.Combine(spare, herName + ".held"));
+        if (File.Exists(heldFile)) File.Move(heldFile, Path.Combine(spare, spareName + ".held"));
         // Cached speeds and tags are dropped because a speed or held file may have just been moved
         // away.
         Moves.ForgetSpeeds();
@@ -344,8 +344,8 @@ public static class MovesMenu
                     // The picked slot is marked and shown in green.
                     bool ticked = armedKind == (int)kind && armedSlot == index;
                     string what = Describe(kind, n);
-                    string walk = Moves.PropNames(SlotFile(kind, n));
-                    if (walk.Length > 0 && what != "empty") what += " [" + walk + "]";
+                    string props = Moves.PropNames(SlotFile(kind, n));
+                    if (props.Length > 0 && what != "empty") what += " [" + props + "]";
                     // A slot not played at normal speed shows its speed.
                     float speed = Moves.Speed(SlotFile(kind, n));
                     string speedNote = Mathf.Abs(speed - 1f) > 0.001f ? $" ({speed:0.0}x)" : "";

@@ -796,14 +796,14 @@ $eng.RecognizeAsyncCancel()
                     try
                     {
                         Process old = Process.GetProcessById(oldPid);
-                        string wasHeard = old != null && !old.HasExited ? old.ProcessName.ToLowerInvariant() : "";
+                        string oldName = old != null && !old.HasExited ? old.ProcessName.ToLowerInvariant() : "";
                         // Only a PowerShell or Python process is killed. The saved id may now
                         // belong to some other program.
-                        if (wasHeard.Contains("powershell") || wasHeard.Contains("python"))
+                        if (oldName.Contains("powershell") || oldName.Contains("python"))
                         {
                             // Returning here leaves the listener field unset. A listener that is
                             // running keeps listening from its earlier start.
-                            if (wanted && wasHeard.Contains(whisper ? "python" : "powershell")) return; // already running the wanted copy
+                            if (wanted && oldName.Contains(whisper ? "python" : "powershell")) return; // already running the wanted copy
                             old.Kill();
                         }
                     }
@@ -1067,22 +1067,22 @@ $eng.RecognizeAsyncCancel()
             // when an order throws.
             Moves.Who = who?.AvatarKey;
             who?.MovesForWhatItHolds();
-            object said0 = who?.DoingWhat;
+            object wasDoing = who?.DoingWhat;
             // Tell sets told. It is cleared here so that each bot's order starts with nothing
             // said.
             told = false;
             try
             {
-                string plain0 = string.Join(" ", w);
-                if (!all && who != null && ForBrain(plain0) && AskBrain(who, plain0, ago))
+                string plain = string.Join(" ", w);
+                if (!all && who != null && ForBrain(plain) && AskBrain(who, plain, ago))
                 {
                     // The brain takes it: what it was doing stops.
-                    if (said0 != null) who.Interrupt();
+                    if (wasDoing != null) who.Interrupt();
                     return;
                 }
                 ActFor(who, w, ago, said, text, first, all);
                 // Told something and still doing the same: that stops.
-                if (told && said0 != null && who.DoingWhat == said0) who.Interrupt();
+                if (told && wasDoing != null && who.DoingWhat == wasDoing) who.Interrupt();
                 // Told: its plan stops.
                 if (told)
                 {
@@ -1090,7 +1090,7 @@ $eng.RecognizeAsyncCancel()
                     return;
                 }
                 // Not understood, and long enough: the brain is asked.
-                if (!all && who != null && w.Count >= 3) AskBrain(who, plain0, ago);
+                if (!all && who != null && w.Count >= 3) AskBrain(who, plain, ago);
             }
             finally { Moves.Who = handed; Moves.Prop = null; }
         }
@@ -1109,7 +1109,7 @@ $eng.RecognizeAsyncCancel()
             // The place by you is 1.5 m from your head, on the level, towards the bot. For
             // example, a bot due east stands 1.5 m east of you. With no head, it is where the
             // bot's feet are.
-            Vector3 hereUp = yourHead == null ? who.FeetAt
+            Vector3 byYou = yourHead == null ? who.FeetAt
                 : yourHead.position + FlatOf(who.Head != null ? who.Head.position - yourHead.position : Vector3.forward).normalized * 1.5f;
 
             // The checks run in order and the first match wins. So "put it away" must come before
@@ -1143,8 +1143,8 @@ $eng.RecognizeAsyncCancel()
                 // "me" or an unnamed "get in" boards with no target. When Meant fails, it has
                 // already told why, and the bot looks for a car itself.
                 if (boarded && boardWhat != "me" && !Meant(boardWhat, ago, false, out boardAt, out boardOn, out string which0)) boardOn = null;
-                bool bans = who.VoiceDrive(DoppelBot.DriveOrder.Board, boardAt, boardOn, false, text);
-                Tell(whoName + (bans ? ": getting in" : ": can't (no car it can get to)"));
+                bool boards = who.VoiceDrive(DoppelBot.DriveOrder.Board, boardAt, boardOn, false, text);
+                Tell(whoName + (boards ? ": getting in" : ": can't (no car it can get to)"));
                 return;
             }
 
@@ -1182,7 +1182,7 @@ $eng.RecognizeAsyncCancel()
                     return;
                 }
                 // Else it walks to you.
-                who.VoiceStand(hereUp);
+                who.VoiceStand(byYou);
                 Tell(whoName + ": coming to you");
                 return;
             }
@@ -1202,7 +1202,7 @@ $eng.RecognizeAsyncCancel()
                 string where = "where it is";
                 // "here" without "there" stands the bot by you. "there", "that" or "this" stands
                 // it where you pointed. Otherwise it stands where it is.
-                if (Has(plain, "here") && !Has(plain, "there")) { at = hereUp; where = "by you"; }
+                if (Has(plain, "here") && !Has(plain, "there")) { at = byYou; where = "by you"; }
                 else if (Has(plain, "there", "that", "this") &&
                     !Meant("there", ago, false, out at, out Transform onIt, out where)) return;
                 who.VoiceStand(at);
