@@ -383,15 +383,13 @@ public static class Spawnables
         crate.hideFlags = HideFlags.DontUnloadUnusedAsset;
         crate.Description = description;
 
-        var src = (GameObjectCrate)baseball;
-        var dst = (GameObjectCrate)crate;
         // A crate made here takes the baseball's object, preview, bounds and tags, so it spawns a
         // baseball that its builder then changes.
-        dst.MainGameObject = src.MainGameObject;
-        dst.PreviewMesh = src.PreviewMesh;
-        dst.ColliderBounds = src.ColliderBounds;
-        dst.Tags = ((Crate)baseball).Tags;
-        dst.BoneTags = ((Crate)baseball).BoneTags;
+        crate.MainGameObject = baseball.MainGameObject;
+        crate.PreviewMesh = baseball.PreviewMesh;
+        crate.ColliderBounds = baseball.ColliderBounds;
+        crate.Tags = baseball.Tags;
+        crate.BoneTags = baseball.BoneTags;
 
         // Not locked and not redacted, so the thing shows and can be spawned from the Spawn menu.
         crate.Unlockable = false;
