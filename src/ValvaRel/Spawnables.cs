@@ -634,8 +634,8 @@ public static class Spawnables
         if (!Popups) return;
         Notifier.Send(new Notification
         {
-            Title = (NotificationText)AssetFiles.Root,
-            Message = (NotificationText)message,
+            Title = AssetFiles.Root,
+            Message = message,
             Type = NotificationType.Information,
             PopupLength = 1.5f,
             ShowTitleOnPopup = true
