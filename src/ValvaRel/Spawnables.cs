@@ -146,11 +146,11 @@ public static class Spawnables
             if (warehouse == null) return;
 
             // Every crate made here is made on the game's baseball.
-            var baseball = warehouse.TryGetCrate<SpawnableCrate>(
+            var foundBaseball = warehouse.TryGetCrate<SpawnableCrate>(
                 new Barcode("c1534c5a-837c-43ca-b4b5-33d842617365"), out SpawnableCrate baseballCrate);
             // Without the baseball no crate can be made, so nothing is registered and Ready stays
             // false, leaving a later call to try again.
-            if (!baseball || baseballCrate == null)
+            if (!foundBaseball || baseballCrate == null)
             {
                 MelonLogger.Warning($"{AssetFiles.Root}: spawnables not registered (the game's baseball was not found)");
                 return;
