@@ -79,7 +79,7 @@ namespace DoppelV2
                             if (ask.got != null || made == null) return;
                             ask.got = RootOf(made);
                             // A gun that comes after Clear dropped its ask is despawned at once, as Clear would have.
-                            if (!asks.Contains(ask)) { var p = ask.got.GetComponent<Poolee>(); if (p != null) p.Despawn(); else GameObject.Destroy(ask.got); }
+                            if (!asks.Contains(ask)) PutAway(ask.got);
                         }), null);
                 }
                 catch (Exception e)
@@ -149,14 +149,19 @@ namespace DoppelV2
                 {
                     // A gun the player has taken from the bot is left alone.
                     if (g == null || HeldByPlayer(g)) continue;
-                    var p = g.GetComponent<Poolee>();
-                    // Pooled objects go back to their pool, and anything else is destroyed.
-                    if (p != null) p.Despawn();
-                    else GameObject.Destroy(g);
+                    PutAway(g);
                 }
                 catch (Exception) { }
             }
             spawned.Clear();
+        }
+
+        /// <summary>Pooled objects go back to their pool, and anything else is destroyed.</summary>
+        private static void PutAway(GameObject g)
+        {
+            var p = g.GetComponent<Poolee>();
+            if (p != null) p.Despawn();
+            else GameObject.Destroy(g);
         }
 
         /// <summary>The player's hand still holds it.</summary>
