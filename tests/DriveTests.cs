@@ -69,12 +69,8 @@ namespace Tests
         {
             using var world = new World();
             FreshMemory();
-            world.Run("press Doppel v2/Spawn Doppel", "frames 120", "spawn StandIn.Props.Crate -10 0.15 22");
-            InCar(world, new Vector3(4f, 0f, 6f));
-            Transform car = UnityEngine.Object.FindObjectsOfType<Car>().Single().transform;
             Vector3 crate = new Vector3(-10f, 0f, 22f);
-
-            world.Run("look -10 0.15 22", "frames 60");
+            Transform car = InCarLookingAtACrate(world, crate);
             Say(world, "run over that", 0);
             float nearest = float.MaxValue;
             for (int i = 0; i < 80; i++) { world.Run("frames 10"); nearest = Mathf.Min(nearest, Flat(car.position - crate).magnitude); }
@@ -87,12 +83,8 @@ namespace Tests
         {
             using var world = new World();
             FreshMemory();
-            world.Run("press Doppel v2/Spawn Doppel", "frames 120", "spawn StandIn.Props.Crate -10 0.15 20");
-            InCar(world, new Vector3(4f, 0f, 6f));
-            Transform car = UnityEngine.Object.FindObjectsOfType<Car>().Single().transform;
             Vector3 crate = new Vector3(-10f, 0f, 20f);
-
-            world.Run("look -10 0.15 20", "frames 60");
+            Transform car = InCarLookingAtACrate(world, crate);
             Say(world, "drive around that", 0);
             Assert.Contains("driving around the Crate", world.Log);
             // Each next place is chosen 10-20 m from the Crate, not from where the car got to.
@@ -148,6 +140,15 @@ namespace Tests
                 "stick right 0 1", "frames 300", "stick right 0 0", "unload", "frames 5");
             Assert.Contains("r you", File.ReadAllLines(Path.Combine(world.Folder, "drive", "Stand-in level.txt")));
             Assert.False(File.Exists(Path.Combine(world.Folder, "drive", "Stand-in level 2.txt")));
+        }
+
+        /// <summary>A Doppel seated in a car at (4, 0, 6), and you looking at a crate spawned at the spot: the car.</summary>
+        static Transform InCarLookingAtACrate(World world, Vector3 crate)
+        {
+            world.Run("press Doppel v2/Spawn Doppel", "frames 120", FormattableString.Invariant($"spawn StandIn.Props.Crate {crate.x} 0.15 {crate.z}"));
+            InCar(world, new Vector3(4f, 0f, 6f));
+            world.Run(FormattableString.Invariant($"look {crate.x} 0.15 {crate.z}"), "frames 60");
+            return UnityEngine.Object.FindObjectsOfType<Car>().Single().transform;
         }
 
         /// <summary>A car spawned at the spot, and the bot told to get in: seated with a hand on its wheel.</summary>
